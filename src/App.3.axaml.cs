@@ -1,0 +1,318 @@
+using System;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using LiveChartsCore;
+using LiveChartsCore.Themes;
+using ShowerManager3.ViewModels;
+using ShowerManager3.Views;
+using ShowerManager3.Service;
+using System.Threading.Tasks;
+using Velopack;
+using Velopack.Sources;
+using ShowerManager3.Interface;
+using ShowerManager3.Common;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Styling;
+using LiveChartsCore.SkiaSharpView.Painting;
+using SkiaSharp;
+using ShowerManager3.Common.Live2d;
+
+namespace ShowerManager3;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// Loads the XAML first so that Resources and its ThemeDictionaries exist before LoadColorFile
+    /// replaces entries in them.
+    /// </summary>
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    /// <summary>
+    /// Startup order is chart theme, Live2d, theme resources, then the stored data. The main window
+    /// is only created later, inside the window choice callback.
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        // Line chart theme for Main Page
+        LiveCharts.Configure(config =>
+        {
+            config.UseDefaultTheme();
+        });
+
+        LiveCharts.Configure(config =>
+        {
+            config.UseDefaultTheme();
+        });
+
+        LiveCharts.Configure(config =>
+        {
+            config.UseDefaultTheme();
+        });
+
+        LiveCharts.Configure(config =>
+        {
+            config.UseDefaultTheme();
+        });
+
+        LiveCharts.Configure(config =>
+        {
+            config.UseDefaultTheme();
+        });
+
+        // Live2d init
+        Live2d.Init();
+
+        // PretentColors
+        LoadColorFile();
+
+        // The view model is built inside this callback because BindingDataStore reads the data
+        // that has just been loaded.
+        DataStoreService.LoadDataFromLind(() =>
+        {
+            var vm = new ShowerManager3VM();
+            vm.BindingDataStore();
+
+            BindingUIService.SetWindowChoice(() =>
+            {
+                // Runs only once a window choice has been made, so no main window exists before
+                // that.
+                OnFrameworkInitializationCompleted(vm);
+            });
+
+            // 检查更新
+            BindingUIService.ShowMainWindow += () =>
+            {
+                // Runs on every ShowMainWindow raise, so the release feed is queried again each
+                // time the main window is shown.
+                Checkupdate();
+            };
+        });
+    }
+
+    /// <summary>
+    /// Heavy image and palette work runs on a worker thread. The window itself is created
+    /// synchronously below, so it can appear before its background is set.
+    /// </summary>
+    public void OnFrameworkInitializationCompleted(ShowerManager3VM vm)
+    {
+        var t = Task.Run(() =>
+        {
+            // Decoded on the worker thread. If the stored path cannot be opened, the task faults
+            // here and none of the later UI steps run.
+            var img = new Bitmap($@"{DataStoreService.DataStore.BackgroundPath}");
+
+            var ImageDatas = DataStoreMethod.GetImageList();
+
+            // A non-empty image list is updated in place; an empty one gets a fresh registration.
+            if (ImageDatas.Count() != 0)
+                DataStoreMethod.UpdateImagePalx();
+            else
+                DataStoreMethod.RegisterImagePalx();
+
+            // Queued to the UI thread and not awaited, so the palette below is computed while
+            // these bindings may still be pending.
+            Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                BindingUIService.BindingCurrentBGM(vm);
+
+                BindingUIService.SetBackgroundImageByPath(vm, DataStoreService.DataStore.BackgroundPath);
+
+                BindingUIService.SetBackgroundImageColucationByManual(vm, img);
+
+                BindingUIService.SetLeftImage(vm);
+
+                BindingUIService.SetRightImage(vm);
+            });
+
+            // Computed off the UI thread. Both dispatches are queued in this order, so the theme
+            // is applied after the images are set.
+            var PaletteBrush = BindingUIService.GetPaletteBrushListByPath(DataStoreService.DataStore.BackgroundPath);
+
+            // When IsAPI is true, the palette from the background is ignored and the parameterless
+            // theme setter is used instead.
+            Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                // Light/Dark mode
+                if (!DataStoreService.DataStore.IsAPI)
+                {
+                    BindingUIService.BindingToMethodBySetTheme(PaletteBrush);
+                }
+                else
+                {
+                    BindingUIService.BindingToMethodBySetTheme();
+                }
+            });
+        });
+
+        // Only a classic desktop lifetime gets a main window; under any other lifetime the view
+        // model is never shown.
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = new MainWindow(vm);
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Builds one resource dictionary per theme variant, all using the same keys so bindings
+    /// resolve under any theme. Dark defines no entries for the two gradient keys.
+    /// </summary>
+    public void LoadColorFile()
+    {
+        var defaultTheme = new ResourceDictionary
+        {
+            ["ImgBitmap"] = new Bitmap(AssetLoader.Open(new Uri($@"avares://ShowerManager3/Assets/Images/logo.png"))),
+            ["LiveChartLineColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#32CD32")
+            },
+            ["LiveChartTextColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#101010")
+            },
+            ["LiveChartBorderColorBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF870000)),
+            ["ColorMapBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF32CD32)),
+            ["GirdBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF870000)),
+            ["BorderBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF101010)),
+            ["SliderDropDownBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF151515)),
+            ["SliderBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["SliderWindowsBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF000000)),
+            ["SliderDropBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["SliderDropDoundBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFF00)),
+            ["ProcessBackgroundRunColorBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFF8C00)),
+            ["ProcessBackgroundMouseOverColor"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFF0000))
+        };
+        // Deferred, so the gradient is built on first lookup, when the ThemeGradientStop colors
+        // can be resolved, rather than while this dictionary is being filled.
+        defaultTheme.AddDeferred("SliderWindowsUnsliderColorBrush", _ => CreateGradientBrush(ThemeVariant.Default, "ThemeGradientStop1", "ThemeGradientStop2", "ThemeGradientStop3"));
+        // Uses the same stops reordered as 2, 1, 2, so the middle of the brush takes the first
+        // stop's color.
+        defaultTheme.AddDeferred("ProcessBackgroundMouseDownColor", _ => CreateGradientBrush(ThemeVariant.Default, "ThemeGradientStop2", "ThemeGradientStop1", "ThemeGradientStop2"));
+        // Assignment replaces any dictionary already registered for this variant, including one
+        // declared in XAML.
+        Resources.ThemeDictionaries[ThemeVariant.Default] = defaultTheme;
+
+        var lightTheme = new ResourceDictionary
+        {
+            ["ImgBitmap"] = new Bitmap(AssetLoader.Open(new Uri($@"avares://ShowerManager3/Assets/Images/logo.png"))),
+            ["LiveChartLineColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#32CD32")
+            },
+            ["LiveChartTextColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#101010")
+            },
+            ["LiveChartBorderColorBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF870000)),
+            ["ColorMapBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFAF0000)),
+            ["GirdBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF00AF08)),
+            ["BorderBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF303030)),
+            ["SliderDropDownBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF151515)),
+            ["SliderBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["SliderWindowsBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF000000)),
+            ["SliderDropBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["SliderDropDoundBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFF00)),
+            ["ProcessBackgroundRunColorBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFF8C00)),
+            ["ProcessBackgroundMouseOverColor"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFF0000))
+        };
+        lightTheme.AddDeferred("SliderWindowsUnsliderColorBrush", _ => CreateGradientBrush(ThemeVariant.Light, "ThemeGradientStop1", "ThemeGradientStop2", "ThemeGradientStop3"));
+        lightTheme.AddDeferred("ProcessBackgroundMouseDownColor", _ => CreateGradientBrush(ThemeVariant.Light, "ThemeGradientStop2", "ThemeGradientStop1", "ThemeGradientStop2"));
+        Resources.ThemeDictionaries[ThemeVariant.Light] = lightTheme;
+
+        var darkTheme = new ResourceDictionary
+        {
+            ["ImgBitmap"] = new Bitmap(AssetLoader.Open(new Uri($@"avares://ShowerManager3/Assets/Images/logo_light.png"))),
+            ["LiveChartLineColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#101010")
+            },
+            ["LiveChartTextColorBind"] = new SolidColorPaint
+            {
+                Color = SKColor.Parse("#606060")
+            },
+            ["LiveChartBorderColorBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFCD00)),
+            ["ColorMapBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF0070CD)),
+            ["GirdBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFCDC300)),
+            ["BorderBrushBind"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFCDCDCD)),
+            ["SliderDropDownBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF9B9B9B)),
+            ["SliderBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF000000)),
+            ["SliderWindowsBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["SliderDropBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF000000)),
+            ["SliderDropDoundBorderBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFFFF)),
+            ["ProcessBackgroundRunColorBrush"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFFFFF00)),
+            ["ProcessBackgroundMouseOverColor"] = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF1E90FF))
+        };
+        Resources.ThemeDictionaries[ThemeVariant.Dark] = darkTheme;
+    }
+
+    /// <summary>
+    /// Runs diagonally from the top-left to the bottom-right of the target. Stops sit at 0, 0.5 and
+    /// 1, and Reflect mirrors the gradient beyond those bounds.
+    /// </summary>
+    private LinearGradientBrush CreateGradientBrush(ThemeVariant theme, string firstStop, string secondStop, string thirdStop)
+    {
+        var linerGradientBrush = new LinearGradientBrush()
+        {
+            StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+            SpreadMethod = GradientSpreadMethod.Reflect,
+            EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative)
+        };
+        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, firstStop), Offset = 0 });
+        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, secondStop), Offset = 0.5 });
+        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, thirdStop), Offset = 1 });
+        return linerGradientBrush;
+    }
+
+    private Color GetStopColor(ThemeVariant theme, string key)
+    {
+        // A missing key or a non-Color value yields default(Color), which is zero in every
+        // channel, so that stop renders transparent.
+        return this.FindResource(theme, key) is Color color ? color : default;
+    }
+
+    public async void Checkupdate()
+    {
+        // Keeps the network call off the UI thread. Because the method is async void, the
+        // try/catch below is the only place its exceptions are handled.
+        await Task.Run(async () =>
+        {
+            try
+            {
+                var source = new GithubSource("https://github.com/SolneRel/ShowerManager3-Release", null, false);
+                var updateManager = new UpdateManager(source);
+
+                var updateInfo = await updateManager.CheckForUpdatesAsync();
+
+                bool result = true;
+
+                // A null result means the feed has no newer release, so no message is shown.
+                if (updateInfo == null)
+                    result = false;
+
+                if (result)
+                    BindingUIService.SendMessage(message: "New version have been released! You can download it from SM3 Setting", action: () =>
+                    {
+                        // The release page opens only if the user acts on the message.
+                        Die.Open("https://github.com/SolneRel/ShowerManager3-Release/releases");
+                    });
+            }
+            catch (Exception ex)
+            {
+                // Failures such as no network are only written to the console; the app carries on
+                // without notice.
+                Console.WriteLine(ex.Message);
+            }
+        });
+    }
+}

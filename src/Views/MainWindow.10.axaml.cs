@@ -1,0 +1,325 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using ShowerManager3.ViewModels;
+
+namespace ShowerManager3.Views;
+
+public partial class MainWindow : Window
+{
+    private async Task SetupPodGrid()
+    {
+        CheckForPodHistory();
+
+        if (vm != null)
+        {
+            vm.IsStartBtnEnabled = false;
+            vm.IsAnyPodConfigured = false;
+            vm.PodsConfiguredCount = 0;
+        }
+
+        foreach (var child in PodContentGrid.Children)
+        {
+            if (child is not Grid g) continue;
+
+            // Each pod cell is a Grid whose second child is the ContentControl hosting the Pods
+            // view; a cell without at least two children throws here.
+            if (g.Children[1] is not ContentControl cc) continue;
+
+            var p = cc.Content as Pods;
+            // Only configured pods are reset; a null Pods content falls through, and the
+            // null-conditional calls below then do nothing for it.
+            if (p != null && !p.IsPodConfigured) continue;
+            
+            // A pod that has a timer object is left untouched, so a reset never interrupts a pod
+            // that has started a shower.
+            if(p?.ShowerTimer != null)  continue;
+            
+            if(p?.DataContext is PodsViewModel pvm)
+                pvm.IsPodConfigured = false;
+            
+            p?.ResetPod();
+            p?.HardResetRoomsVisualOrder();
+            // The short delay between pods lets each reset settle before the next one starts.
+            await Task.Delay(50);
+        }
+
+        await Task.Delay(1000);
+    }
+
+    private async Task SaveShowerOrders()
+    {
+        var current = vm?._settings.Current;
+        var shared = vm?._settings.Shared;
+        if (current == null || shared == null) return;
+
+        string? pod1Order = null;
+        string? pod2Order = null;
+        string? pod3Order = null;
+        string? pod4Order = null;
+        string? pod5Order = null;
+
+        for (var i = 0; i < PodContentGrid.Children.Count; i++)
+        {
+            if (PodContentGrid.Children[i] is not Grid g) continue;
+
+            if (g.Children[1] is not ContentControl cc) continue;
+
+            if (cc.Content is not Pods p) continue;
+
+            var pvm = p.vm;
+            var order = pvm?._showerOrder;
+
+            string joined;
+            // The live shower order takes priority over the stored history; a pod with neither
+            // gets a null order below.
+            if (order != null)
+                joined = string.Join(",", order);
+            else if (pvm?.ShowerOrderHistory != null)
+                joined = string.Join(",", pvm.ShowerOrderHistory);
+            else
+                continue;
+
+            // The slot is picked by child index, not pod letter, so the first five children map to
+            // Pod1 to Pod5 and any later child is ignored.
+            switch (i)
+            {
+                case 0:
+                    pod1Order = joined;
+                    break;
+                case 1:
+                    pod2Order = joined;
+                    break;
+                case 2:
+                    pod3Order = joined;
+                    break;
+                case 3:
+                    pod4Order = joined;
+                    break;
+                case 4:
+                    pod5Order = joined;
+                    break;
+            }
+        }
+
+        // All five slots are written every time, so a slot with no order found is cleared to null
+        // in shared settings.
+        shared.Pod1ShowerOrder = pod1Order;
+        shared.Pod2ShowerOrder = pod2Order;
+        shared.Pod3ShowerOrder = pod3Order;
+        shared.Pod4ShowerOrder = pod4Order;
+        shared.Pod5ShowerOrder = pod5Order;
+
+        await vm!._settings.SaveAsync();
+    }
+
+    private async void StartBtn_OnClick(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (vm != null)
+                vm.IsStartBtnEnabled = false;
+            
+            foreach (var child in PodContentGrid.Children)
+            {
+                if (child is not Grid g) continue;
+
+                if (g.Children[1] is not ContentControl cc) continue;
+
+                if (cc.Content is not Pods p) continue;
+
+                // A pod is saved as configured only once, and only when at least one room is
+                // selected.
+                if (p is { IsAtLeastOneRoomSelected: true, IsPodSaved: false })
+                    await p.SetPodAsConfigured();
+
+                // This runs once per pod inside the loop, so hiding repeats after each pod is
+                // configured; the null-forgiving Value throws if the checkbox is in its
+                // indeterminate state.
+                if (AutoHidePodsOnBegin.IsChecked!.Value)
+                {
+                    isLayoutChanged = true;
+                    HideUnconfiguredPods();
+                }
+            }
+
+            StartBtn?.Flyout?.Hide();
+
+            if (vm != null) vm.DoesAnyPodHaveHistory = false;
+        }
+        catch (Exception exception)
+        {
+            Console.WriteLine($"{DateTime.Now} Error starting shower: {exception.Message}");
+        }
+    }
+
+    private async void HidePod(char podLetter)
+    {
+        try
+        {
+            Console.WriteLine($"Toggling pod visibility for {podLetter}");
+            // A pod counts as visible while its Grid is enabled, because hiding sets IsEnabled
+            // false together with IsVisible.
+            var visibleGrids = PodContentGrid.Children
+                .OfType<Grid>()
+                .Where(c => c.IsEnabled)
+                .ToList();
+
+            // When only one pod is visible it is the last one, so hiding it is refused to keep one
+            // pod on screen.
+            if (visibleGrids.Count == 1)
+            {
+                ShowWarningToast("Cannot hide all pods. At least one pod must remain visible.");
+                return;
+            }
+
+            if (vm != null)
+                vm.VisiblePodCount = visibleGrids.Count.ToString();
+
+            isLayoutChanged = true;
+
+            foreach (var child in PodContentGrid.Children)
+            {
+                if (child is not Grid g) continue;
+
+                if (g.Children[1] is not ContentControl cc) continue;
+
+                if (cc.Content is not Pods p) continue;
+
+                var pvm = p.DataContext as PodsViewModel;
+
+                // Explicit row, column and span are cleared on every cell, not just the target, so
+                // ReloadPodGrid can place all visible pods afresh.
+                g.ClearValue(Grid.ColumnProperty);
+                g.ClearValue(Grid.RowProperty);
+                g.ClearValue(Grid.RowSpanProperty);
+
+                if (podLetter != pvm!.PodLetter) continue;
+
+                // A pod whose timer is running stays visible; a stopped or absent timer allows
+                // hiding.
+                if (p.ShowerTimer == null || !p.ShowerTimer.IsEnabled)
+                {
+                    g.IsHitTestVisible = false;
+                    g.IsVisible = false;
+                    g.IsEnabled = false;
+                }
+            }
+
+            await ReloadPodGrid();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Error resetting pod visibility: " + ex.Message);
+        }
+    }
+
+    private async void PodVisibilityToggle_OnClick(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (sender is not ToggleButton tb) return;
+
+            var visibleGrids = PodContentGrid.Children
+                .OfType<Grid>()
+                .Where(c => c.IsEnabled)
+                .ToList();
+
+            // The count is taken before this toggle is applied, so it shows the pods enabled
+            // before the change.
+            if (visibleGrids.Count < 1)
+            {
+                tb.IsChecked = true;
+                ShowWarningToast("Cannot hide all pods. At least one pod must remain visible.");
+                return;
+            }
+
+            if (vm != null)
+                vm.VisiblePodCount = visibleGrids.Count.ToString();
+
+            isLayoutChanged = true;
+
+            var podLetter = tb.Tag?.ToString()?.FirstOrDefault();
+            var showPod = tb.IsChecked!.Value;
+
+            foreach (var child in PodContentGrid.Children)
+            {
+                if (child is not Grid g) continue;
+
+                if (g.Children[1] is not ContentControl cc) continue;
+
+                if (cc.Content is not Pods p) continue;
+
+                var letter = (p.DataContext as PodsViewModel)!.PodLetter;
+
+                g.ClearValue(Grid.ColumnProperty);
+                g.ClearValue(Grid.RowProperty);
+                g.ClearValue(Grid.RowSpanProperty);
+
+                if (letter != podLetter) continue;
+
+                if (p.ShowerTimer is { IsEnabled: true })
+                {
+                    ShowWarningToast("Cannot hide pod with active timer");
+                    // The toggle is flipped back so the button matches the pod, which stays
+                    // visible while its timer runs.
+                    tb.IsChecked = !tb.IsChecked;
+                }
+                else
+                {
+                    g.IsHitTestVisible = showPod;
+                    g.IsVisible = showPod;
+                    g.IsEnabled = showPod;
+                }
+            }
+
+            await ReloadPodGrid();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Error resetting pod visibility: " + ex.Message);
+        }
+    }
+
+    private async void MenuItem_OnClick(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (sender is not MenuItem mi) return;
+
+            // Only the first character of the command parameter is used as the pod letter.
+            var getPodLetter = mi.CommandParameter!.ToString()![0];
+            Console.WriteLine($"Resetting pods for letter: {getPodLetter}");
+            foreach (var child in PodContentGrid.Children)
+            {
+                if (child is not Grid g) continue;
+
+                if (g.Children[1] is not ContentControl cc) continue;
+
+                // ReSharper disable once UseNegatedPatternInStatement
+                if (cc.Content is not Pods p) continue;
+                if (p is { IsPodConfigured: false }) continue;
+
+                // A pod with any timer object, running or not, is never reset from the menu.
+                if(p.ShowerTimer != null)  continue;
+
+                if (p.DataContext is not PodsViewModel { } pvm) continue;
+
+                if (pvm.PodLetter != getPodLetter) continue;
+
+                pvm.IsPodConfigured = false;
+                p.ResetPod();
+                p.HardResetRoomsVisualOrder();
+                // Only the first matching pod is reset; the method returns straight after it.
+                return;
+            }
+        }
+        catch (Exception exception)
+        {
+            Console.WriteLine(exception);
+        }
+    }
+}

@@ -1,0 +1,979 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Timers;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives; 
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Messaging;
+using LiveChartsCore.Kernel;
+using NAudio.Wave;
+using ShowerManager3.Services;
+using ShowerManager3.ViewModels;
+using ShowerManager3.ViewModels.Messages;
+using Timer = System.Timers.Timer;
+
+namespace ShowerManager3.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Builds the five pod views, each with its own view model. Only pod A gets the audio and flash
+    /// settings. Pod 'O' has five rooms and, depending on HideOtherPod, starts hidden.
+    /// </summary>
+    private void LoadPodContent()
+    {
+        var localSettings = vm?._settings.Shared;
+        
+        if (vm is not null) vm.DoesPod1HaveHistory = !string.IsNullOrEmpty(localSettings?.Pod1ShowerOrder);
+        if (vm is not null) vm.DoesPod2HaveHistory = !string.IsNullOrEmpty(localSettings?.Pod2ShowerOrder);
+        if (vm is not null) vm.DoesPod3HaveHistory = !string.IsNullOrEmpty(localSettings?.Pod3ShowerOrder);
+        if (vm is not null) vm.DoesPod4HaveHistory = !string.IsNullOrEmpty(localSettings?.Pod4ShowerOrder);
+        if (vm is not null) vm.DoesPod5HaveHistory = !string.IsNullOrEmpty(localSettings?.Pod5ShowerOrder);
+        
+        Pod1Content.Content = new Pods
+        {
+            DataContext = new PodsViewModel
+            {
+                AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowerOrderHistory = localSettings?.Pod1ShowerOrder,
+                DefaultShowerTime = localSettings?.DefaultShowerTime,
+                FlashEnabled = Settings?.PodFlashEnabled,
+                FlashInterval = Settings?.PodFlashInterval,
+                FlashCount = Settings?.PodFlashCount,
+                FlashOpacity = Settings?.PodFlashOpacity,
+                PodLetter = 'A',
+                PodName = "Alpha",
+                RoomName1 = "A1",
+                RoomName2 = "A2",
+                RoomName3 = "A3",
+                RoomName4 = "A4",
+            },
+            HostWindow = this
+        };
+
+        Pod2Content.Content = new Pods
+        {
+            DataContext = new PodsViewModel
+            {
+                ShowerOrderHistory = localSettings?.Pod2ShowerOrder,
+                DefaultShowerTime = localSettings?.DefaultShowerTime,
+                PodLetter = 'B',
+                PodName = "Bravo",
+                RoomName1 = "B1",
+                RoomName2 = "B2",
+                RoomName3 = "B3",
+                RoomName4 = "B4",
+            },
+            HostWindow = this
+        };
+
+        Pod3Content.Content = new Pods
+        {
+            DataContext = new PodsViewModel
+            {
+                ShowerOrderHistory = localSettings?.Pod3ShowerOrder,
+                DefaultShowerTime = localSettings?.DefaultShowerTime,
+                PodLetter = 'C',
+                PodName = "Charlie",
+                RoomName1 = "C1",
+                RoomName2 = "C2",
+                RoomName3 = "C3",
+                RoomName4 = "C4",
+            },
+            HostWindow = this
+        };
+
+        Pod4Content.Content = new Pods
+        {
+            DataContext = new PodsViewModel
+            {
+                ShowerOrderHistory = localSettings?.Pod4ShowerOrder,
+                DefaultShowerTime = localSettings?.DefaultShowerTime,
+                PodLetter = 'D',
+                PodName = "Delta",
+                RoomName1 = "D1",
+                RoomName2 = "D2",
+                RoomName3 = "D3",
+                RoomName4 = "D4",
+            },
+            HostWindow = this
+        };
+
+        Pod5Content.Content = new Pods
+        {
+            DataContext = new PodsViewModel
+            {
+                ShowerOrderHistory = localSettings?.Pod5ShowerOrder,
+                DefaultShowerTime = localSettings?.DefaultShowerTime,
+                PodLetter = 'O',
+                PodName = "Other",
+                RoomName1 = "OBS",
+                RoomName2 = "MP1",
+                RoomName3 = "MP2",
+                RoomName4 = "V41",
+                RoomName5 = "HLD",
+                IsFiveRooms = true
+            },
+            HostWindow = this
+        };
+        
+        // 1: hide the 'Other' pod when it has no configuration
+        // 2: always hide the 'Other' pod
+        if (vm?.HideOtherPod > 0)
+        {
+            // Mode 1 hides 'Other' only when its stored order is exactly empty. A null order, such
+            // as missing settings, does not match, so the pod stays shown.
+            if (vm?.HideOtherPod == 1 && localSettings?.Pod5ShowerOrder == string.Empty)
+                TogglePodVisibility('O');
+            if (vm?.HideOtherPod == 2)
+                TogglePodVisibility('O');
+        }
+    }
+    
+    private void MaximizeBtnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (sender is not (Button button)) return;
+        
+        var settingsBtnElement = this.SettingsBtn;
+        if (settingsBtnElement is null) return;
+        
+        if (settingsBtnElement.Flyout is not Flyout settingsBtnFlyout) return;
+        settingsBtnFlyout.Hide();
+
+        // Swaps the icon and label TextBlocks by position, first then second, so the button
+        // content must keep that order.
+        if (button.Content is StackPanel stkPanel)
+        {
+            var textElements = stkPanel.Children.OfType<TextBlock>().ToList();
+
+            var useMinElement = textElements.ElementAtOrDefault(0);
+            var resizeElement = textElements.ElementAtOrDefault(1);
+
+            switch (WindowState)
+            {
+                // A maximized window gets square corners and a restored one rounded corners, so
+                // the frame does not show rounded edges against the screen border.
+                case WindowState.Maximized or WindowState.FullScreen:
+                    if (useMinElement is not null) useMinElement.Text = "compress";    
+                    if (resizeElement is not null) resizeElement.Text = "Maximize";
+                    
+                    WindowState = WindowState.Normal;
+                    
+                    ParentCont.CornerRadius = new Avalonia.CornerRadius(10);
+                    break;
+                
+                case WindowState.Normal:
+                    if (useMinElement is not null) useMinElement.Text = "up-down-left-right";    
+                    
+                    if (resizeElement is not null) resizeElement.Text = "Restore";
+                    
+                    WindowState = WindowState.Maximized;
+                    
+                    ParentCont.CornerRadius = new Avalonia.CornerRadius(0);
+                    break;
+            }
+        }
+    }
+    
+    private void MinimizeBtnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        var appMenuBtnElement = this.AppMenuBtn;
+        if (appMenuBtnElement is null) return;
+        
+        if (appMenuBtnElement.Flyout is not Flyout appMenu) return;
+        appMenu.Hide();
+        
+        WindowState = WindowState.Minimized;
+    }
+    
+    private async void NewCloseBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        try
+        {
+            var appMenuBtnElement = this.AppMenuBtn;
+            if (appMenuBtnElement is null) return;
+        
+            if (appMenuBtnElement.Flyout is not Flyout appMenu) return;
+            appMenu.Hide();
+            
+            if (vm?.CanCloseApp == false) return;
+
+            // Asks for confirmation only while some pod is configured and fewer than all 5 are
+            // done. When all five are done, the app closes without asking.
+            if (vm?.IsAnyPodConfigured == true && HowManyPodsDone() < 5)
+                if (!await ConfirmAsync("Some Pods are configured or are in use. Do you still want to close app?",
+                        "Confirm Close App")) return;
+
+            // The content fades first and the window only after a one-second pause, so closing
+            // looks like a fade-out.
+            MainContent.Opacity = 0;
+            await Task.Delay(1000);
+            Opacity = 0;
+            Close();
+        }
+        catch
+        {
+            Console.WriteLine("Error closing app");
+        }
+    }
+    
+    /// <summary>
+    /// Counts pods whose _isPodDone is set. It includes hidden pods, because they remain children
+    /// of PodContentGrid.
+    /// </summary>
+    private int HowManyPodsDone()
+    {
+        var podsDone = 0;
+        
+        foreach (var item in PodContentGrid.Children)
+        {
+            if (item is Grid itmGrid)
+            {
+                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods podContent)
+                        if (podContent._isPodDone)
+                            podsDone++;
+                }
+            }
+        }
+
+        return podsDone;
+    }
+    
+    private async void PodVisibilityResetBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        try
+        {
+            // Does nothing when the layout is unchanged and all 5 pods are already visible.
+            if (!isLayoutChanged && GetVisiblePodCount() == 5) return;
+            
+            SettingsBox.IsVisible = false;
+            isLayoutChanged = false;
+            
+            // The toggles are checked before the pods come back, so the toggles and the grid agree
+            // once the reset is done.
+            ResetPodVisibilityToggleBtns();
+            await ResetPodVisibility();
+            await ReloadPodGrid();
+            UpdatePodVisibilityControls();
+        }
+        catch(Exception exp)
+        {
+            Console.WriteLine("Error resetting pod visibility: " + exp.Message);
+        }
+    }
+    
+    /// <summary>
+    /// Counts by IsVisible, while the layout code goes by IsEnabled. The two are kept equal
+    /// everywhere they are set.
+    /// </summary>
+    private int GetVisiblePodCount()
+    {
+        return PodContentGrid.Children
+            .OfType<Grid>()
+            .Where(grid => grid.IsVisible)
+            .ToList().Count;
+    }
+    
+    private async void PodVisibilityShowConfiguredBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        // With all five showing there is nothing to reveal, so the fade and rebuild are skipped.
+        if (GetVisiblePodCount() == 5)
+        {
+            ShowWarningToast("All pods are visible.");
+            return;
+        }
+        
+        isLayoutChanged = true;
+        PodContentGrid.Opacity = 0;
+        await Task.Delay(500);
+        foreach (var item in PodContentGrid.Children)
+        {
+            if (item is Grid itmGrid)
+            {
+                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods { IsPodConfigured: true } podContent)
+                    {
+                        if (podContent.DataContext is PodsViewModel podsViewModel)
+                        {
+                            // Only configured pods are shown. Pods that are already visible are
+                            // set visible again, which does nothing.
+                            await TogglePodVisibilityNew(podsViewModel.PodLetter, true);
+                        }
+                    }
+                }
+            }
+        }
+        await ReloadPodGrid();
+        UpdatePodVisibilityControls();
+        PodContentGrid.Opacity = 1;
+    }
+    
+    private void ResetPodVisibilityToggleBtns()
+    {
+        foreach (var element in PodVisibilityGrid.Children)
+        {
+            if (element is ToggleButton btn)
+            {
+                btn.IsChecked = true;
+            }
+        }
+    }
+    
+    /// <summary>
+    /// Puts all five pods back in A, B, C, D, O order. It takes each Pods view out of its slot,
+    /// clears any Row, Column and RowSpan set on the slot, and then puts the views back by letter,
+    /// so slot i always holds expectedOrder[i].
+    /// </summary>
+    private async Task ResetPodVisibility()
+    {
+        try
+        {
+            PodContentGrid.Opacity = 0;
+            await Task.Delay(500);
+            
+            var expectedOrder = new char?[] { 'A', 'B', 'C', 'D', 'O' };
+            var actualOrder = new char?[5];
+            var containerOrder = new object[5];
+            
+            // Reset grid order
+            for (int i = 0; i < PodContentGrid.Children.Count; i++)
+            {
+                if (PodContentGrid.Children[i] is Grid itmGrid)
+                {
+                    if (itmGrid.Children[1] is ContentControl podContainer)
+                    {
+                        if (podContainer.Content is Pods podContent)
+                        {
+                            if (podContent.DataContext is PodsViewModel podsViewModel)
+                            {
+                                actualOrder[i] = podsViewModel.PodLetter;
+                                podContent.PodHidden = false;
+                    
+                                itmGrid.ClearValue(Grid.ColumnProperty);
+                                itmGrid.ClearValue(Grid.RowProperty);
+                                itmGrid.ClearValue(Grid.RowSpanProperty);
+                    
+                                itmGrid.IsVisible = true;
+                                itmGrid.IsEnabled = true;
+                                itmGrid.IsHitTestVisible = true;
+                    
+                                containerOrder[i] = podContent;
+                                // The view is taken out before it is placed again, because one
+                                // control cannot be the content of two ContentControls at once.
+                                podContainer.Content = null;
+                            }
+                        }
+                    }
+                }
+            }
+
+            // Re-attach to the grid
+            for (int i = 0; i < expectedOrder.Length; i++)
+            {
+                for (int j = 0; j < actualOrder.Length; j++)
+                {
+                    if (actualOrder[j] == expectedOrder[i])
+                    {
+                        ((PodContentGrid.Children[i] as Grid).Children[1] as ContentControl).Content = containerOrder[j];
+                    }
+                }
+            }
+            
+            PodContentGrid.Opacity = 1;
+        }catch {}
+    }
+    
+    private async void StartBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "Assets", "bell.mp3");
+        if (File.Exists(file))
+        {
+            StartSoundWorker();
+            
+            await _soundQueue.Writer.WriteAsync(file);
+        }
+    }
+    
+    public void PlayMp3(string fileName)
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        // Nothing is queued when either the app volume or the system volume is zero. A null vm
+        // gives null != 0, which is true, so sound is still queued then.
+        if (vm?.Volume != 0 && vm?.SysVolume != 0)
+        {
+            StartSoundWorker();
+            // TryWrite lets this method stay synchronous. Whether a write can be refused depends
+            // on how _soundQueue was created.
+            _soundQueue.Writer.TryWrite(fileName);
+        }
+    }
+    
+    /// <summary>
+    /// Keeps at most one sound worker. A finished or faulted task is replaced, and the old token
+    /// source is cancelled first so no earlier loop keeps reading the shared queue.
+    /// </summary>
+    private void StartSoundWorker()
+    {
+        // If worker already running, do nothing
+        if (_soundWorkerTask is { IsCompleted: false }) return;
+
+        _soundWorkerCts?.Cancel();
+        _soundWorkerCts = new CancellationTokenSource();
+
+        _soundWorkerTask = Task.Run(() => SoundWorkerLoopAsync(_soundWorkerCts.Token));
+    }
+    
+    /// <summary>
+    /// Drains the queue one file at a time, so alerts play in order and never overlap. The loop
+    /// ends only when cancelled or when the channel writer completes.
+    /// </summary>
+    private async Task SoundWorkerLoopAsync(CancellationToken token)
+    {
+        try
+        {
+            while (await _soundQueue.Reader.WaitToReadAsync(token))
+            {
+                while (_soundQueue.Reader.TryRead(out var file))
+                {
+                    await PlayOneAsync(file, token);
+                }
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception e)
+        {
+            Console.WriteLine("Error in sound worker loop: " + e.Message);
+        }
+    }
+    
+    private async void WelcomeBoxCloseBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        try
+        {
+            await CloseWelcomeBox();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Error closing welcome box: " + ex.Message);
+        }
+    }
+    
+    /// <summary>
+    /// Returns a finished task in every case. Any error from setting the flag is swallowed by the
+    /// inner catch, so the outer catch is never reached.
+    /// </summary>
+    private Task CloseWelcomeBox()
+    {
+        try
+        {
+            try
+            {
+                if (vm is null) return Task.CompletedTask;
+                vm.WelcomeBoxOpened = false;
+            }
+            catch { }
+            
+            return Task.CompletedTask;
+        }
+        catch (Exception exception)
+        {
+            return Task.FromException(exception);
+        }   
+    }
+    
+    private async void ShowWelcomeBoxBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        try
+        {
+            await ShowWelcomeBox();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Error showing welcome box: " + ex.Message);
+        }
+    }
+    
+    private Task ShowWelcomeBox()
+    {
+        try
+        {
+            try
+            {
+                if (vm is null) return Task.CompletedTask;
+                vm.WelcomeBoxOpened = true;
+            }
+            catch (Exception exception)
+            {
+                Console.WriteLine("Error opening welcome box: " + exception.Message);
+            }
+            
+            return Task.CompletedTask;
+        }
+        catch (Exception exception)
+        {
+            return Task.FromException(exception);
+        }   
+    }
+    
+    public async void TogglePodVisibilityBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        try
+        {
+            var senderBtn = sender as ToggleButton;
+            var senderBtnDVModel = senderBtn?.DataContext as PodsBtnViewModel;
+
+            var senderBtnIsChecked = senderBtn?.IsChecked;
+            
+            if (senderBtnDVModel is null) return;
+            var hasConfiguration = await HasConfiguration(senderBtnDVModel);
+            // A pod with no configuration can never be shown. The toggle is forced back off before
+            // the error appears.
+            if (hasConfiguration == false)
+            {
+                senderBtn.IsChecked = false;
+                ShowErrorToast($"Pod {senderBtnDVModel.PodsViewModel.PodLetter} is not configured.");
+                return;
+            }
+            
+            // This switches on IsChecked as read before the await. A null IsChecked (three-state)
+            // matches no case and does nothing.
+            switch(senderBtnIsChecked)
+            {
+                // Checking a pod while 'Other' is shown asks before going on, and then
+                // HideOtherPods hides every pod except 'Other'. If the user says no, the toggle is
+                // unchecked again.
+                case true when IsOtherPodVisible():
+                    if (await ConfirmAsync("Only the 'Other' pod can be selected alongside 4 other pods. Do you want to proceed?",
+                            "Confirm Pod Visibility Change"))
+                    {
+                        isLayoutChanged = true;
+                        await HideOtherPods(senderBtnDVModel.PodsViewModel.PodLetter);
+                    }
+                    else
+                    {
+                        senderBtn.IsChecked = false;
+                    }
+            
+                    break;
+                
+                // Show 1 pod
+                case true:
+                    isLayoutChanged = true;
+                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
+                    break;
+                
+                // Hide 1 pod
+                case false:
+                    isLayoutChanged = true;
+                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
+                    break;
+            }
+        }
+        catch(Exception exp)
+        {
+            Console.WriteLine($"Error toggling pod visibility: {exp.Message}.");
+        }
+    }
+
+    /// <summary>
+    /// The podLetter argument is not used. Every pod other than 'O' is hidden one at a time, so the
+    /// hide limits in TogglePodVisibilityNew apply to each step in turn.
+    /// </summary>
+    public async Task HideOtherPods(char podLetter)
+    {
+        foreach (var item in PodContentGrid.Children)
+        {
+            if (item is Grid itmGrid)
+            {
+                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods podContent)
+                    {
+                        if (podContent.DataContext is PodsViewModel podsViewModel)
+                        {
+                            // If PodName is not 'Other' then hide it
+                            if (podsViewModel.PodLetter != 'O')
+                                await TogglePodVisibilityNew(podsViewModel.PodLetter, false);
+                            else
+                                PodHiddenMessage("The 'Other' pod cannot be hidden when 'Other' is visible.");
+                        }
+                    }
+                }
+            }
+        }
+    }
+    
+    /// <summary>
+    /// Finds the pod by its name "Other", not its letter, and reports IsEnabled, which is the value
+    /// the layout code treats as visibility.
+    /// </summary>
+    private bool IsOtherPodVisible()
+    {
+        foreach (var item in PodContentGrid.Children)
+        {
+            if (item is Grid itmGrid)
+            {
+                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods podContent)
+                    {
+                        if (podContent.DataContext is PodsViewModel podsViewModel)
+                            if (podsViewModel.PodName == "Other")
+                                return itmGrid.IsEnabled;
+                    }
+                }
+            }
+        }
+
+        return false;
+    }
+    
+    /// <summary>
+    /// Sets one pod to a given visibility, where TogglePodVisibility flips it instead. The hide
+    /// limits are checked against the visible count taken before the change. For example, with 2
+    /// visible, hiding one would leave 1, so the change is undone and the whole layout is reset.
+    /// </summary>
+    private async Task TogglePodVisibilityNew(char podLetter, bool showPod)
+    {
+        foreach (var element in PodContentGrid.Children)
+        {
+            if (element is Grid grid)
+            {
+                if (grid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods podContent)
+                    {
+                        if (podContent.DataContext is PodsViewModel podsViewModel)
+                        {
+                            var visiblePodQty = GetVisiblePodCount();
+
+                            if (podsViewModel.PodLetter == podLetter)
+                            {
+                                grid.IsEnabled = showPod;
+                                grid.IsHitTestVisible = showPod;
+                                grid.IsVisible = showPod;
+                                podContent.PodHidden = !showPod;
+
+                                switch (showPod)
+                                {
+                                    // Hide
+                                    case false when (visiblePodQty == 2 ||
+                                                     visiblePodQty == 4 && podsViewModel.PodName == "Other"):
+                                        PodHiddenMessage("Cannot hide this pod.");
+                                        
+                                        podContent.PodHidden = false;
+                                        grid.IsEnabled = true;
+                                        grid.IsHitTestVisible = true;
+                                        grid.IsVisible = true;
+                                        
+                                        // Null sender and args are fine here because the reset
+                                        // handler never reads them. It is async void, so this call
+                                        // does not wait for the reset to finish.
+                                        PodVisibilityResetBtn_OnClick(null, null);
+                                        return;
+                                    // [Un Hide] Nothing more to do
+                                    case true:
+                                        return;
+                                }
+                            }
+                            
+                            // [Hide] Pod other pod
+                            await ReloadPodGrid();
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Flips a pod's visibility using grid.IsEnabled as the current state, not IsVisible. It is
+    /// async void, so LoadPodContent and the click handlers go on before the grid rebuilds.
+    /// </summary>
+    public async void TogglePodVisibility(char podLetter)
+    {
+        foreach (var element in PodContentGrid.Children)
+        {
+            if (element is Grid grid)
+            {
+                if (grid.Children[1] is ContentControl innerContentControl)
+                {
+                    if (innerContentControl.Content is Pods podContent)
+                    {
+                        if (podContent.DataContext is PodsViewModel podsViewModel)
+                        {
+                            var isVisible = grid.IsEnabled;
+                            var visiblePodQty = GetVisiblePodCount();
+
+                            if (podsViewModel.PodLetter == podLetter)
+                            {
+                                grid.IsEnabled = !isVisible;
+                                grid.IsHitTestVisible = !isVisible;
+                                grid.IsVisible = !isVisible;
+                                podContent.PodHidden = isVisible;
+
+                                switch (isVisible)
+                                {
+                                    // Hide
+                                    case true when (visiblePodQty == 2 ||
+                                                    visiblePodQty == 4 && podsViewModel.PodName == "Other"):
+                                        PodHiddenMessage("Cannot hide this pod.");
+                                        
+                                        podContent.PodHidden = false;
+                                        grid.IsEnabled = true;
+                                        grid.IsHitTestVisible = true;
+                                        grid.IsVisible = true;
+                                        
+                                        PodVisibilityResetBtn_OnClick(null, null);
+                                        return;
+                                    // [Un Hide] Nothing more to do
+                                    case false:
+                                        return;
+                                }
+                            }
+
+                            // [Hide] Pod other pod
+                            await ReloadPodGrid();
+                        }
+                    }
+                }
+            }
+        }
+    }
+    
+    /// <summary>
+    /// Rebuilds the pod layout from scratch: three fixed 245-pixel rows and two equal star columns,
+    /// then places every enabled pod by how many are visible. IsEnabled, not IsVisible, decides
+    /// whether a pod counts as visible here, so callers must set IsEnabled before calling.
+    /// </summary>
+    private async Task ReloadPodGrid()
+    {
+        List<PodData> hiddenPods = new();
+        List<PodData> visiblePods = new();
+        
+        try
+        {
+            PodContentGrid.Opacity = 0;
+            await Task.Delay(500);
+            
+            // Reset Grid structure and organize pods
+            PodContentGrid.RowDefinitions.Clear();
+            PodContentGrid.ColumnDefinitions.Clear();
+            
+            // First Row
+            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
+
+            // Second Row (for wider panel)
+            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
+            
+            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
+            
+            // First Column
+            PodContentGrid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(1, GridUnitType.Star)});
+
+            // Second Column (for wider panel)
+            PodContentGrid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(1, GridUnitType.Star)});
+
+            // A. Create an organized list of each pod
+            foreach (var element in PodContentGrid.Children)
+            {
+                if (element is Grid grid)
+                {
+                    if (grid.Children[1] is ContentControl innerContentControl)
+                    {
+                        if (innerContentControl.Content is Pods podContent)
+                        {
+                            if (podContent.DataContext is PodsViewModel podsViewModel)
+                            {
+                                var podData = new PodData
+                                {
+                                    Letter = podsViewModel.PodLetter,
+                                    Grid = grid,
+                                    Content = podContent
+                                };
+                                if (grid.IsEnabled)
+                                    visiblePods.Add(podData); // If grid is visible add it to the visible list
+                                else
+                                    hiddenPods.Add(podData); // Else, add it to the hidden list
+                            }
+                        }
+                    }
+                }
+            }
+
+            var visiblePodsOrganizedList = new List<PodData>();
+
+            if (visiblePods.Count != 0)
+            {
+                // B. Create an organized list of visible pods
+                var pod1 = visiblePods.FirstOrDefault(p => p.Letter == 'A');
+                var pod2 = visiblePods.FirstOrDefault(p => p.Letter == 'B');
+                var pod3 = visiblePods.FirstOrDefault(p => p.Letter == 'C');
+                var pod4 = visiblePods.FirstOrDefault(p => p.Letter == 'D');
+                var pod5 = visiblePods.FirstOrDefault(p => p.Letter == 'O');
+
+                if (pod1 != null) visiblePodsOrganizedList.Add(pod1);
+                if (pod2 != null) visiblePodsOrganizedList.Add(pod2);
+                if (pod3 != null) visiblePodsOrganizedList.Add(pod3);
+                if (pod4 != null) visiblePodsOrganizedList.Add(pod4);
+                if (pod5 != null) visiblePodsOrganizedList.Add(pod5);
+
+                // Ensure Pod5 is positioned at the end if it's visible
+                if (pod5 != null && visiblePodsOrganizedList.Contains(pod5))
+                {
+                    visiblePodsOrganizedList.Remove(pod5);
+                    visiblePodsOrganizedList.Add(pod5);
+                }
+            }
+
+            // The switch runs on visiblePods.Count, while placement reads
+            // visiblePodsOrganizedList, which only holds pods lettered A, B, C, D or O. The Count
+            // guards in each case keep indexing in range when the two lists differ in size.
+            switch (visiblePods.Count)
+            {
+                // a. Handle the display for 5 Visible pods
+                case 5:
+                    // Grid 1st submit
+                    var pod1 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'A');
+                    if (pod1 != null)
+                    {
+                        Grid.SetColumn(pod1.Grid, 0);
+                        Grid.SetRow(pod1.Grid, 0);
+                    }
+                
+                    var pod2 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'B');
+                    if (pod2 != null)
+                    {
+                        Grid.SetColumn(pod2.Grid, 1);
+                        Grid.SetRow(pod2.Grid, 0);
+                    }
+                    
+                    var pod3 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'C');
+                    if (pod3 != null)
+                    {
+                        Grid.SetColumn(pod3.Grid, 0);
+                        Grid.SetRow(pod3.Grid, 1);
+                    }
+                
+                    var pod4 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'D');
+                    if (pod4 != null)
+                    {
+                        Grid.SetColumn(pod4.Grid, 1);
+                        Grid.SetRow(pod4.Grid, 1);
+                    }
+                
+                    var pod5 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'O');
+                    if (pod5 != null)
+                    {
+                        // With all five pods visible, 'Other' takes the whole third row by
+                        // spanning both columns. No other case clears that span, so the pod that
+                        // had it keeps it until ResetPodVisibility clears the grid values.
+                        Grid.SetColumn(pod5.Grid, 0);
+                        Grid.SetColumnSpan(pod5.Grid, 2);
+                        Grid.SetRow(pod5.Grid, 2);
+                    }
+                    break;
+                // b. Handle the display for 4 Visible pods
+                case 4:
+                    // With four pods they fill a 2 x 2 block in A, B, C, D, O order among those
+                    // visible. For example, with B hidden the layout is A at (0,0), C at (0,1), D
+                    // at (1,0) and 'Other' at (1,1).
+                    if (visiblePodsOrganizedList.Count >= 1)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
+                    }
+                    if (visiblePodsOrganizedList.Count >= 2)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
+                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
+                    }
+                    if (visiblePodsOrganizedList.Count >= 3)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[2].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[2].Grid, 1);
+                    }
+                    if (visiblePodsOrganizedList.Count == 4)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[3].Grid, 1);
+                        Grid.SetRow(visiblePodsOrganizedList[3].Grid, 1);
+                    }
+                    break;
+                // c. Handle the display for 3 Visible pods
+                case 3:
+                    // With three pods the third goes alone into row 1, column 0, and the cell
+                    // beside it stays empty.
+                    if (visiblePodsOrganizedList.Count >= 1)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
+                    }
+                    if (visiblePodsOrganizedList.Count >= 2)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
+                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
+                    }
+                    if (visiblePodsOrganizedList.Count == 3)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[2].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[2].Grid, 1);
+                    }
+                    break;
+                // d. Handle the display for 2 Visible pods
+                case 2:
+                    if (visiblePodsOrganizedList.Count == 1)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
+
+                    }
+                    if (visiblePodsOrganizedList.Count == 2)
+                    {
+                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
+                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
+                        
+                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
+                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
+                    }
+                    break;
+                // e. Handle the display for 1 Visible pods
+                case 1:
+                    // With one pod it goes to the top-left cell. This case indexes the list
+                    // without a guard, so it relies on that pod having one of the known letters.
+                    Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
+                    Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
+                    break;
+            }
+
+            // C. Show the visible pods
+            foreach (var visiblePod in visiblePodsOrganizedList)
+            {
+                visiblePod.Grid.IsHitTestVisible = true;
+                visiblePod.Grid.IsEnabled = true;
+                visiblePod.Grid.IsVisible = true;
+            }
+            
+            // D. Hide the hidden pods
+            foreach (var hiddenPod in hiddenPods)
+            {
+                hiddenPod.Grid.IsHitTestVisible = false;
+                hiddenPod.Grid.IsEnabled = false;
+                hiddenPod.Grid.IsVisible = false;
+            }
+            
+            PodContentGrid.Opacity = 1;
+        }
+        catch { }
+    }
+}

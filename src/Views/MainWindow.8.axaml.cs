@@ -1,0 +1,495 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Threading;
+using NAudio.Wave;
+using ShowerManager3.Services;
+using ShowerManager3.Themes;
+using ShowerManager3.ViewModels;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Velopack;
+
+namespace ShowerManager3.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Carries only the text, so toasts with equal messages queue as separate entries.
+    /// </summary>
+    private readonly record struct WarningToastRequest(string Message);
+
+    #region Start Up Session
+    /// <summary>
+    /// Caches the view model in a field so later handlers that use vm?. see it; if the DataContext
+    /// is not a MainWindowViewModel the field keeps its previous value.
+    /// </summary>
+    private async void OnOpened(object? sender, EventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm)
+        {
+            this.vm = vm;
+            vm.CurrentTheme = ThemeCatalog.GetName(Application.Current!.RequestedThemeVariant);
+            vm.WelcomeBoxOpened = vm?.ShowWelcomeBoxOnStartup ?? false;
+
+            await vm.LoadReleaseVersionsAsync();
+        }
+    }
+    #endregion
+    #region Update Logic
+    private async Task OnOpenedPost(object? sender, EventArgs e)
+    {
+        try
+        {
+            var update = await _updateManager.CheckForUpdatesAsync();
+            if (update == null) return;
+
+            _newVersion = update;
+
+            var latestVersion = update.TargetFullRelease.Version;
+
+
+            ToolTip.SetTip(SettingsBtn, $"Update Available ({latestVersion})");
+            ToolTip.SetTip(UpdateBtn, $"Update to Version {latestVersion}");
+            vm?.UpdateAvailable = true;
+
+            ShowWarningToast($"New Update Available: {latestVersion}");
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Error checking for updates: {ex.Message}");
+        }
+    }
+    #endregion
+
+    private async void OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        // The close is cancelled while the theme preference is reset, then allowed again before
+        // the application exits.
+        if (ExitApplicationAfterClosingMainWindowRadioButton.IsChecked == true)
+        {
+            e.Cancel = true;
+
+            vm?.PersistentTheme = null;
+            vm?.DefaultTheme = vm.Settings.DefaultTheme;
+
+            e.Cancel = false;
+            Application.Current!.Exit();
+        }
+    }
+
+    #region Pods
+    /// <summary>
+    /// Restores each saved pod in index order; PodContentGrid children are expected to line up
+    /// one-to-one with SessionData.Pods, and a pod whose visual tree does not match the expected
+    /// shape is skipped without error.
+    /// </summary>
+    private async Task OnLoadedPods(object? sender, RoutedEventArgs e)
+    {
+        vm?.SessionDataAvailable = false;
+
+        // Input is blocked for the whole restore so clicks cannot hit half-restored pods; it is
+        // re-enabled only after the loop, so an exception partway leaves the grid unclickable.
+        PodContentGrid.IsHitTestVisible = false;
+
+        for (int i = 0; i < SessionData?.Pods.Count; i++)
+        {
+            PodSessionData podData = SessionData.Pods[i];
+
+            if (!podData.IsConfigured) continue;
+            // --- Restore pod UI ---
+            if (PodContentGrid.Children[i] is not Grid podGrid) continue;
+            if (podGrid.Children[1] is not ContentControl contentControl) continue;
+            if (contentControl.Content is not Pods pod) continue;
+            if (pod.DataContext is not PodsViewModel podVm) continue;
+
+            // --- Pod Display Config ---
+            for (int j = 0; j < podData.ShowerOrder.Count; j++)
+            {
+                // ShowerOrder holds room indices in queue order; j becomes the button Tag, so the
+                // tag records the room's queue position, not its grid index.
+                int roomIdx = podData.ShowerOrder[j];
+                if (pod.RoomGridContainer.Children[roomIdx] is not Grid roomGrid) continue;
+                if (roomGrid.Children[0] is not ToggleButton roomButton) continue;
+
+                roomButton.IsChecked = true;
+                roomButton.Tag = j;
+
+                if (j == 0)
+                {
+                    roomButton.Classes.Add("IsFirst");
+                }
+            }
+
+            // --- Restore Pod VM Timings ---
+            await pod.SetPodAsConfigured();
+
+            // Advances one room per step to reach the saved position, letting NextRoom apply its
+            // own per-step changes; a null ActiveRoomPos runs zero steps.
+            for (int j = 0; j < podData.ActiveRoomPos; j++)
+            {
+                pod.NextRoom();
+            }
+
+
+            // Five room slots are assumed: StartTimes, EndTimes and RoomNames must each hold at
+            // least five entries or this throws.
+            podVm.Room1StartTime = podData.StartTimes[0];
+            podVm.Room2StartTime = podData.StartTimes[1];
+            podVm.Room3StartTime = podData.StartTimes[2];
+            podVm.Room4StartTime = podData.StartTimes[3];
+            podVm.Room5StartTime = podData.StartTimes[4];
+
+            podVm.Room1EndTime = podData.EndTimes[0];
+            podVm.Room2EndTime = podData.EndTimes[1];
+            podVm.Room3EndTime = podData.EndTimes[2];
+            podVm.Room4EndTime = podData.EndTimes[3];
+            podVm.Room5EndTime = podData.EndTimes[4];
+
+            // Remaining and total times are seeded from the end times here; the running room's
+            // live values are set separately below.
+            podVm.Room1RemainingTime = podData.EndTimes[0];
+            podVm.Room2RemainingTime = podData.EndTimes[1];
+            podVm.Room3RemainingTime = podData.EndTimes[2];
+            podVm.Room4RemainingTime = podData.EndTimes[3];
+            podVm.Room5RemainingTime = podData.EndTimes[4];
+
+            podVm.Room1TotalTime = podData.EndTimes[0];
+            podVm.Room2TotalTime = podData.EndTimes[1];
+            podVm.Room3TotalTime = podData.EndTimes[2];
+            podVm.Room4TotalTime = podData.EndTimes[3];
+            podVm.Room5TotalTime = podData.EndTimes[4];
+
+            podVm.RoomName1 = podData.RoomNames[0];
+            podVm.RoomName2 = podData.RoomNames[1];
+            podVm.RoomName3 = podData.RoomNames[2];
+            podVm.RoomName4 = podData.RoomNames[3];
+            podVm.RoomName5 = podData.RoomNames[4];
+
+            // --- Restore the timers ---
+            if (podData.IsTimerRunning)
+            {
+                podVm.CurrentRoomStartTime = podData.CurrentRoomStartTime;
+                podVm.CurrentRoomEndTime = podData.CurrentRoomEndTime;
+                podVm.CurrentRoomRemainingTime = podData.CurrentRoomRemainingTime;
+                podVm.CurrentRoomTotalTime = podData.CurrentRoomTotalTime;
+                podVm.StatusText = podData.StatusText;
+                pod._showerDone = podData.ShowerIsDone;
+
+                if (podData.FirstWarningGiven)
+                {
+                    pod._firstWarningGiven = true;
+                    pod._blinkFirstWarning = podData.BlinkFirstWarning;
+                    pod.FirstWarningBtn.Classes.Add("Active");
+                }
+                if (podData.SecondWarningGiven)
+                {
+                    pod._secondWarningGiven = true;
+                    pod._blinkSecondWarning = podData.BlinkSecondWarning;
+                    pod.SecondWarningBtn.Classes.Add("Active");
+                }
+                if (podData.ThirdWarningGiven)
+                {
+                    pod._thirdWarningGiven = true;
+                    pod._blinkThirdWarning = podData.BlinkThirdWarning;
+                    pod.ThirdWarningBtn.Classes.Add("Active");
+                }
+
+                // Check if time already expired while the app was closed
+                var duration = podData.ShowerDurations[podData.ActiveRoomPos!.Value]!.Value;
+
+                // Expiry is measured from the stored start time plus that duration, e.g. started
+                // 10:00 with 8 minutes means anything after 10:08 counts as out of time.
+                if (DateTime.Now > podData.TimerStartedAt.AddMinutes(duration))
+                {
+                    Console.WriteLine($"{podVm.PodName} Timer Expired {DateTime.Now} {podData.TimerStartedAt.AddMinutes(duration)}");
+
+                    // Restore warning buttons to enabled state
+                    pod.FirstWarningBtn.IsEnabled = true;
+                    pod.SecondWarningBtn.IsEnabled = true;
+                    pod.ThirdWarningBtn.IsEnabled = true;
+                    pod.FirstWarningBtn.Classes.Add("Active");
+                    pod.SecondWarningBtn.Classes.Add("Active");
+                    pod.ThirdWarningBtn.Classes.Add("Active");
+
+                    podVm.CurrentRoomStartTime = podData.CurrentRoomStartTime;
+                    podVm.CurrentRoomEndTime = DateTime.Now.ToString(@"h\:mm");
+                    podVm.CurrentRoomRemainingTime = "00:00";
+                    // Elapsed time is formatted as minutes and seconds only, so a session closed
+                    // for an hour or more wraps, e.g. 1h 05m 30s shows as 05:30.
+                    podVm.CurrentRoomTotalTime = (DateTime.Now - podData.TimerStartedAt).ToString(@"mm\:ss");
+                    podVm.StatusText = "OOT";
+                    pod.ProgressCircleForeground.SweepAngle = 360;
+
+
+                    // Fire the blinking in case the volume is zero etc.
+                    pod.BlinkProgressCircle();
+                }
+                else
+                {
+                    Console.WriteLine($"{podVm.PodName} Timer Not Expired");
+                    // The running timer resumes from the stored start time rather than now, so
+                    // time that passed while the app was closed still counts.
+                    pod.StartTimer(podData.TimerStartedAt, false);
+                    pod.StartWarningIconAnimation();
+                }
+            }
+        }
+
+        UpdateStatusText("Session data restored");
+        PodContentGrid.IsHitTestVisible = true;
+        vm?.IsAnyPodConfigured = true;
+    }
+
+    private void OnPodLoadedToastHandler(string Message)
+    {
+        PlayMp3("pod_location_updated.mp3");
+        Dispatcher.UIThread.Post(() => ShowWarningToast(Message));
+    }
+
+    /// <summary>
+    /// Toasts are shown one at a time; only the first caller starts the processing loop and later
+    /// calls just enqueue.
+    /// </summary>
+    private void ShowWarningToast(string message)
+    {
+        var toast = new WarningToastRequest(message);
+        _warningToastQueue.Enqueue(toast);
+
+        if (_warningToastProcessing)
+            return;
+
+        _warningToastProcessing = true;
+        _ = ProcessWarningToastQueueAsync();
+    }
+
+    /// <summary>
+    /// Each toast shows for 5 s, then slides out over 1 s before the next one starts.
+    /// </summary>
+    private async Task ProcessWarningToastQueueAsync()
+    {
+        while (_warningToastQueue.TryDequeue(out WarningToastRequest toast))
+        {
+            if (vm is not null)
+                vm.WarningToastMessage = toast.Message;
+
+            PlayMp3("notification.mp3");
+
+            WarningToast.Margin = new Thickness(0, 0, 0, 35);
+            await Task.Delay(5000);
+
+            WarningToast.Margin = new Thickness(0, 0, 0, -100);
+
+            await Task.Delay(1000);
+
+            // The message is cleared only if it is still the one this toast set, so anything that
+            // changed it in the meantime is not wiped.
+            if (vm is not null && vm.WarningToastMessage == toast.Message)
+                vm.WarningToastMessage = string.Empty;
+        }
+
+        _warningToastProcessing = false;
+    }
+
+    #endregion
+
+    #region Sounds
+    private static void Wasapi_PlaybackStopped(object? sender, StoppedEventArgs e)
+    {
+    }
+
+    /// <summary>
+    /// Setting 0 means the system default device; any other value indexes the device list directly
+    /// and must be in range. With only one device, index 0 is used as is.
+    /// </summary>
+    private async void PlayMp3(string audioclip)
+    {
+        int device = Settings.Default.AudioOutput;
+        List<AudioDevice> devices = SoundManager.GetOutputDevices();
+        string id = devices[0].Id;
+        float volume = Settings.Default.Volume;
+
+        // If the default device is selected, find it and use its Id
+        if (device == 0 && devices.Count() > 1)
+        {
+            // Throws if no device is flagged as default, because audioOutput would be null.
+            AudioDevice audioOutput = devices.Where(device => device.IsDefault == true).FirstOrDefault();
+
+            id = audioOutput.Id;
+        }
+        // Otherwise use the device specified in settings
+        else
+        {
+            id = devices[device].Id;
+        }
+
+        // Sound files are resolved relative to the working directory under Assets.
+        await PlayMp3ExclusiveAsync(id, $"Assets/{audioclip}", volume);
+    }
+
+    private WasapiPlayer? _currentOutput;
+    private string? _currentDeviceId;
+    private float _currentVolume;
+
+    /// <summary>
+    /// All playback shares one cached player, and the task completes when PlaybackStopped fires,
+    /// faults with the reported exception, or is cancelled through the token.
+    /// </summary>
+    public async Task PlayMp3ExclusiveAsync(string deviceId, string filePath, float volume, CancellationToken token = default)
+    {
+        if (!File.Exists(filePath))
+            throw new FileNotFoundException("MP3 file not found.", filePath);
+
+        EnsureDevice(deviceId, volume);
+        var outputDevice = _currentOutput!;
+
+        var mp3 = new Mp3FileReader(filePath);
+        var sampleProvider = mp3.ToSampleProvider();
+
+        var tcs = new TaskCompletionSource();
+
+        EventHandler<StoppedEventArgs> onStopped = (sender, e) =>
+        {
+            if (e.Exception != null) tcs.TrySetException(e.Exception);
+            else tcs.TrySetResult();
+        };
+
+        // The handler is attached before Play so a stop event raised straight away is not missed,
+        // and it is detached in finally so handlers do not pile up on the reused player.
+        outputDevice.PlaybackStopped += onStopped;
+
+        using var reg = token.Register(() =>
+        {
+            // Stopping on cancel may itself fail; the cancellation is still reported either way.
+            try { outputDevice.Stop(); } catch { /* ignore */ }
+            tcs.TrySetCanceled(token);
+        });
+
+        outputDevice.Init(sampleProvider);
+        outputDevice.Play();
+
+        try
+        {
+            await tcs.Task;
+        }
+        finally
+        {
+            outputDevice.PlaybackStopped -= onStopped;
+        }
+    }
+
+    /// <summary>
+    /// Volume is applied only when the player is created, so a volume change forces the player to
+    /// be rebuilt as well.
+    /// </summary>
+    void EnsureDevice(string deviceId, float volume)
+    {
+        // Re-create only if the device or volume changed
+        if (_currentOutput == null || _currentDeviceId != deviceId || _currentVolume != volume)
+        {
+            try { _currentOutput?.Dispose(); } catch { /* ignore */ }
+            _currentOutput = new WasapiPlayer(deviceId);
+            _currentDeviceId = deviceId;
+            _currentVolume = volume;
+            _currentOutput.Volume = volume;
+        }
+    }
+
+    /// <summary> Dispose the audio engine when the app shuts down (optional). </summary>
+    public void ShutdownAudio()
+    {
+        try { _currentOutput?.Stop(); } catch { /* ignore */ }
+        _currentOutput?.Dispose();
+        _currentOutput = null;
+    }
+    #endregion
+
+    #region Messages
+    private async void ClearSessionDataWarning(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await SessionDataService.ClearAsync();
+            vm?.SessionDataAvailable = false;
+            ShowWarningToast("Session Data Cleared");
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"{DateTime.Now} Error clearing session data: {ex.Message}");
+        }
+    }
+    #endregion
+
+    private void OnSetThemeAsPersistent(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            ThemeMenu.IsOpen = false;
+            AppearanceTabCollapseProgressRing.IsIndeterminate = true;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+    }
+
+    public async void SetTheme(string theme, bool isDefault = false)
+    {
+        try
+        {
+            // Unknown theme names fall back to "Main", so the null check below always passes.
+            if (!ThemeCatalog.Contains(theme))
+                theme = "Main";
+
+            if (theme != null)
+            {
+                Settings.Theme = theme;
+                vm?.CurrentTheme = theme;
+
+                // Saving the theme as default happens before the early return, so picking the
+                // theme that is already active still stores it.
+                if (isDefault || SetThemeAsPersistentRadioButton.IsChecked == true)
+                {
+                    if (vm != null)
+                    {
+                        vm.PersistentTheme = true;
+                        vm.DefaultTheme = theme;
+                        vm.Settings.DefaultTheme = theme;
+                    }
+                }
+
+                // Comparison ignores case, so a request differing only in case does not re-apply
+                // the theme.
+                if (string.Equals(ThemeCatalog.GetName(Application.Current?.RequestedThemeVariant), theme, StringComparison.OrdinalIgnoreCase))
+                    return;
+
+                // The logo is hidden for 250 ms around the theme switch and shown again
+                // afterwards; an exception in between leaves it hidden.
+                AppLogo.Opacity = 0;
+                await Task.Delay(250);
+
+                Application.Current!.RequestedThemeVariant = ThemeCatalog.GetVariant(theme);
+                if (vm != null)
+                {
+                    vm.CurrentTheme = theme;
+                }
+                SetAccentMirroring(vm?.PreferMirroredAccents == true);
+                UpdateActiveThemeButton();
+                AppLogo.Opacity = 1;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Input;
+using ShowerManager3.ViewModels;
+using System.ComponentModel;
+
+namespace ShowerManager3.Views;
+
+public partial class Pods : UserControl, INotifyPropertyChanged
+{
+    /// <summary>
+    /// Caches the view model once the control is attached, not when it is constructed.
+    /// </summary>
+    private void OnAttached(object? sender, EventArgs e)
+    {
+        // Yields null when DataContext is not a PodsViewModel, so vm may be null.
+        vm = DataContext as PodsViewModel;
+    }
+}
