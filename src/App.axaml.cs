@@ -39,7 +39,7 @@ public partial class App : Application
                 try
                 {
                     await settingsService.LoadAsync();
-                    await settingsService.ApplyScheduledProfileAsync(null, forceApply: false);
+                    await settingsService.ApplyScheduledProfileAsync(null, saveChanges: false);
                     // Apply theme early to avoid flash
                     var selectedTheme = settingsService.Current.PersistentTheme
                         ? settingsService.Current.DefaultTheme

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace ShowerManager3.Services;
-using ShowerManager3.Model;
 
 /// <summary>
 /// Keeps session state in one JSON file plus a ".bak" copy of the previous save, used when the main

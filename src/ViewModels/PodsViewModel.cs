@@ -601,7 +601,7 @@ public sealed class PodsViewModel : ViewModelBase
             {
                 return new ChartData[]
                 {
-                    new(RoomName1 ?? "1", ChartTime1, "#ff000"),
+                    new(RoomName1 ?? "1", ChartTime1, "#ff0000"),
                     new(RoomName2 ?? "2", ChartTime2, "#fcca03"),
                     new(RoomName3 ?? "3", ChartTime3, "#004687"),
                     new(RoomName4 ?? "4", ChartTime4, "#440087"),
@@ -611,7 +611,7 @@ public sealed class PodsViewModel : ViewModelBase
             {
                 return new ChartData[]
                 {
-                    new(RoomName1 ?? "1", ChartTime1, "#ff000"),
+                    new(RoomName1 ?? "1", ChartTime1, "#ff0000"),
                     new(RoomName2 ?? "2", ChartTime2, "#fcca03"),
                     new(RoomName3 ?? "3", ChartTime3, "#004687"),
                     new(RoomName4 ?? "4", ChartTime4, "#440087"),
@@ -621,6 +621,11 @@ public sealed class PodsViewModel : ViewModelBase
         }
     }
     public string? ShowerOrderHistory { get; set; }
+    /// <summary>
+    /// True when the pod is set up from saved data (a restored session) rather than by tapping its
+    /// rooms; such a pod hides its shower order history and does not start as done.
+    /// </summary>
+    public bool IsPresetConfiguration { get; set; }
     /// <summary>
     /// IsPodResettable and IsAnyRoomChecked are worked out again on every read. The check-state
     /// setters raise no change event for them.
@@ -795,4 +800,5 @@ public class ChartData
     public string Name { get; set; }
     public int[] Values { get; set; }
     public string Color { get; set; }
+    public LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint Fill => new(SkiaSharp.SKColor.Parse(Color));
 }

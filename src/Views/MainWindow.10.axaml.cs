@@ -50,6 +50,11 @@ public partial class MainWindow : Window
         await Task.Delay(1000);
     }
 
+    /// <summary>
+    /// Resets every configured pod that has no running timer (see SetupPodGrid).
+    /// </summary>
+    private Task ResetPods() => SetupPodGrid();
+
     private async Task SaveShowerOrders()
     {
         var current = vm?._settings.Current;

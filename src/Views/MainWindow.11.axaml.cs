@@ -8,10 +8,8 @@ using Avalonia.Threading;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView.Painting;
 using ShowerManager3.ViewModels;
-using ShowerManager.Core;
 using Avalonia.Media;
 using System.Linq;
-using ShowerManager3.Controls;
 
 namespace ShowerManager3.Views
 {

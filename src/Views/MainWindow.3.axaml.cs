@@ -16,7 +16,6 @@ using LiveChartsCore.Kernel;
 using NAudio.Wave;
 using ShowerManager3.Services;
 using ShowerManager3.ViewModels;
-using ShowerManager3.ViewModels.Messages;
 using Timer = System.Timers.Timer;
 
 namespace ShowerManager3.Views;
@@ -393,16 +392,6 @@ public partial class MainWindow : Window
         }catch {}
     }
     
-    private async void StartBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        var file = Path.Combine(AppContext.BaseDirectory, "Assets", "bell.mp3");
-        if (File.Exists(file))
-        {
-            StartSoundWorker();
-            
-            await _soundQueue.Writer.WriteAsync(file);
-        }
-    }
     
     public void PlayMp3(string fileName)
     {
@@ -526,65 +515,6 @@ public partial class MainWindow : Window
         }   
     }
     
-    public async void TogglePodVisibilityBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        try
-        {
-            var senderBtn = sender as ToggleButton;
-            var senderBtnDVModel = senderBtn?.DataContext as PodsBtnViewModel;
-
-            var senderBtnIsChecked = senderBtn?.IsChecked;
-            
-            if (senderBtnDVModel is null) return;
-            var hasConfiguration = await HasConfiguration(senderBtnDVModel);
-            // A pod with no configuration can never be shown. The toggle is forced back off before
-            // the error appears.
-            if (hasConfiguration == false)
-            {
-                senderBtn.IsChecked = false;
-                ShowErrorToast($"Pod {senderBtnDVModel.PodsViewModel.PodLetter} is not configured.");
-                return;
-            }
-            
-            // This switches on IsChecked as read before the await. A null IsChecked (three-state)
-            // matches no case and does nothing.
-            switch(senderBtnIsChecked)
-            {
-                // Checking a pod while 'Other' is shown asks before going on, and then
-                // HideOtherPods hides every pod except 'Other'. If the user says no, the toggle is
-                // unchecked again.
-                case true when IsOtherPodVisible():
-                    if (await ConfirmAsync("Only the 'Other' pod can be selected alongside 4 other pods. Do you want to proceed?",
-                            "Confirm Pod Visibility Change"))
-                    {
-                        isLayoutChanged = true;
-                        await HideOtherPods(senderBtnDVModel.PodsViewModel.PodLetter);
-                    }
-                    else
-                    {
-                        senderBtn.IsChecked = false;
-                    }
-            
-                    break;
-                
-                // Show 1 pod
-                case true:
-                    isLayoutChanged = true;
-                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
-                    break;
-                
-                // Hide 1 pod
-                case false:
-                    isLayoutChanged = true;
-                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
-                    break;
-            }
-        }
-        catch(Exception exp)
-        {
-            Console.WriteLine($"Error toggling pod visibility: {exp.Message}.");
-        }
-    }
 
     /// <summary>
     /// The podLetter argument is not used. Every pod other than 'O' is hidden one at a time, so the
@@ -614,6 +544,8 @@ public partial class MainWindow : Window
         }
     }
     
+    private void PodHiddenMessage(string message) => ShowWarningToast(message);
+
     /// <summary>
     /// Finds the pod by its name "Other", not its letter, and reports IsEnabled, which is the value
     /// the layout code treats as visibility.
@@ -752,228 +684,4 @@ public partial class MainWindow : Window
         }
     }
     
-    /// <summary>
-    /// Rebuilds the pod layout from scratch: three fixed 245-pixel rows and two equal star columns,
-    /// then places every enabled pod by how many are visible. IsEnabled, not IsVisible, decides
-    /// whether a pod counts as visible here, so callers must set IsEnabled before calling.
-    /// </summary>
-    private async Task ReloadPodGrid()
-    {
-        List<PodData> hiddenPods = new();
-        List<PodData> visiblePods = new();
-        
-        try
-        {
-            PodContentGrid.Opacity = 0;
-            await Task.Delay(500);
-            
-            // Reset Grid structure and organize pods
-            PodContentGrid.RowDefinitions.Clear();
-            PodContentGrid.ColumnDefinitions.Clear();
-            
-            // First Row
-            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
-
-            // Second Row (for wider panel)
-            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
-            
-            PodContentGrid.RowDefinitions.Add(new RowDefinition {Height = new GridLength(245)});
-            
-            // First Column
-            PodContentGrid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(1, GridUnitType.Star)});
-
-            // Second Column (for wider panel)
-            PodContentGrid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(1, GridUnitType.Star)});
-
-            // A. Create an organized list of each pod
-            foreach (var element in PodContentGrid.Children)
-            {
-                if (element is Grid grid)
-                {
-                    if (grid.Children[1] is ContentControl innerContentControl)
-                    {
-                        if (innerContentControl.Content is Pods podContent)
-                        {
-                            if (podContent.DataContext is PodsViewModel podsViewModel)
-                            {
-                                var podData = new PodData
-                                {
-                                    Letter = podsViewModel.PodLetter,
-                                    Grid = grid,
-                                    Content = podContent
-                                };
-                                if (grid.IsEnabled)
-                                    visiblePods.Add(podData); // If grid is visible add it to the visible list
-                                else
-                                    hiddenPods.Add(podData); // Else, add it to the hidden list
-                            }
-                        }
-                    }
-                }
-            }
-
-            var visiblePodsOrganizedList = new List<PodData>();
-
-            if (visiblePods.Count != 0)
-            {
-                // B. Create an organized list of visible pods
-                var pod1 = visiblePods.FirstOrDefault(p => p.Letter == 'A');
-                var pod2 = visiblePods.FirstOrDefault(p => p.Letter == 'B');
-                var pod3 = visiblePods.FirstOrDefault(p => p.Letter == 'C');
-                var pod4 = visiblePods.FirstOrDefault(p => p.Letter == 'D');
-                var pod5 = visiblePods.FirstOrDefault(p => p.Letter == 'O');
-
-                if (pod1 != null) visiblePodsOrganizedList.Add(pod1);
-                if (pod2 != null) visiblePodsOrganizedList.Add(pod2);
-                if (pod3 != null) visiblePodsOrganizedList.Add(pod3);
-                if (pod4 != null) visiblePodsOrganizedList.Add(pod4);
-                if (pod5 != null) visiblePodsOrganizedList.Add(pod5);
-
-                // Ensure Pod5 is positioned at the end if it's visible
-                if (pod5 != null && visiblePodsOrganizedList.Contains(pod5))
-                {
-                    visiblePodsOrganizedList.Remove(pod5);
-                    visiblePodsOrganizedList.Add(pod5);
-                }
-            }
-
-            // The switch runs on visiblePods.Count, while placement reads
-            // visiblePodsOrganizedList, which only holds pods lettered A, B, C, D or O. The Count
-            // guards in each case keep indexing in range when the two lists differ in size.
-            switch (visiblePods.Count)
-            {
-                // a. Handle the display for 5 Visible pods
-                case 5:
-                    // Grid 1st submit
-                    var pod1 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'A');
-                    if (pod1 != null)
-                    {
-                        Grid.SetColumn(pod1.Grid, 0);
-                        Grid.SetRow(pod1.Grid, 0);
-                    }
-                
-                    var pod2 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'B');
-                    if (pod2 != null)
-                    {
-                        Grid.SetColumn(pod2.Grid, 1);
-                        Grid.SetRow(pod2.Grid, 0);
-                    }
-                    
-                    var pod3 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'C');
-                    if (pod3 != null)
-                    {
-                        Grid.SetColumn(pod3.Grid, 0);
-                        Grid.SetRow(pod3.Grid, 1);
-                    }
-                
-                    var pod4 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'D');
-                    if (pod4 != null)
-                    {
-                        Grid.SetColumn(pod4.Grid, 1);
-                        Grid.SetRow(pod4.Grid, 1);
-                    }
-                
-                    var pod5 = visiblePodsOrganizedList.FirstOrDefault(p => p.Letter == 'O');
-                    if (pod5 != null)
-                    {
-                        // With all five pods visible, 'Other' takes the whole third row by
-                        // spanning both columns. No other case clears that span, so the pod that
-                        // had it keeps it until ResetPodVisibility clears the grid values.
-                        Grid.SetColumn(pod5.Grid, 0);
-                        Grid.SetColumnSpan(pod5.Grid, 2);
-                        Grid.SetRow(pod5.Grid, 2);
-                    }
-                    break;
-                // b. Handle the display for 4 Visible pods
-                case 4:
-                    // With four pods they fill a 2 x 2 block in A, B, C, D, O order among those
-                    // visible. For example, with B hidden the layout is A at (0,0), C at (0,1), D
-                    // at (1,0) and 'Other' at (1,1).
-                    if (visiblePodsOrganizedList.Count >= 1)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
-                    }
-                    if (visiblePodsOrganizedList.Count >= 2)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
-                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
-                    }
-                    if (visiblePodsOrganizedList.Count >= 3)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[2].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[2].Grid, 1);
-                    }
-                    if (visiblePodsOrganizedList.Count == 4)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[3].Grid, 1);
-                        Grid.SetRow(visiblePodsOrganizedList[3].Grid, 1);
-                    }
-                    break;
-                // c. Handle the display for 3 Visible pods
-                case 3:
-                    // With three pods the third goes alone into row 1, column 0, and the cell
-                    // beside it stays empty.
-                    if (visiblePodsOrganizedList.Count >= 1)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
-                    }
-                    if (visiblePodsOrganizedList.Count >= 2)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
-                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
-                    }
-                    if (visiblePodsOrganizedList.Count == 3)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[2].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[2].Grid, 1);
-                    }
-                    break;
-                // d. Handle the display for 2 Visible pods
-                case 2:
-                    if (visiblePodsOrganizedList.Count == 1)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
-
-                    }
-                    if (visiblePodsOrganizedList.Count == 2)
-                    {
-                        Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
-                        Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
-                        
-                        Grid.SetColumn(visiblePodsOrganizedList[1].Grid, 1);
-                        Grid.SetRow(visiblePodsOrganizedList[1].Grid, 0);
-                    }
-                    break;
-                // e. Handle the display for 1 Visible pods
-                case 1:
-                    // With one pod it goes to the top-left cell. This case indexes the list
-                    // without a guard, so it relies on that pod having one of the known letters.
-                    Grid.SetColumn(visiblePodsOrganizedList[0].Grid, 0);
-                    Grid.SetRow(visiblePodsOrganizedList[0].Grid, 0);
-                    break;
-            }
-
-            // C. Show the visible pods
-            foreach (var visiblePod in visiblePodsOrganizedList)
-            {
-                visiblePod.Grid.IsHitTestVisible = true;
-                visiblePod.Grid.IsEnabled = true;
-                visiblePod.Grid.IsVisible = true;
-            }
-            
-            // D. Hide the hidden pods
-            foreach (var hiddenPod in hiddenPods)
-            {
-                hiddenPod.Grid.IsHitTestVisible = false;
-                hiddenPod.Grid.IsEnabled = false;
-                hiddenPod.Grid.IsVisible = false;
-            }
-            
-            PodContentGrid.Opacity = 1;
-        }
-        catch { }
-    }
 }

@@ -15,8 +15,6 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ShowerManager3.Messaging;
-using ShowerManager3.Models;
 using ShowerManager3.Services;
 using ShowerManager3.Themes;
 // ReSharper disable UnusedParameter.Local
@@ -421,7 +419,7 @@ public partial class MainWindow : Window
         // Only the first comma-separated part of CommandParameter names the theme. A theme picked
         // from a MenuItem is passed on as a default-theme change.
         var theme = commandParameter.Split(',', StringSplitOptions.TrimEntries).ElementAtOrDefault(0) ?? "Main";
-        ChangeTheme(theme, sender is MenuItem);
+        SetTheme(theme, sender is MenuItem);
     }
 
     private void ChangeDefaultTheme_OnClick(object sender, RoutedEventArgs e)
@@ -433,7 +431,7 @@ public partial class MainWindow : Window
             commandParameter = mi.CommandParameter?.ToString();
         if (string.IsNullOrWhiteSpace(commandParameter)) return;
         var theme = commandParameter.Split(',', StringSplitOptions.TrimEntries).ElementAtOrDefault(0) ?? "Main";
-        ChangeTheme(theme, true);
+        SetTheme(theme, true);
     }
 
     private void UpdateActiveThemeButton()
@@ -487,10 +485,6 @@ public partial class MainWindow : Window
     }
 
 
-    private readonly Channel<WarningToastRequest> _warningToastQueue = Channel.CreateUnbounded<WarningToastRequest>();
-    private readonly Lock _warningToastCooldownLock = new();
-    private readonly Dictionary<string, DateTime> _lastWarningToastTimes = new(StringComparer.OrdinalIgnoreCase);
-    private Task? _warningToastWorkerTask;
 
     /// <summary>
     /// Queues a toast for the background worker. Blank text is dropped, and the same text
@@ -581,41 +575,36 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// One toast takes about 5.5 seconds in all: 5 s visible, then 0.5 s hidden before its text is
+    /// One toast takes about 6 seconds in all: 5 s shown, then 1 s sliding out before its text is
     /// cleared, so the next toast never shows the old text.
     /// </summary>
     private async Task ShowWarningToastAsync(WarningToastRequest toast)
     {
-
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            WarningToastBox.PreviewToggleInfo = $"PREVIEW LOAD ORDER";
-            WarningToastBox.SourceMessageInfo = toast.Text;
+            if (vm is not null)
+                vm.WarningToastMessage = toast.Message;
 
-            WarningToastBox.IsVisible = true;
-            WarningToastBox.IsEnabled = true;
-            WarningToastBox.Focusable = true;
+            PlayMp3("notification.mp3");
+
+            WarningToast.Margin = new Avalonia.Thickness(0, 0, 0, 35);
         });
 
         await Task.Delay(5000);
 
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            WarningToastBox.IsVisible = false;
-            WarningToastBox.IsEnabled = false;
-            WarningToastBox.Focusable = false;
-        });
+        await Dispatcher.UIThread.InvokeAsync(() => WarningToast.Margin = new Avalonia.Thickness(0, 0, 0, -100));
 
-        await Task.Delay(500);
+        await Task.Delay(1000);
+
+        // The message is cleared only if it is still the one this toast set, so anything that
+        // changed it in the meantime is not wiped.
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            WarningToastBox.PreviewToggleInfo = string.Empty;
-            WarningToastBox.SourceMessageInfo = string.Empty;
+            if (vm is not null && vm.WarningToastMessage == toast.Message)
+                vm.WarningToastMessage = string.Empty;
         });
     }
-    
-    private bool _ignoreWindowResize;
-    
+
     private void ResizeBtn_OnClick(object sender, RoutedEventArgs e)
     {
         // Changing the decorations resizes the window. The flag lets the next resize event skip

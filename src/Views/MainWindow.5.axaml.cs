@@ -305,7 +305,7 @@ public partial class MainWindow : Window
 
     private void SetAsPersistentThemeCheckbox_OnClick(object? sender, RoutedEventArgs e)
     {
-        ChangeTheme(vm?.CurrentTheme, SetThemeAsPersistentRadioButton.IsChecked ?? false);
+        SetTheme(vm?.CurrentTheme, SetThemeAsPersistentRadioButton.IsChecked ?? false);
     }
 
     private void RememberLastThemeRadioButton_OnClick(object? sender, RoutedEventArgs e)
@@ -558,6 +558,16 @@ public partial class MainWindow : Window
         await SaveSessionDataNowAsync();
     }
 
+    /// <summary>
+    /// Ends the debounced session saving when the window closes: a save still waiting out its
+    /// quiet period is written now instead of being lost with the window.
+    /// </summary>
+    private async Task StopSessionIoWorkerAsync()
+    {
+        if (AppSettings?.SaveSessionData == false) return;
+        await FlushSessionDataSaveAsync();
+    }
+
     private async void ApplySessionDataBtn_OnClick(object? sender, RoutedEventArgs e)
     {
         try
@@ -591,7 +601,7 @@ public partial class MainWindow : Window
                 // The in-memory copy and the availability flag are cleared only after the stored
                 // data was removed; if ClearAsync throws, both stay as they were.
                 SessionData = null;
-                SessionDataAvailable = false;
+                vm?.SessionDataAvailable = false;
                 UpdateStatusText("");
             }
             catch (Exception ex)

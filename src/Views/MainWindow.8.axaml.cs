@@ -71,21 +71,6 @@ public partial class MainWindow : Window
     }
     #endregion
 
-    private async void OnClosing(object? sender, WindowClosingEventArgs e)
-    {
-        // The close is cancelled while the theme preference is reset, then allowed again before
-        // the application exits.
-        if (ExitApplicationAfterClosingMainWindowRadioButton.IsChecked == true)
-        {
-            e.Cancel = true;
-
-            vm?.PersistentTheme = null;
-            vm?.DefaultTheme = vm.Settings.DefaultTheme;
-
-            e.Cancel = false;
-            Application.Current!.Exit();
-        }
-    }
 
     #region Pods
     /// <summary>
@@ -256,161 +241,16 @@ public partial class MainWindow : Window
         Dispatcher.UIThread.Post(() => ShowWarningToast(Message));
     }
 
-    /// <summary>
-    /// Toasts are shown one at a time; only the first caller starts the processing loop and later
-    /// calls just enqueue.
-    /// </summary>
-    private void ShowWarningToast(string message)
-    {
-        var toast = new WarningToastRequest(message);
-        _warningToastQueue.Enqueue(toast);
 
-        if (_warningToastProcessing)
-            return;
-
-        _warningToastProcessing = true;
-        _ = ProcessWarningToastQueueAsync();
-    }
-
-    /// <summary>
-    /// Each toast shows for 5 s, then slides out over 1 s before the next one starts.
-    /// </summary>
-    private async Task ProcessWarningToastQueueAsync()
-    {
-        while (_warningToastQueue.TryDequeue(out WarningToastRequest toast))
-        {
-            if (vm is not null)
-                vm.WarningToastMessage = toast.Message;
-
-            PlayMp3("notification.mp3");
-
-            WarningToast.Margin = new Thickness(0, 0, 0, 35);
-            await Task.Delay(5000);
-
-            WarningToast.Margin = new Thickness(0, 0, 0, -100);
-
-            await Task.Delay(1000);
-
-            // The message is cleared only if it is still the one this toast set, so anything that
-            // changed it in the meantime is not wiped.
-            if (vm is not null && vm.WarningToastMessage == toast.Message)
-                vm.WarningToastMessage = string.Empty;
-        }
-
-        _warningToastProcessing = false;
-    }
 
     #endregion
 
     #region Sounds
-    private static void Wasapi_PlaybackStopped(object? sender, StoppedEventArgs e)
-    {
-    }
 
-    /// <summary>
-    /// Setting 0 means the system default device; any other value indexes the device list directly
-    /// and must be in range. With only one device, index 0 is used as is.
-    /// </summary>
-    private async void PlayMp3(string audioclip)
-    {
-        int device = Settings.Default.AudioOutput;
-        List<AudioDevice> devices = SoundManager.GetOutputDevices();
-        string id = devices[0].Id;
-        float volume = Settings.Default.Volume;
 
-        // If the default device is selected, find it and use its Id
-        if (device == 0 && devices.Count() > 1)
-        {
-            // Throws if no device is flagged as default, because audioOutput would be null.
-            AudioDevice audioOutput = devices.Where(device => device.IsDefault == true).FirstOrDefault();
 
-            id = audioOutput.Id;
-        }
-        // Otherwise use the device specified in settings
-        else
-        {
-            id = devices[device].Id;
-        }
 
-        // Sound files are resolved relative to the working directory under Assets.
-        await PlayMp3ExclusiveAsync(id, $"Assets/{audioclip}", volume);
-    }
 
-    private WasapiPlayer? _currentOutput;
-    private string? _currentDeviceId;
-    private float _currentVolume;
-
-    /// <summary>
-    /// All playback shares one cached player, and the task completes when PlaybackStopped fires,
-    /// faults with the reported exception, or is cancelled through the token.
-    /// </summary>
-    public async Task PlayMp3ExclusiveAsync(string deviceId, string filePath, float volume, CancellationToken token = default)
-    {
-        if (!File.Exists(filePath))
-            throw new FileNotFoundException("MP3 file not found.", filePath);
-
-        EnsureDevice(deviceId, volume);
-        var outputDevice = _currentOutput!;
-
-        var mp3 = new Mp3FileReader(filePath);
-        var sampleProvider = mp3.ToSampleProvider();
-
-        var tcs = new TaskCompletionSource();
-
-        EventHandler<StoppedEventArgs> onStopped = (sender, e) =>
-        {
-            if (e.Exception != null) tcs.TrySetException(e.Exception);
-            else tcs.TrySetResult();
-        };
-
-        // The handler is attached before Play so a stop event raised straight away is not missed,
-        // and it is detached in finally so handlers do not pile up on the reused player.
-        outputDevice.PlaybackStopped += onStopped;
-
-        using var reg = token.Register(() =>
-        {
-            // Stopping on cancel may itself fail; the cancellation is still reported either way.
-            try { outputDevice.Stop(); } catch { /* ignore */ }
-            tcs.TrySetCanceled(token);
-        });
-
-        outputDevice.Init(sampleProvider);
-        outputDevice.Play();
-
-        try
-        {
-            await tcs.Task;
-        }
-        finally
-        {
-            outputDevice.PlaybackStopped -= onStopped;
-        }
-    }
-
-    /// <summary>
-    /// Volume is applied only when the player is created, so a volume change forces the player to
-    /// be rebuilt as well.
-    /// </summary>
-    void EnsureDevice(string deviceId, float volume)
-    {
-        // Re-create only if the device or volume changed
-        if (_currentOutput == null || _currentDeviceId != deviceId || _currentVolume != volume)
-        {
-            try { _currentOutput?.Dispose(); } catch { /* ignore */ }
-            _currentOutput = new WasapiPlayer(deviceId);
-            _currentDeviceId = deviceId;
-            _currentVolume = volume;
-            _currentOutput.Volume = volume;
-        }
-    }
-
-    /// <summary> Dispose the audio engine when the app shuts down (optional). </summary>
-    public void ShutdownAudio()
-    {
-        try { _currentOutput?.Stop(); } catch { /* ignore */ }
-        _currentOutput?.Dispose();
-        _currentOutput = null;
-    }
     #endregion
 
     #region Messages
@@ -429,18 +269,6 @@ public partial class MainWindow : Window
     }
     #endregion
 
-    private void OnSetThemeAsPersistent(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            ThemeMenu.IsOpen = false;
-            AppearanceTabCollapseProgressRing.IsIndeterminate = true;
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine(ex);
-        }
-    }
 
     public async void SetTheme(string theme, bool isDefault = false)
     {

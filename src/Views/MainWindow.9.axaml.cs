@@ -154,8 +154,8 @@ public partial class MainWindow : Window
             {
                 var source = new SimpleWebSource("http://updates.example/releases/ShowerManager3/");
                 var um = new UpdateManager(source);
-                var releases = await source.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, um.AppId);
-                var x = releases.Assets.Where(x => x.RuntimeOs == "win" && x.Type == VelopackAssetType.Full)
+                var releases = await source.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, um.AppId, "win");
+                var x = releases.Assets.Where(x => x.Type == VelopackAssetType.Full)
                     .Single(s => s.Version.ToString() == versionSelect.SelectedValue?.ToString());
                 var newVersion = um.CurrentVersion is not null && x.Version < um.CurrentVersion;
                 var selectedVersion = new UpdateInfo(x, newVersion);

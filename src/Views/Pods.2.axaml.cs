@@ -237,6 +237,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             vm.IsShowerTimerRunning = isRunning;
         }
 
+        _isShowerTimerActive = isRunning;
         OnPropertyChanged(nameof(IsShowerTimerActive));
     }
 
@@ -303,62 +304,6 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         _firstWarningGiven = false;
         _secondWarningGiven = false;
         _thirdWarningGiven = false;
-    }
-    
-    /// <summary>
-    /// Fire-and-forget flash for a warning stage. Stage 1 is orange, stages 2 and 3 are red, and
-    /// any other value is white. Errors are written to the console and not rethrown, because an
-    /// exception escaping an async void method could crash the app.
-    /// </summary>
-    private async void FlashPod(int warning)
-    {
-        var startTimeFlash = DateTime.Now;
-        
-        try
-        {
-            // First throws if either named border is absent from the visual tree; the catch
-            // absorbs that.
-            var element = this.GetVisualDescendants().OfType<Border>().First(x => x.Name == "ShowerFlash");
-            var blur = this.GetVisualDescendants().OfType<Border>().First(x => x.Name == "BlurBg");
-
-            element.IsVisible = true;
-            element.Opacity = 0.6;
-
-            switch (warning)
-            {
-                case 2:
-                    element.Background = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                    blur.Background = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                    break;
-                case 1:
-                    element.Background = new SolidColorBrush(Color.FromRgb(255, 128, 0));
-                    blur.Background = new SolidColorBrush(Color.FromRgb(255, 128, 0));
-                    break;
-                case 3:
-                    element.Background = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                    blur.Background = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                    break;
-                default:
-                    var whiteBrush = new SolidColorBrush(Colors.White);
-                    element.Background = whiteBrush;
-                    blur.Background = whiteBrush;
-                    break;
-            }          
-
-            // The flash is held for 1 s, then faded, then hidden after 0.5 s, so the opacity
-            // transition can run before the element disappears.
-            await Task.Delay(1000);
-            element.Opacity = 0;
-            await Task.Delay(500);
-
-            element.IsVisible = false;
-        }
-        catch (Exception e)
-        {
-            Console.WriteLine("Error flashing pod " + e.Message);
-        }
-
-        Console.WriteLine((DateTime.Now - startTimeFlash).TotalMilliseconds);
     }
     
     /// <summary>

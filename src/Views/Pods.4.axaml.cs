@@ -9,9 +9,9 @@ namespace ShowerManager3.Views;
 public partial class Pods : UserControl, INotifyPropertyChanged
 {
     /// <summary>
-    /// Caches the view model once the control is attached, not when it is constructed.
+    /// Caches the view model whenever the DataContext is set, not when the control is constructed.
     /// </summary>
-    private void OnAttached(object? sender, EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // Yields null when DataContext is not a PodsViewModel, so vm may be null.
         vm = DataContext as PodsViewModel;

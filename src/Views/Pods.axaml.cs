@@ -107,6 +107,9 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         }
     }
 
+    // Set by SetShowerTimerRunning, which raises the change.
+    public bool? IsShowerTimerActive => _isShowerTimerActive;
+
     private bool? ShowRoomsInOrderOfShower => vm?.ShowRoomsInOrderOfShower;
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -114,6 +117,16 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>
+    ///     An untouched pod counts as done; one set up from a saved configuration is not done until it
+    ///     is stopped on its last room.
+    /// </summary>
+    private void ApplyPodDoneStateForSavedState()
+    {
+        if (vm is { IsPresetConfiguration: true })
+            _isPodDone = false;
     }
 
     private void ApplyViewModelDrivenLayout()
@@ -191,6 +204,22 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         catch (Exception ex)
         {
             Console.WriteLine(ex);
+        }
+    }
+
+    /// <summary>
+    ///     ResetPod with the reset button's error handling, for callers that do not await it. ResetPod
+    ///     saves the cleared state itself, whether or not the reset comes from a save.
+    /// </summary>
+    private async Task TryResetPodAsync(bool fromSave)
+    {
+        try
+        {
+            await ResetPod();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex.Message);
         }
     }
 

@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
+using ShowerManager3.Views;
+
+namespace ShowerManager3.Tests;
+
+/// <summary>
+/// Reaches the window that App opens as Program starts it (see TestAppBuilder), and pumps the
+/// dispatcher.
+/// </summary>
+public static class AppHarness
+{
+    public static string ConfigFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ShowerManager3");
+
+    /// <summary>
+    /// Points the application-data folder (XDG_CONFIG_HOME here) at a new temporary folder.
+    /// </summary>
+    public static void UseNewConfigFolder()
+    {
+        var configHome = Directory.CreateTempSubdirectory("ShowerManager3.Tests.").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        Directory.CreateDirectory(ConfigFolder);
+    }
+
+    /// <summary>
+    /// The window that App opened when the test's application started, once its pods are built.
+    /// </summary>
+    public static MainWindow StartMainWindow()
+    {
+        var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        var window = WaitFor(() => lifetime.MainWindow as MainWindow);
+        WaitFor(() => window.Pod5Content.Content as Pods);
+        return window;
+    }
+
+    /// <summary>
+    /// Starts App again as Program does, on the same settings folder (after prepare has written
+    /// to it), like a new run of the program.
+    /// </summary>
+    public static MainWindow Restart(Action<string>? prepare = null)
+    {
+        var old = StartMainWindow();
+        ((ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = null;
+        prepare?.Invoke(ConfigFolder);
+        ((App)Application.Current).OnFrameworkInitializationCompleted();
+        var window = WaitFor(() => ((ClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime!)
+            .MainWindow is MainWindow w && w != old ? w : null);
+        WaitFor(() => window.Pod5Content.Content as Pods);
+        return window;
+    }
+
+    public static T WaitFor<T>(Func<T?> probe, int timeoutMs = 10000) where T : class
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } value) return value;
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException("The expected state was not reached.");
+    }
+
+    public static void WaitUntil(Func<bool> condition, int timeoutMs = 10000) =>
+        WaitFor(() => condition() ? "" : null, timeoutMs);
+
+    /// <summary>Lets timers and queued jobs run for the given time.</summary>
+    public static void Pump(int milliseconds)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < milliseconds)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static IEnumerable<Pods> PodsOf(MainWindow window) =>
+        new[] { window.Pod1Content, window.Pod2Content, window.Pod3Content, window.Pod4Content, window.Pod5Content }
+            .Select(c => (Pods)c.Content!);
+}
