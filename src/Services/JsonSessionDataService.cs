@@ -31,12 +31,12 @@ public sealed class JsonSessionDataService
     }
 
     /// <summary>
-    /// Returns null when no state file exists, or when both the main file and the backup fail to
+    /// Returns null when neither the state file nor its backup exists, or when both fail to
     /// deserialise.
     /// </summary>
     public async Task<SessionData?> LoadAsync()
     {
-        if (!File.Exists(_stateFilePath)) return null;
+        if (!File.Exists(_stateFilePath)) return await TryLoadBackupAsync();
         try
         {
             await using var stream = File.OpenRead(_stateFilePath);

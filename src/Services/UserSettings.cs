@@ -151,8 +151,11 @@ public sealed class SettingsProfile
 }
 
 /// <summary>
-/// Root of the profiles store: shared settings and the named profiles.
+/// Root of the profiles store: shared settings and the named profiles. A member it does not know,
+/// as in a bare settings object of the format before profiles, fails the read, so LoadAsync takes
+/// the file into the default profile (TryMigrateLegacySettingsAsync).
 /// </summary>
+[System.Text.Json.Serialization.JsonUnmappedMemberHandling(System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
 public sealed class ProfileSettingsStore
 {
     /// <summary>

@@ -336,6 +336,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 _isSyncingVolume = false;
             }
             Settings.Volume = (int)value;
+            OnPropertyChanged(nameof(Volume));
         }
     }
     private bool _isSyncingVolume;
@@ -699,6 +700,15 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(ShowWelcomeBoxOnStartup));
         OnPropertyChanged(nameof(PreferMirroredThemes));
         OnPropertyChanged(nameof(PreferMirroredAccents));
+        OnPropertyChanged(nameof(PodFlashEnabled));
+        OnPropertyChanged(nameof(PodFlashEnabledText));
+        OnPropertyChanged(nameof(PodFlashInterval));
+        OnPropertyChanged(nameof(PodFlashIntervalText));
+        OnPropertyChanged(nameof(PodFlashCount));
+        OnPropertyChanged(nameof(PodFlashOpacity));
+        OnPropertyChanged(nameof(PodFlashOpacityText));
+        OnPropertyChanged(nameof(PodAudioNotificationsEnabled));
+        OnPropertyChanged(nameof(ShowPodStatsWhenDone));
         OnPropertyChanged(nameof(CurrentProfileName));
         RefreshSchedulingProperties();
         VolumeText = $"{Settings.Volume}%";
@@ -716,30 +726,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _settings.Shared.Pod5ShowerOrder = null;
         _settings.Shared.Scheduling = new ProfileScheduleSettings();
 
-        OnPropertyChanged(nameof(Settings));
-        OnPropertyChanged("SharedAppSettings");
-        OnPropertyChanged(nameof(HideUnconfiguredPods));
-        OnPropertyChanged(nameof(ShowVolumeThresholdWarning));
-        OnPropertyChanged(nameof(PodContentOpacity));
-        OnPropertyChanged(nameof(HideOtherPod));
-        OnPropertyChanged(nameof(HideOtherPodContent));
-        OnPropertyChanged(nameof(Volume));
-        OnPropertyChanged(nameof(VolumeText));
-        OnPropertyChanged(nameof(ShowRoomsInOrderOfShower));
-        OnPropertyChanged(nameof(SyncVolume));
-        OnPropertyChanged(nameof(AlwaysOnTop));
-        OnPropertyChanged(nameof(RememberLastPosition));
-        OnPropertyChanged(nameof(DefaultShowerTime));
-        OnPropertyChanged(nameof(PlayStartupSound));
-        OnPropertyChanged(nameof(PersistentTheme));
-        OnPropertyChanged(nameof(DefaultTheme));
-        OnPropertyChanged(nameof(RememberVolume));
-        OnPropertyChanged(nameof(PersistentVolume));
-        OnPropertyChanged(nameof(ShowWelcomeBox));
-        OnPropertyChanged(nameof(PreferMirroredThemes));
-        OnPropertyChanged(nameof(PreferMirroredAccents));
-        RefreshSchedulingProperties();
-        VolumeText = $"{Settings.Volume}%";
+        RefreshSettingsProperties();
         await _settings.SaveAsync();
     }
     public async Task SaveVolumeAsync()
@@ -757,9 +744,15 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
     private static readonly HttpClient HttpClient = new();
+    /// <summary>
+    /// The folder of the release feed. SHOWERMANAGER3_UPDATE_URL (ending in "/") points a run at
+    /// another server, such as a stand-in feed on this machine.
+    /// </summary>
+    public static string UpdateUrl =>
+        Environment.GetEnvironmentVariable("SHOWERMANAGER3_UPDATE_URL") ?? "http://updates.example/releases/ShowerManager3/";
     public async Task LoadReleaseVersionsAsync()
     {
-        const string manifestUrl = "http://updates.example/releases/ShowerManager3/releases.win.json";
+        string manifestUrl = UpdateUrl + "releases.win.json";
 
         try
         {
@@ -797,9 +790,10 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 string? version = versionElement.GetString();
 
-                // The running version is never offered. Duplicate and blank versions are dropped,
-                // so each version appears once.
-                if (version == AppVersion)
+                // The running version is never offered; AppVersion names its Full asset, as
+                // "<version>-Full". Duplicate and blank versions are dropped, so each version
+                // appears once.
+                if (version + "-Full" == AppVersion)
                     continue;
 
                 if (!string.IsNullOrWhiteSpace(version) && !ReleaseVersions.Contains(version))
@@ -857,6 +851,8 @@ public partial class MainWindowViewModel : ViewModelBase
         _isSyncingVolume = true;
         SysVolume = Math.Round((double)SystemVolumeService.GetVolume(), 0);
         _isSyncingVolume = false;
+        // The Volume setter writes VolumeText only on a change, so the stored volume is shown here.
+        VolumeText = $"{Settings.Volume}%";
         if (_settings is JsonSettingsService jsonSettings)
         {
             jsonSettings.DebugMessageChanged += (message) => DebugText = message;
@@ -992,6 +988,9 @@ public partial class MainWindowViewModel : ViewModelBase
         await _settings.DeleteProfileAsync(SelectedProfile.Id);
         LoadProfiles();
         RefreshSettingsProperties();
+        // The service selects the default profile in place of the deleted one; its settings are
+        // applied as for any other selection.
+        SelectedProfileApplied?.Invoke(this, EventArgs.Empty);
     }
     public async Task ResetSelectedProfileAsync()
     {

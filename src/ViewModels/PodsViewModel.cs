@@ -709,19 +709,19 @@ public sealed class PodsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Nothing in this class sets this value after it starts as true, because the property has only
-    /// a getter.
+    /// Set from the user's "show pod stats when done" setting.
     /// </summary>
     private bool? _isPodStatsEnabled = true;
     public bool? ShowPodStatsWhenFinished
     {
         get => _isPodStatsEnabled;
+        set => _isPodStatsEnabled = value;
     }
 
     /// <summary>
-    /// This property can only be set. The stored value is not read anywhere in this class.
+    /// Set from the user's "pod audio notifications" setting; read by the pod before each alert.
     /// </summary>
-    public bool? AudioNotificationsEnabled { set => _isAudioNotificationsEnabled = value; }
+    public bool? AudioNotificationsEnabled { get => _isAudioNotificationsEnabled; set => _isAudioNotificationsEnabled = value; }
 
     private bool? _isAudioNotificationsEnabled = true;
     public bool? FlashEnabled { get; set; } = true;

@@ -15,7 +15,7 @@ namespace ShowerManager3.Views;
 public partial class ChartTest : UserControl
 {
     /// <summary>
-    /// The markup supplies the chart and binds Series by reflection to the DataContext, so no
+    /// The markup supplies the chart and binds Data by reflection to the DataContext, so no
     /// code-behind setup is needed.
     /// </summary>
     public ChartTest()

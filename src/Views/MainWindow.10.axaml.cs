@@ -55,7 +55,7 @@ public partial class MainWindow : Window
     /// </summary>
     private Task ResetPods() => SetupPodGrid();
 
-    private async Task SaveShowerOrders()
+    internal async Task SaveShowerOrders()
     {
         var current = vm?._settings.Current;
         var shared = vm?._settings.Shared;
@@ -76,35 +76,35 @@ public partial class MainWindow : Window
             if (cc.Content is not Pods p) continue;
 
             var pvm = p.vm;
-            var order = pvm?._showerOrder;
+            var order = p._showerOrder;
 
             string joined;
-            // The live shower order takes priority over the stored history; a pod with neither
-            // gets a null order below.
-            if (order != null)
-                joined = string.Join(",", order);
+            // The live shower order takes priority over the stored history and becomes the pod's
+            // history; a pod with neither gets a null order below.
+            if (order is { Length: > 0 })
+                joined = pvm.ShowerOrderHistory = string.Join(",", order);
             else if (pvm?.ShowerOrderHistory != null)
-                joined = string.Join(",", pvm.ShowerOrderHistory);
+                joined = pvm.ShowerOrderHistory;
             else
                 continue;
 
-            // The slot is picked by child index, not pod letter, so the first five children map to
-            // Pod1 to Pod5 and any later child is ignored.
-            switch (i)
+            // The slot is picked by pod letter, as LoadPodContent reads it, so a pod dragged to
+            // another cell keeps its own history.
+            switch (pvm.PodLetter)
             {
-                case 0:
+                case 'A':
                     pod1Order = joined;
                     break;
-                case 1:
+                case 'B':
                     pod2Order = joined;
                     break;
-                case 2:
+                case 'C':
                     pod3Order = joined;
                     break;
-                case 3:
+                case 'D':
                     pod4Order = joined;
                     break;
-                case 4:
+                case 'O':
                     pod5Order = joined;
                     break;
             }
@@ -152,6 +152,7 @@ public partial class MainWindow : Window
             }
 
             StartBtn?.Flyout?.Hide();
+            await SaveShowerOrders();
 
             if (vm != null) vm.DoesAnyPodHaveHistory = false;
         }
@@ -233,9 +234,9 @@ public partial class MainWindow : Window
                 .Where(c => c.IsEnabled)
                 .ToList();
 
-            // The count is taken before this toggle is applied, so it shows the pods enabled
-            // before the change.
-            if (visibleGrids.Count < 1)
+            // The count is taken before this toggle is applied, so hiding is refused while only
+            // one pod is shown.
+            if (visibleGrids.Count < 2 && tb.IsChecked == false)
             {
                 tb.IsChecked = true;
                 ShowWarningToast("Cannot hide all pods. At least one pod must remain visible.");

@@ -11,11 +11,6 @@ namespace ShowerManager3.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     private void ChangeDefaultTheme_OnClick(object? sender, RoutedEventArgs e)
     {
         // The cast assumes Application.Current is this app's App; any other application type makes

@@ -41,6 +41,8 @@ public partial class MainWindow : Window
             DataContext = new PodsViewModel
             {
                 AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowPodStatsWhenFinished = Settings?.ShowPodStatsWhenDone,
+                ShowRoomsInOrderOfShower = Settings?.ShowRoomsInOrderOfShower,
                 ShowerOrderHistory = localSettings?.Pod1ShowerOrder,
                 DefaultShowerTime = localSettings?.DefaultShowerTime,
                 FlashEnabled = Settings?.PodFlashEnabled,
@@ -61,8 +63,15 @@ public partial class MainWindow : Window
         {
             DataContext = new PodsViewModel
             {
+                AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowPodStatsWhenFinished = Settings?.ShowPodStatsWhenDone,
+                ShowRoomsInOrderOfShower = Settings?.ShowRoomsInOrderOfShower,
                 ShowerOrderHistory = localSettings?.Pod2ShowerOrder,
                 DefaultShowerTime = localSettings?.DefaultShowerTime,
+                FlashEnabled = Settings?.PodFlashEnabled,
+                FlashInterval = Settings?.PodFlashInterval,
+                FlashCount = Settings?.PodFlashCount,
+                FlashOpacity = Settings?.PodFlashOpacity,
                 PodLetter = 'B',
                 PodName = "Bravo",
                 RoomName1 = "B1",
@@ -77,8 +86,15 @@ public partial class MainWindow : Window
         {
             DataContext = new PodsViewModel
             {
+                AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowPodStatsWhenFinished = Settings?.ShowPodStatsWhenDone,
+                ShowRoomsInOrderOfShower = Settings?.ShowRoomsInOrderOfShower,
                 ShowerOrderHistory = localSettings?.Pod3ShowerOrder,
                 DefaultShowerTime = localSettings?.DefaultShowerTime,
+                FlashEnabled = Settings?.PodFlashEnabled,
+                FlashInterval = Settings?.PodFlashInterval,
+                FlashCount = Settings?.PodFlashCount,
+                FlashOpacity = Settings?.PodFlashOpacity,
                 PodLetter = 'C',
                 PodName = "Charlie",
                 RoomName1 = "C1",
@@ -93,8 +109,15 @@ public partial class MainWindow : Window
         {
             DataContext = new PodsViewModel
             {
+                AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowPodStatsWhenFinished = Settings?.ShowPodStatsWhenDone,
+                ShowRoomsInOrderOfShower = Settings?.ShowRoomsInOrderOfShower,
                 ShowerOrderHistory = localSettings?.Pod4ShowerOrder,
                 DefaultShowerTime = localSettings?.DefaultShowerTime,
+                FlashEnabled = Settings?.PodFlashEnabled,
+                FlashInterval = Settings?.PodFlashInterval,
+                FlashCount = Settings?.PodFlashCount,
+                FlashOpacity = Settings?.PodFlashOpacity,
                 PodLetter = 'D',
                 PodName = "Delta",
                 RoomName1 = "D1",
@@ -109,8 +132,15 @@ public partial class MainWindow : Window
         {
             DataContext = new PodsViewModel
             {
+                AudioNotificationsEnabled = Settings?.PodAudioNotificationsEnabled,
+                ShowPodStatsWhenFinished = Settings?.ShowPodStatsWhenDone,
+                ShowRoomsInOrderOfShower = Settings?.ShowRoomsInOrderOfShower,
                 ShowerOrderHistory = localSettings?.Pod5ShowerOrder,
                 DefaultShowerTime = localSettings?.DefaultShowerTime,
+                FlashEnabled = Settings?.PodFlashEnabled,
+                FlashInterval = Settings?.PodFlashInterval,
+                FlashCount = Settings?.PodFlashCount,
+                FlashOpacity = Settings?.PodFlashOpacity,
                 PodLetter = 'O',
                 PodName = "Other",
                 RoomName1 = "OBS",
@@ -127,9 +157,8 @@ public partial class MainWindow : Window
         // 2: always hide the 'Other' pod
         if (vm?.HideOtherPod > 0)
         {
-            // Mode 1 hides 'Other' only when its stored order is exactly empty. A null order, such
-            // as missing settings, does not match, so the pod stays shown.
-            if (vm?.HideOtherPod == 1 && localSettings?.Pod5ShowerOrder == string.Empty)
+            // Mode 1 hides 'Other' when it has no stored order, null or empty.
+            if (vm?.HideOtherPod == 1 && string.IsNullOrEmpty(localSettings?.Pod5ShowerOrder))
                 TogglePodVisibility('O');
             if (vm?.HideOtherPod == 2)
                 TogglePodVisibility('O');
@@ -614,9 +643,9 @@ public partial class MainWindow : Window
                                         // does not wait for the reset to finish.
                                         PodVisibilityResetBtn_OnClick(null, null);
                                         return;
-                                    // [Un Hide] Nothing more to do
+                                    // [Un Hide] The grid is laid out again below, as for a hide
                                     case true:
-                                        return;
+                                        break;
                                 }
                             }
                             

@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel PodHistory)
                 continue;
             
-            if (PodHistory.ShowerOrderHistory == "")
+            if (string.IsNullOrEmpty(PodHistory.ShowerOrderHistory))
                 continue;
             
             // If are are here, them we found a pod and its history
@@ -436,7 +436,7 @@ public partial class MainWindow : Window
 
     private void UpdateActiveThemeButton()
     {
-        var activeTheme = App.Current?.RequestedThemeVariant?.ToString();
+        var activeTheme = ThemeCatalog.GetName(App.Current?.RequestedThemeVariant);
         if (string.IsNullOrWhiteSpace(activeTheme))
             return;
         foreach (var button in ThemeFlyoutContent.GetVisualDescendants().OfType<Avalonia.Controls.Button>())
@@ -480,6 +480,8 @@ public partial class MainWindow : Window
             if (toggle is not null)
             {
                 toggle.Tag = viewModel.PodLetter;
+                // The toggle shows whether its cell is shown, however the cell was shown or hidden.
+                toggle.IsChecked = podGrid.IsEnabled;
             }
         }
     }

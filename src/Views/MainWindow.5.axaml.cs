@@ -59,6 +59,7 @@ public partial class MainWindow : Window
     {
         if (vm == null) return;
         vm.ShowFullChangelog = true;
+        ScrollChangeLogToBottom();
     }
 
     private void ScrollChangeLogToBottom()
@@ -196,9 +197,15 @@ public partial class MainWindow : Window
         {
             if (Settings.RememberWindowPosition)
             {
-                Height = Settings.WindowHeight;
-                Width = Settings.WindowWidth;
-                Position = new PixelPoint(Settings.WindowX, Settings.WindowY);
+                // As at startup (App): a profile that has not yet saved a size or position (0)
+                // keeps the window's current one.
+                if (Settings is { WindowWidth: > 0, WindowHeight: > 0 })
+                {
+                    Height = Settings.WindowHeight;
+                    Width = Settings.WindowWidth;
+                }
+                if (Settings is { WindowX: > 0, WindowY: > 0 })
+                    Position = new PixelPoint(Settings.WindowX, Settings.WindowY);
             }
             else
             {
@@ -253,9 +260,9 @@ public partial class MainWindow : Window
             if (podContainer.Content is not Pods podControl) continue;
             if (podControl.DataContext is not PodsViewModel podVm) continue;
             if (podVm.PodLetter != pod) continue;
-            // Only the first pod with a matching letter is checked, and an empty but non-null
-            // history still counts as history.
-            return podVm.ShowerOrderHistory != null;
+            // Only the first pod with a matching letter is checked; an empty history counts as
+            // none, as at start (LoadPodContent).
+            return !string.IsNullOrEmpty(podVm.ShowerOrderHistory);
         }
 
         return false;

@@ -496,6 +496,28 @@ public partial class MainWindow : Window
         }
     }
 
+    private void SettingsPodNotifications_OnClick(object? sender, RoutedEventArgs? e)
+    {
+        foreach (var item in PodContentGrid.Children)
+        {
+            if (item is Grid itemGrid)
+            {
+                if (itemGrid.Children[1] is ContentControl c)
+                {
+                    if (c.Content is Pods pods)
+                    {
+                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        {
+                            // Every pod copies the window-level audio and stats flags.
+                            podsViewModel.AudioNotificationsEnabled = vm?.PodAudioNotificationsEnabled;
+                            podsViewModel.ShowPodStatsWhenFinished = vm?.ShowPodStatsWhenDone;
+                        }
+                    }
+                }
+            }
+        }
+    }
+
     private void InputElement_OnPointerEntered(object? sender, PointerEventArgs? e)
     {
         VisibilityHover(sender, true);

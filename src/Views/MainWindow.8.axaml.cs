@@ -39,9 +39,15 @@ public partial class MainWindow : Window
         {
             this.vm = vm;
             vm.CurrentTheme = ThemeCatalog.GetName(Application.Current!.RequestedThemeVariant);
+            SetAccentMirroring(vm.PreferMirroredAccents ?? false);
+            ThemeMirrorToggled(vm.PreferMirroredThemes);
             vm.WelcomeBoxOpened = vm?.ShowWelcomeBoxOnStartup ?? false;
 
             await vm.LoadReleaseVersionsAsync();
+
+            // Like CheckForAppUpdates, the update check runs only when this is not a development
+            // run, the only case with an update manager.
+            if (!RuntimeEnvironment.IsDevelopmentRun()) await OnOpenedPost(sender, e);
         }
     }
     #endregion
@@ -74,9 +80,8 @@ public partial class MainWindow : Window
 
     #region Pods
     /// <summary>
-    /// Restores each saved pod in index order; PodContentGrid children are expected to line up
-    /// one-to-one with SessionData.Pods, and a pod whose visual tree does not match the expected
-    /// shape is skipped without error.
+    /// Restores each saved pod into the pod of the same name, wherever it now sits in the grid; a pod
+    /// whose visual tree does not match the expected shape is skipped without error.
     /// </summary>
     private async Task OnLoadedPods(object? sender, RoutedEventArgs e)
     {
@@ -90,33 +95,44 @@ public partial class MainWindow : Window
         {
             PodSessionData podData = SessionData.Pods[i];
 
-            if (!podData.IsConfigured) continue;
+            // A pod saved with rooms picked but not saved has no order to restore.
+            if (!podData.IsConfigured || podData.ShowerOrder is null) continue;
             // --- Restore pod UI ---
-            if (PodContentGrid.Children[i] is not Grid podGrid) continue;
-            if (podGrid.Children[1] is not ContentControl contentControl) continue;
-            if (contentControl.Content is not Pods pod) continue;
+            // Pods can be dragged between cells, so the saved pod is found by its name.
+            if (DropZones.OfType<ContentControl>().Select(c => c.Content).OfType<Pods>()
+                    .FirstOrDefault(p => p.vm?.PodName == podData.PodName) is not { } pod) continue;
             if (pod.DataContext is not PodsViewModel podVm) continue;
+
+            // Names and times come first, as SetPodAsConfigured reads them.
+            podVm.RoomName1 = podData.RoomNames[0];
+            podVm.RoomName2 = podData.RoomNames[1];
+            podVm.RoomName3 = podData.RoomNames[2];
+            podVm.RoomName4 = podData.RoomNames[3];
+            podVm.RoomName5 = podData.RoomNames[4];
+
+            podVm.ShowerTime1 = podData.ShowerDurations[0];
+            podVm.ShowerTime2 = podData.ShowerDurations[1];
+            podVm.ShowerTime3 = podData.ShowerDurations[2];
+            podVm.ShowerTime4 = podData.ShowerDurations[3];
+            podVm.ShowerTime5 = podData.ShowerDurations[4];
+            podVm.IsPresetConfiguration = true;
 
             // --- Pod Display Config ---
             for (int j = 0; j < podData.ShowerOrder.Count; j++)
             {
-                // ShowerOrder holds room indices in queue order; j becomes the button Tag, so the
-                // tag records the room's queue position, not its grid index.
+                // ShowerOrder holds room indices in queue order; picking them in that order gives
+                // each room its queue position as Tag and counts the pod as configured.
                 int roomIdx = podData.ShowerOrder[j];
                 if (pod.RoomGridContainer.Children[roomIdx] is not Grid roomGrid) continue;
                 if (roomGrid.Children[0] is not ToggleButton roomButton) continue;
 
                 roomButton.IsChecked = true;
-                roomButton.Tag = j;
-
-                if (j == 0)
-                {
-                    roomButton.Classes.Add("IsFirst");
-                }
+                pod.RoomToggleBtn(roomButton, null);
             }
 
             // --- Restore Pod VM Timings ---
             await pod.SetPodAsConfigured();
+            pod.ApplyPodDoneStateForSavedState();
 
             // Advances one room per step to reach the saved position, letting NextRoom apply its
             // own per-step changes; a null ActiveRoomPos runs zero steps.
@@ -140,25 +156,18 @@ public partial class MainWindow : Window
             podVm.Room4EndTime = podData.EndTimes[3];
             podVm.Room5EndTime = podData.EndTimes[4];
 
-            // Remaining and total times are seeded from the end times here; the running room's
-            // live values are set separately below.
-            podVm.Room1RemainingTime = podData.EndTimes[0];
-            podVm.Room2RemainingTime = podData.EndTimes[1];
-            podVm.Room3RemainingTime = podData.EndTimes[2];
-            podVm.Room4RemainingTime = podData.EndTimes[3];
-            podVm.Room5RemainingTime = podData.EndTimes[4];
+            // The running room's live values are set separately below.
+            podVm.Room1RemainingTime = podData.RemainingTimes[0];
+            podVm.Room2RemainingTime = podData.RemainingTimes[1];
+            podVm.Room3RemainingTime = podData.RemainingTimes[2];
+            podVm.Room4RemainingTime = podData.RemainingTimes[3];
+            podVm.Room5RemainingTime = podData.RemainingTimes[4];
 
-            podVm.Room1TotalTime = podData.EndTimes[0];
-            podVm.Room2TotalTime = podData.EndTimes[1];
-            podVm.Room3TotalTime = podData.EndTimes[2];
-            podVm.Room4TotalTime = podData.EndTimes[3];
-            podVm.Room5TotalTime = podData.EndTimes[4];
-
-            podVm.RoomName1 = podData.RoomNames[0];
-            podVm.RoomName2 = podData.RoomNames[1];
-            podVm.RoomName3 = podData.RoomNames[2];
-            podVm.RoomName4 = podData.RoomNames[3];
-            podVm.RoomName5 = podData.RoomNames[4];
+            podVm.Room1TotalTime = podData.TotalTimes[0];
+            podVm.Room2TotalTime = podData.TotalTimes[1];
+            podVm.Room3TotalTime = podData.TotalTimes[2];
+            podVm.Room4TotalTime = podData.TotalTimes[3];
+            podVm.Room5TotalTime = podData.TotalTimes[4];
 
             // --- Restore the timers ---
             if (podData.IsTimerRunning)
@@ -169,28 +178,29 @@ public partial class MainWindow : Window
                 podVm.CurrentRoomTotalTime = podData.CurrentRoomTotalTime;
                 podVm.StatusText = podData.StatusText;
                 pod._showerDone = podData.ShowerIsDone;
+                pod.ToggleShowerDoneBtn.IsChecked = podData.ShowerIsDone;
 
                 if (podData.FirstWarningGiven)
                 {
                     pod._firstWarningGiven = true;
                     pod._blinkFirstWarning = podData.BlinkFirstWarning;
-                    pod.FirstWarningBtn.Classes.Add("Active");
+                    pod.FirstWarningBtn.Classes.Add(podData.BlinkFirstWarning ? "Active" : "Done");
                 }
                 if (podData.SecondWarningGiven)
                 {
                     pod._secondWarningGiven = true;
                     pod._blinkSecondWarning = podData.BlinkSecondWarning;
-                    pod.SecondWarningBtn.Classes.Add("Active");
+                    pod.SecondWarningBtn.Classes.Add(podData.BlinkSecondWarning ? "Active" : "Done");
                 }
                 if (podData.ThirdWarningGiven)
                 {
                     pod._thirdWarningGiven = true;
                     pod._blinkThirdWarning = podData.BlinkThirdWarning;
-                    pod.ThirdWarningBtn.Classes.Add("Active");
+                    pod.ThirdWarningBtn.Classes.Add(podData.BlinkThirdWarning ? "Active" : "Done");
                 }
 
                 // Check if time already expired while the app was closed
-                var duration = podData.ShowerDurations[podData.ActiveRoomPos!.Value]!.Value;
+                var duration = podData.ShowerDurations[podData.ActiveRoomIndex!.Value]!.Value;
 
                 // Expiry is measured from the stored start time plus that duration, e.g. started
                 // 10:00 with 8 minutes means anything after 10:08 counts as out of time.
@@ -233,6 +243,8 @@ public partial class MainWindow : Window
         UpdateStatusText("Session data restored");
         PodContentGrid.IsHitTestVisible = true;
         vm?.IsAnyPodConfigured = true;
+        // The restored pods are already configured, as after Start.
+        vm?.IsStartBtnEnabled = false;
     }
 
     private void OnPodLoadedToastHandler(string Message)

@@ -31,6 +31,16 @@ public partial class MainWindow : Window
             vm.VisiblePodCount = activePods.Count + "";
         int count = activePods.Count;
 
+        // Every cell's place is cleared first: the Grid keeps the cells' old places until one
+        // changes, and a hidden cell left in a column or row that the new definitions lack makes
+        // its arrange pass throw.
+        foreach (var cell in PodContentGrid.Children)
+        {
+            cell.ClearValue(Grid.ColumnProperty);
+            cell.ClearValue(Grid.RowProperty);
+            cell.ClearValue(Grid.RowSpanProperty);
+        }
+
         PodContentGrid.ColumnDefinitions.Clear();
         PodContentGrid.RowDefinitions.Clear();
 
@@ -106,6 +116,7 @@ public partial class MainWindow : Window
 
         await RefreshPodLayoutAsync();
         DragAndDrop.ResetDragState();
+        UpdatePodVisibilityControls();
     }
 
     public async Task FocusPodAsync(char podLetter)
@@ -143,6 +154,16 @@ public partial class MainWindow : Window
         await ReloadPodGrid();
     }
 
+    private void DowngradeBtn_OnClick(object? sender, RoutedEventArgs e)
+    {
+        CheckForUpdatesAsync(sender);
+    }
+
+    private void ReinstallBtn_OnClick(object? sender, RoutedEventArgs e)
+    {
+        ReinstallLatestVersion();
+    }
+
     private async void CheckForUpdatesAsync(object? sender)
     {
         try
@@ -152,7 +173,7 @@ public partial class MainWindow : Window
             CloseSettings();
             if (sender is Button button && VersionSelect is { SelectedValue: not null } versionSelect)
             {
-                var source = new SimpleWebSource("http://updates.example/releases/ShowerManager3/");
+                var source = new SimpleWebSource(MainWindowViewModel.UpdateUrl);
                 var um = new UpdateManager(source);
                 var releases = await source.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, um.AppId, "win");
                 var x = releases.Assets.Where(x => x.Type == VelopackAssetType.Full)
@@ -175,6 +196,10 @@ public partial class MainWindow : Window
         }
         catch(Exception e)
         {
+            // Closing is blocked only while the download runs, so a failed one unblocks it again.
+            if (vm is not null)
+                vm.CanCloseApp = true;
+
             Console.WriteLine(e);
         }
     }
@@ -191,7 +216,7 @@ public partial class MainWindow : Window
 
             ShowWarningToast("Downloading installer. Please wait...");
             var installerPath = Path.Combine(Path.GetTempPath(), "ShowerManager3-win-Setup.exe");
-            await DownloadFileAsync("http://updates.example/releases/ShowerManager3/ShowerManager3-win-Setup.exe", installerPath);
+            await DownloadFileAsync(MainWindowViewModel.UpdateUrl + "ShowerManager3-win-Setup.exe", installerPath);
 
             if (vm is not null)
                 vm.CanCloseApp = true;

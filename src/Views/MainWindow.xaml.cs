@@ -11,12 +11,6 @@ namespace ShowerManager3.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        
-    }
-
     private IDataTemplate CreateThemeItemTemplate()
     {
         // Both template arguments are ignored; each item gets a fresh tile whose bindings resolve
@@ -40,16 +34,18 @@ public partial class MainWindow : Window
             Width = 120
         };
 
-        // Wrapping the button in a ThemeVariantScope bound to the item's ThemeVariant makes the
+        // Wrapping the button in a ThemeVariantScope bound to the item's Variant makes the
         // tile render under its own theme, so its colours, including the accent dot classes,
         // preview that theme rather than the active one.
         var themeScope = new ThemeVariantScope();
         Grid.SetRow(themeScope, 0);
-        themeScope.Bind(ThemeVariantScope.RequestedThemeVariantProperty, new Binding("ThemeVariant"));
+        themeScope.Bind(ThemeVariantScope.RequestedThemeVariantProperty, new Binding("Variant"));
         root.Children.Add(themeScope);
 
         var button = new Button();
         button.Classes.Add("ThemeSelect");
+        // A tile built after the gradient was mirrored starts mirrored (UpdateThemePreviews).
+        button.Classes.Set("Mirrored", vm?.PreferMirroredThemes == true);
         // Registering with Direct and Bubble lets ChangeTheme_OnClick still receive the click when
         // Button marks the event handled.
         button.AddHandler(Button.ClickEvent, ChangeTheme_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -78,7 +74,7 @@ public partial class MainWindow : Window
             Width = 40
         };
         Grid.SetRow(icon, 1);
-        icon.Bind(Image.SourceProperty, new Binding("Icon"));
+        icon.Bind(Image.SourceProperty, new Binding("AppLogo"));
         content.Children.Add(icon);
 
         var accents = new Grid

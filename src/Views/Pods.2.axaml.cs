@@ -278,6 +278,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         
         ShowerTimer.Tick += ShowerTimerTick!;
         ShowerTimer.Start();
+        SetShowerTimerRunning(true);
 
         ShowerTimerStartTime = startTime;
         FirstWarningBtn.IsEnabled = true;
@@ -471,14 +472,17 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             _ => throw new ArgumentOutOfRangeException(nameof(warningStage), warningStage, null)
         };
 
+        // Pods with audio notifications turned off in the user's settings stay silent.
+        if (vm?.AudioNotificationsEnabled == false) return;
+
         if (gender is "Alpha" or "Bravo" or "Charlie" or "Delta")
         {
-            HostWindow?.PlayMp3($@"tts\female\type1\{gender}\{audioFile}.mp3");
+            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", gender, $"{audioFile}.mp3"));
             return;
         }
         if (gender == "Other")
         {
-            HostWindow?.PlayMp3($@"tts\female\type1\{gender}\{roomName!.ToUpper()}\{audioFile}.mp3");
+            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", gender, roomName!.ToUpper(), $"{audioFile}.mp3"));
         }
     }
     

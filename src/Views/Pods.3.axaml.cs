@@ -32,8 +32,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         ToggleShowerDoneBtn.IsChecked = _showerDone;
         
         // Stop current shower timer and Warning timers.
-        ShowerTimer?.Stop();
-        ShowerTimer = null;
+        StopShowerTimer();
         
         // Update end time for current index value, as we may have been using the previous button.
         // Add 1 to index as we are using the sections display positions for item index in Grid.
@@ -253,6 +252,11 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         // The warning buttons are capped at two thirds of the progress circle's width. A 300 wide
         // circle gives a 200 maximum.
         WarningBtnCont.MaxWidth = ProgressCircleCont.Bounds.Width / 1.5;
+
+        // The stats pane and the rooms shown in shower order follow the pod's new size.
+        InfoSplitView.OpenPaneLength = InfoSplitViewBg.Bounds.Height;
+        if (ShowRoomsInOrderOfShower is true)
+            RearrangeRooms();
     }
 
 
@@ -351,6 +355,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                 break;
         }
 
+        _currentRoomPos = previousRoom;
+
         if (RoomGridContainer.Children[_showerOrder[previousRoom]] is not Grid grid)
             return;
         
@@ -426,28 +432,18 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             // adding to the current one.
             await ResetPod();
         
-            // The history is a comma separated list of room indices. An empty or non-numeric entry
-            // makes int.Parse throw, and a null history fails at the null-forgiving Skip. Both end
-            // in the catch.
+            // The history is a comma separated list of room indices, replayed in the order they
+            // were picked. An empty or non-numeric entry makes int.Parse throw, and a null history
+            // fails at Split. Both end in the catch.
             var showerOrderHistory = vm?.ShowerOrderHistory
                 .Split(',')
                 .Select(int.Parse)
                 .ToArray();
             
-            var showerOrderHistoryList = new List<int>();
-            
-            // Rotate the saved order left by one before replaying it. For a history of "3,0,2,1"
-            // the toggles are pressed in the order 0,2,1,3. The first saved entry is replayed
-            // last.
-            showerOrderHistoryList.AddRange(showerOrderHistory!.Skip(1));
-            showerOrderHistoryList.AddRange(showerOrderHistory.Take(1));
-
-            showerOrderHistory = showerOrderHistoryList.ToArray();
-            
             // Replay stops at the first entry whose child is not a Grid holding a ToggleButton at
             // index 0. Rooms already toggled keep their state. An entry outside the child range
             // throws and is reported by the toast in the catch below.
-            foreach (var item in showerOrderHistory)
+            foreach (var item in showerOrderHistory!)
             {
                 if (RoomGridContainer.Children[item] is not Grid currentGrid) return;
                 if (currentGrid.Children[0] is not ToggleButton toggleButton) return;
@@ -459,8 +455,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         }
         catch (Exception e)
         {
-            if (Parent is MainWindow mainWindow)
-                mainWindow.ShowWarningToast(e.Message);
+            _mainWindow?.ShowWarningToast(e.Message);
         }
     }
     
@@ -485,6 +480,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     
             // Ensure the layout updates to removed opacity being null.
             await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Render);
+
+            // Layout bounds leave out render transforms, so these are the rooms' own slots even
+            // after an earlier rearrange.
+            _originalRoomBounds = RoomGridContainer.Children.Select(c => c.Bounds).ToArray();
 
             // Animation Logic
             var animationTasks = new List<Task>();
@@ -647,7 +646,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             // Only the first character of the parameter is used as the pod letter. An empty
             // parameter throws and is logged.
             var podLetter = btn.CommandParameter!.ToString()![0];
-            await _mainWindow?.HideOtherPods(podLetter);
+            await _mainWindow?.FocusPodAsync(podLetter);
         }
         catch (Exception exception)
         {
@@ -674,11 +673,12 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
     public void ClearPodHistory()
     {
-        ShowerOrderHistoryBtn.Content = string.Empty;        
         ShowerOrderHistoryBtn.IsVisible = false;
 
         if (vm is not null)
             vm.ShowerOrderHistory = null;
+        // The settings are written again, so the cleared history stays gone in the next run.
+        _mainWindow?.SaveShowerOrders();
 
         _mainWindow?.ShowWarningToast($"{vm?.PodName} Pod Shower History Cleared");
     }

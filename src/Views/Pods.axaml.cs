@@ -78,14 +78,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         if (Design.IsDesignMode)
             Background = Brushes.Black;
 
-        Loaded += (_, _) =>
-        {
-            // Preset configurations never show the shower order history grid.
-            if (vm is { IsPresetConfiguration: true } && ShowerOrderHistoryGrid != null)
-                ShowerOrderHistoryGrid.IsVisible = false;
-
-            ApplyPodDoneStateForSavedState();
-        };
+        // The pane length is read from the laid-out background, so this waits for Loaded.
+        Loaded += (_, _) => ApplyViewModelDrivenLayout();
     }
 
     public MainWindow HostWindow { get; init; }
@@ -121,12 +115,14 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
     /// <summary>
     ///     An untouched pod counts as done; one set up from a saved configuration is not done until it
-    ///     is stopped on its last room.
+    ///     is stopped on its last room. Called by the session restore once the pod is set up.
     /// </summary>
-    private void ApplyPodDoneStateForSavedState()
+    internal void ApplyPodDoneStateForSavedState()
     {
-        if (vm is { IsPresetConfiguration: true })
-            _isPodDone = false;
+        if (vm is not { IsPresetConfiguration: true }) return;
+        _isPodDone = false;
+        // A restored pod hides its shower order history until it is reset.
+        ShowerOrderHistoryBtn.IsVisible = false;
     }
 
     private void ApplyViewModelDrivenLayout()
@@ -278,7 +274,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         }
 
         PodSettingsBtn?.Flyout?.Hide();
-        StopShowerTimer();
+        StopTimer();
 
         _showerOrder = null;
         IsPodConfigured = false;
@@ -286,7 +282,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         StartTimerBtn.IsVisible = true;
         NextRoomBtn.IsEnabled = false;
         PreviousRoomBtn.IsEnabled = false;
-        _isAtLeastOneRoomSelected = false;
+        StartTimerBtn.IsEnabled = false;
+        StopTimerBtn.IsEnabled = false;
         IsPodSaved = false;
 
         // Check visibility before resetting flags
@@ -341,6 +338,11 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
         // This dereferences vm without a null check, unlike the guarded assignment above.
         vm!.IsPodConfigured = false;
+        vm.ChartTime1 = new int[1];
+        vm.ChartTime2 = new int[1];
+        vm.ChartTime3 = new int[1];
+        vm.ChartTime4 = new int[1];
+        vm.ChartTime5 = new int[1];
 
         IsAtLeastOneRoomSelected = false;
         _isPodDone = false;
