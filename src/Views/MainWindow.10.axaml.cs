@@ -14,12 +14,9 @@ public partial class MainWindow : Window
     {
         CheckForPodHistory();
 
+        // Each pod reset below counts itself off, so a pod left running stays counted.
         if (vm != null)
-        {
             vm.IsStartBtnEnabled = false;
-            vm.IsAnyPodConfigured = false;
-            vm.PodsConfiguredCount = 0;
-        }
 
         foreach (var child in PodContentGrid.Children)
         {

@@ -8,8 +8,8 @@ using ShowerManager3.Views;
 namespace ShowerManager3.Tests;
 
 /// <summary>
-/// Reaches the window that App opens as Program starts it (see TestAppBuilder), and pumps the
-/// dispatcher.
+/// Starts the window the way Program does (App.OnFrameworkInitializationCompleted under a desktop
+/// lifetime, see TestAppBuilder), and pumps the dispatcher.
 /// </summary>
 public static class AppHarness
 {
@@ -27,14 +27,13 @@ public static class AppHarness
     }
 
     /// <summary>
-    /// The window that App opened when the test's application started, once its pods are built.
+    /// Starts App again as Program does, on a new empty settings folder, closing the window of
+    /// the test before; returns the new window once its pods are built.
     /// </summary>
     public static MainWindow StartMainWindow()
     {
-        var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
-        var window = WaitFor(() => lifetime.MainWindow as MainWindow);
-        WaitFor(() => window.Pod5Content.Content as Pods);
-        return window;
+        UseNewConfigFolder();
+        return Start();
     }
 
     /// <summary>
@@ -43,12 +42,20 @@ public static class AppHarness
     /// </summary>
     public static MainWindow Restart(Action<string>? prepare = null)
     {
-        var old = StartMainWindow();
-        ((ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow = null;
         prepare?.Invoke(ConfigFolder);
+        return Start();
+    }
+
+    private static MainWindow Start()
+    {
+        var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        // The window of the run before is closed first, as a user closes it, so its timers and
+        // sounds end.
+        var old = lifetime.MainWindow;
+        old?.Close();
+        lifetime.MainWindow = null;
         ((App)Application.Current).OnFrameworkInitializationCompleted();
-        var window = WaitFor(() => ((ClassicDesktopStyleApplicationLifetime)Application.Current.ApplicationLifetime!)
-            .MainWindow is MainWindow w && w != old ? w : null);
+        var window = WaitFor(() => lifetime.MainWindow is MainWindow w && w != old ? w : null);
         WaitFor(() => window.Pod5Content.Content as Pods);
         return window;
     }

@@ -155,6 +155,7 @@ public class PodLayoutTests
         AppHarness.WaitUntil(() => !pods[0].IsPodConfigured);
         Assert.True(pods[1].IsPodConfigured);
         Assert.NotNull(pods[1].ShowerTimer);
+        Assert.Equal(1, ((MainWindowViewModel)window.DataContext!).PodsConfiguredCount);
     }
 
     [AvaloniaFact]

@@ -6,6 +6,8 @@ using Avalonia.Headless;
 using ShowerManager3.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
+// One application for the whole run; each test starts its own window (AppHarness).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace ShowerManager3.Tests;
 
@@ -16,12 +18,8 @@ public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp()
     {
-        // Each test gets a new App, and with it an empty settings folder of its own.
-        var builder = AppBuilder.Configure(() =>
-            {
-                AppHarness.UseNewConfigFolder();
-                return new App(false);
-            })
+        AppHarness.UseNewConfigFolder();
+        var builder = AppBuilder.Configure(() => new App(false))
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
         // App builds its window only under a desktop lifetime, as StartWithClassicDesktopLifetime
