@@ -23,7 +23,7 @@ namespace ShowerManager3.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the five pod views, each with its own view model. Only pod A gets the audio and flash
+    /// Builds the five pod views, each with its own view model. Every pod gets the audio and flash
     /// settings. Pod 'O' has five rooms and, depending on HideOtherPod, starts hidden.
     /// </summary>
     private void LoadPodContent()

@@ -566,8 +566,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Ends the debounced session saving when the window closes: a save still waiting out its
-    /// quiet period is written now instead of being lost with the window.
+    /// Ends the debounced session saving when the window closes: a waiting save is cancelled and
+    /// the session is written now, so it is not lost with the window.
     /// </summary>
     private async Task StopSessionIoWorkerAsync()
     {

@@ -142,8 +142,8 @@ public partial class MainWindow : Window
             }
 
 
-            // Five room slots are assumed: StartTimes, EndTimes and RoomNames must each hold at
-            // least five entries or this throws.
+            // Five room slots are assumed: StartTimes, EndTimes, RemainingTimes and TotalTimes
+            // must each hold at least five entries or this throws.
             podVm.Room1StartTime = podData.StartTimes[0];
             podVm.Room2StartTime = podData.StartTimes[1];
             podVm.Room3StartTime = podData.StartTimes[2];

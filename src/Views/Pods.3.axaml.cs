@@ -677,7 +677,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
         if (vm is not null)
             vm.ShowerOrderHistory = null;
-        // The settings are written again, so the cleared history stays gone in the next run.
+        // The settings are written again, so the cleared history stays gone in the next run; a pod
+        // that is set up keeps its current order as its history.
         _mainWindow?.SaveShowerOrders();
 
         _mainWindow?.ShowWarningToast($"{vm?.PodName} Pod Shower History Cleared");

@@ -115,7 +115,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
     /// <summary>
     ///     An untouched pod counts as done; one set up from a saved configuration is not done until it
-    ///     is stopped on its last room. Called by the session restore once the pod is set up.
+    ///     is marked done again (stopped on its last room with the pod stats shown). Called by the
+    ///     session restore once the pod is set up.
     /// </summary>
     internal void ApplyPodDoneStateForSavedState()
     {
