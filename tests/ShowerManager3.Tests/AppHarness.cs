@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
+using NAudio.CoreAudioApi;
 using ShowerManager3.Views;
 
 namespace ShowerManager3.Tests;
@@ -54,6 +55,13 @@ public static class AppHarness
         var old = lifetime.MainWindow;
         old?.Close();
         lifetime.MainWindow = null;
+        // The sound device's level and mute outlive a window: each start finds it at 50 %, unmuted.
+        using (var enumerator = new MMDeviceEnumerator())
+        using (var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+        {
+            device.AudioEndpointVolume.Mute = false;
+            device.AudioEndpointVolume.MasterVolumeLevelScalar = 0.5f;
+        }
         ((App)Application.Current).OnFrameworkInitializationCompleted();
         var window = WaitFor(() => lifetime.MainWindow is MainWindow w && w != old ? w : null);
         WaitFor(() => window.Pod5Content.Content as Pods);
