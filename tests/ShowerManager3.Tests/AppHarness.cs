@@ -53,7 +53,12 @@ public static class AppHarness
         // The window of the run before is closed first, as a user closes it, so its timers and
         // sounds end.
         var old = lifetime.MainWindow;
-        old?.Close();
+        if (old != null)
+        {
+            old.Close();
+            // What the old window still had under way (a theme switch waits 250 ms) ends first.
+            Pump(400);
+        }
         lifetime.MainWindow = null;
         // The sound device's level and mute outlive a window: each start finds it at 50 %, unmuted.
         using (var enumerator = new MMDeviceEnumerator())

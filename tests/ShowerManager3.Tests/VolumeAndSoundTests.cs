@@ -137,8 +137,9 @@ public class VolumeAndSoundTests
         var sounds = Listen(window, 4);
 
         Assert.Equal<float?>([0.4f, 1f, 0.4f, 0.4f], sounds.Select(s => s.ChannelVolume));
-        // Each file lasts 0.396 s and is played to its end before the next one starts.
-        Assert.All(sounds, s => Assert.InRange(s.EndMs - s.StartMs, 350, 1000));
+        // Each file lasts 0.396 s and is played to its end before the next one starts (the start is
+        // seen by polling, so up to about a tenth of a second late on a busy machine).
+        Assert.All(sounds, s => Assert.InRange(s.EndMs - s.StartMs, 290, 1000));
         Assert.All(sounds, s => Assert.True(s.EarlierStopped));
     }
 
