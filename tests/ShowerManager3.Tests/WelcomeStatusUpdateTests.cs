@@ -138,12 +138,24 @@ public class WelcomeStatusUpdateTests
             Click(MenuButton(window, "GitHub"));
             Click(MenuButton(window, "Report a bug"));
             Click(MenuButton(window, "Comment"));
+            Click(MenuButton(window, "Licence"));
 
-            AppHarness.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length == 3);
+            // The licence first waits up to 3 s for its connection check: the page online, the file beside the program offline.
+            AppHarness.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length == 4);
+            var opened = File.ReadAllLines(log);
             Assert.Equal(
                 ["https://github.com/example-dev/ShowerManager3", "https://github.com/example-dev/ShowerManager3/discussions",
                     "https://github.com/example-dev/ShowerManager3/issues/new"],
-                File.ReadAllLines(log).Order());
+                opened.Where(line => !line.Contains("LICENSE") && !line.Contains("MIT")).Order());
+            var licence = Assert.Single(opened, line => line.Contains("LICENSE") || line.Contains("MIT"));
+            if (licence.StartsWith("https://"))
+                Assert.Equal("https://github.com/example-dev/ShowerManager3?tab=MIT-1-ov-file#MIT-1-ov-file", licence);
+            else
+            {
+                Assert.EndsWith("LICENSE", licence);
+                Assert.True(File.Exists(licence));
+                Assert.Equal("MIT License", File.ReadLines(licence).First());
+            }
         }
         finally
         {
