@@ -73,6 +73,15 @@ public static class AppHarness
         return window;
     }
 
+    /// <summary>Closes the window as a user does and waits until it is closed.</summary>
+    public static void CloseAndWait(Window window)
+    {
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Close();
+        WaitUntil(() => closed);
+    }
+
     public static T WaitFor<T>(Func<T?> probe, int timeoutMs = 10000) where T : class
     {
         var watch = Stopwatch.StartNew();

@@ -59,14 +59,6 @@ public class SettingsAndProfilesTests
         AppHarness.Pump(50);
     }
 
-    private static void CloseAndWait(MainWindow window)
-    {
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.Close();
-        AppHarness.WaitUntil(() => closed);
-    }
-
     private static async Task<JsonSettingsService> LoadStoreAsync()
     {
         var service = new JsonSettingsService();
@@ -97,7 +89,7 @@ public class SettingsAndProfilesTests
         Vm(window).HideOtherPod = 1;
         Assert.True(window.Topmost);
 
-        CloseAndWait(window);
+        AppHarness.CloseAndWait(window);
         var expected = Json(Vm(window).Settings);
         var restarted = AppHarness.Restart();
 
@@ -231,7 +223,7 @@ public class SettingsAndProfilesTests
         InSettingsBox<ToggleSwitch>(window, "Select a profile by weekday").IsChecked = true;
         var today = DateTime.Now.DayOfWeek;
         window.FindControl<ComboBox>(today + "ProfileComboBox")!.SelectedItem = Profile(vm, "Weekend");
-        CloseAndWait(window);
+        AppHarness.CloseAndWait(window);
 
         window = AppHarness.Restart();
         vm = Vm(window);
@@ -244,7 +236,7 @@ public class SettingsAndProfilesTests
         none.Command!.Execute(none.CommandParameter);
         Assert.Null(dayBox.SelectedItem);
         Assert.Null(vm._settings.Shared.Scheduling.GetProfileIdForDay(today));
-        CloseAndWait(window);
+        AppHarness.CloseAndWait(window);
 
         window = AppHarness.Restart();
         Assert.Null(Vm(window)._settings.Shared.Scheduling.GetProfileIdForDay(today));

@@ -56,10 +56,7 @@ public class ThemeTests
 
     private static MainWindow CloseAndRestart(MainWindow window)
     {
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.Close();
-        AppHarness.WaitUntil(() => closed);
+        AppHarness.CloseAndWait(window);
         return AppHarness.Restart();
     }
 

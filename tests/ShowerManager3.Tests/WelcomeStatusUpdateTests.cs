@@ -61,10 +61,7 @@ public class WelcomeStatusUpdateTests
     {
         var window = AppHarness.StartMainWindow();
         window.GetLogicalDescendants().OfType<CheckBox>().First(c => c.Content as string == "Show at start").IsChecked = false;
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.Close();
-        AppHarness.WaitUntil(() => closed);
+        AppHarness.CloseAndWait(window);
 
         var next = AppHarness.Restart();
         AppHarness.Pump(200);
