@@ -144,6 +144,8 @@ public partial class App : Application
                 }
             });
         });
+        // A fault, such as an unreadable background path, is reported.
+        t.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
 
         // Only a classic desktop lifetime receives a main window.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)

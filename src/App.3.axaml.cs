@@ -153,6 +153,8 @@ public partial class App : Application
                 }
             });
         });
+        // A fault, such as an unreadable background path, is reported.
+        t.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
 
         // Only a classic desktop lifetime gets a main window; under any other lifetime the view
         // model is never shown.

@@ -110,9 +110,8 @@ public partial class App : Application
             if (cfgExisted)
             {
                 LogService.Info("Загружен файл настроек: " + AppConfig.GetFilePath());
-                // With "auto", the language is taken from the system culture and the stored value
-                // is replaced by a descriptive text, so the next load no longer matches "auto" and
-                // goes through the else branch with that text.
+                // With "auto", the language is taken from the system culture at every start; the
+                // stored value stays "auto".
                 if (AppConfig.Language == "auto")
                 {
                     // Any two-letter language other than en, uk or be maps to ru_RU, for example
@@ -125,7 +124,7 @@ public partial class App : Application
                         _ => "ru_RU"
                     };
                     LocalizationService.Current.SetLocale(locale);
-                    AppConfig.Language = locale + " захвачен из системы";
+                    LogService.Info(locale + " захвачен из системы");
                 }
                 else
                 {
@@ -226,8 +225,8 @@ public partial class App : Application
                 {
                     try
                     {
-                        var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false });
-                        var resp = await client.GetAsync("https://api.ip.sb/ip").ConfigureAwait(false);
+                        using var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false });
+                        using var resp = await client.GetAsync("https://api.ip.sb/ip").ConfigureAwait(false);
                         if (resp.IsSuccessStatusCode)
                         {
                             var txt = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
@@ -382,7 +381,7 @@ public partial class App : Application
         dark["HighlightBrush"] = new ImmutableSolidColorBrush(0xFF00FF00);
         dark["PanelBackgroundBrush"] = new ImmutableSolidColorBrush(0xFF303030);
         dark["WindowBackgroundBrush"] = new ImmutableSolidColorBrush(0xFF151515);
-        dark["ButtonForegroundBrush"] = new ImmutableSolidColorBrush(0xFF000000);
+        dark["ButtonForegroundBrush"] = new ImmutableSolidColorBrush(0xFFFFFFFF);
         dark["ButtonBackgroundBrush"] = new ImmutableSolidColorBrush(0xFF000000);
         dark["TextForegroundBrush"] = new ImmutableSolidColorBrush(0xFFFFFFFF);
         dark["HeaderForegroundBrush"] = new ImmutableSolidColorBrush(0xFFFFFFFF);
@@ -430,7 +429,11 @@ public partial class App : Application
     private Color ThemeColor(string key, ThemeVariant theme) =>
         TryGetResource(key, theme, out var value) && value is Color color ? color : Colors.Transparent;
 
-    private static Bitmap LoadBitmap(string uri) => new(AssetLoader.Open(new Uri(uri)));
+    private static Bitmap LoadBitmap(string uri)
+    {
+        using var stream = AssetLoader.Open(new Uri(uri));
+        return new(stream);
+    }
 
     // ---------- ЛОГИКА ТРЕЯ ----------
     public static bool SafeHideNotified = false;

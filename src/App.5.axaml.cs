@@ -74,7 +74,8 @@ public partial class App : Application
         // "ThemeGradientStop2" must already be in it when this runs.
         theme["ThemeAccentGradient"] = CreateThemeGradient(theme, "ThemeGradientStop2", "ThemeGradientStop1", "ThemeGradientStop2");
         // Each call opens the asset and creates a separate bitmap for the dictionary.
-        theme["ThemeLogo"] = new Bitmap(AssetLoader.Open(new Uri(LogoUri)));
+        using var logo = AssetLoader.Open(new Uri(LogoUri));
+        theme["ThemeLogo"] = new Bitmap(logo);
 
         for (var i = 0; i < brushColors.Length; i++)
         {

@@ -94,8 +94,9 @@ public partial class App : Avalonia.Application
 
     private static Bitmap LoadLogo()
     {
-        // The asset stream is passed straight to the bitmap; a missing logo asset throws here
-        // rather than yielding an empty image.
-        return new Bitmap(AssetLoader.Open(new Uri(LogoPath)));
+        // The asset stream is decoded into the bitmap and then closed; a missing logo asset throws
+        // here rather than yielding an empty image.
+        using var logo = AssetLoader.Open(new Uri(LogoPath));
+        return new Bitmap(logo);
     }
 }

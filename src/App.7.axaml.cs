@@ -165,7 +165,8 @@ public partial class App : Application
     {
         // Every theme gets its own Bitmap decoded from the same asset; an unresolvable URI throws
         // here during Initialize.
-        theme["ThemeLogo"] = new Bitmap(AssetLoader.Open(new Uri(LogoUri)));
+        using var logo = AssetLoader.Open(new Uri(LogoUri));
+        theme["ThemeLogo"] = new Bitmap(logo);
 
         for (var i = 0; i < brushes.Length; i++)
         {

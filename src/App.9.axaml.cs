@@ -26,7 +26,8 @@ namespace ShowerManager3
         {
             // The logo is decoded once here and shared app-wide through the resource key, so views
             // reuse one bitmap.
-            Resources["Logo"] = new Bitmap(AssetLoader.Open(new Uri("avares://ShowerManager3/Assets/Images/logo.png")));
+            using var logo = AssetLoader.Open(new Uri("avares://ShowerManager3/Assets/Images/logo.png"));
+            Resources["Logo"] = new Bitmap(logo);
 
             Resources["AccentBrush"] = new ImmutableSolidColorBrush(0xFFFF00F9);
             Resources["SuccessBrush"] = new ImmutableSolidColorBrush(0xFF00FF00);

@@ -154,6 +154,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             _updateAvailable = value;
             OnPropertyChanged(nameof(UpdateAvailable));
+            OnPropertyChanged(nameof(SettingsBtnToolTip));
         }
     }
     private bool? _sessionDataAvailable = false;
@@ -749,7 +750,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// another server, such as a stand-in feed on this machine.
     /// </summary>
     public static string UpdateUrl =>
-        Environment.GetEnvironmentVariable("SHOWERMANAGER3_UPDATE_URL") ?? "http://updates.example/releases/ShowerManager3/";
+        Environment.GetEnvironmentVariable("SHOWERMANAGER3_UPDATE_URL") ?? "https://updates.example/releases/ShowerManager3/";
     public async Task LoadReleaseVersionsAsync()
     {
         string manifestUrl = UpdateUrl + "releases.win.json";
@@ -1002,8 +1003,9 @@ public partial class MainWindowViewModel : ViewModelBase
         _systemVolumeListener = new SystemVolumeListener();
         _systemVolumeListener.VolumeChanged += OnSystemVolumeChanged;
         // Unmuting restores the text from the last known SysVolume, since a mute change carries no
-        // level.
-        _systemVolumeListener.MuteChanged += (_, muted) =>
+        // level. Like the level, it is posted to the UI dispatcher, after the level of the same
+        // notification.
+        _systemVolumeListener.MuteChanged += (_, muted) => Dispatcher.UIThread.Post(() =>
         {
             if (muted)
             {
@@ -1012,7 +1014,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
 
             SysVolumeText = $"{SysVolume}%";
-        };
+        });
     }
     public void UpdateSystemVolumeFromWindows(float volume)
     {

@@ -21,7 +21,7 @@ namespace ShowerManager3.Views
             {
                 var grids = PodContentGrid.Children.OfType<Grid>().ToList();
 
-                if(showPod && grids.Count == 1)
+                if(!showPod && grids.Count(g => g.IsEnabled) < 2)
                 {
                     ShowWarningToast("Cannot hide all pods. At least one pod must remain visible.");
                     return;
@@ -136,9 +136,8 @@ namespace ShowerManager3.Views
 
                 if (vm != null)
                 {
-                    // The save is started but not awaited; only the short delay below comes before
-                    // the restart.
-                    _ = vm._settings.SaveAsync();
+                    // The save ends before the restart.
+                    await vm._settings.SaveAsync();
                 }
 
                 if (vm != null)
@@ -154,6 +153,10 @@ namespace ShowerManager3.Views
             }
             catch(Exception ex)
             {
+                // A failed download unblocks closing again.
+                if (vm != null)
+                    vm.CanCloseApp = true;
+
                 Console.WriteLine($"Error updating app: {ex.Message}");
             }
         }

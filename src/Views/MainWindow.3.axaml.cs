@@ -546,11 +546,13 @@ public partial class MainWindow : Window
     
 
     /// <summary>
-    /// The podLetter argument is not used. Every pod other than 'O' is hidden one at a time, so the
-    /// hide limits in TogglePodVisibilityNew apply to each step in turn.
+    /// The chosen pod is shown first, then every other shown pod except 'O' is hidden one at a
+    /// time, so the hide limits in TogglePodVisibilityNew apply to each step in turn and never
+    /// meet fewer than two shown pods.
     /// </summary>
     public async Task HideOtherPods(char podLetter)
     {
+        await TogglePodVisibilityNew(podLetter, true);
         foreach (var item in PodContentGrid.Children)
         {
             if (item is Grid itmGrid)
@@ -561,6 +563,9 @@ public partial class MainWindow : Window
                     {
                         if (podContent.DataContext is PodsViewModel podsViewModel)
                         {
+                            // The chosen pod stays, and a hidden one has nothing to hide
+                            if (podsViewModel.PodLetter == podLetter || !itmGrid.IsEnabled)
+                                continue;
                             // If PodName is not 'Other' then hide it
                             if (podsViewModel.PodLetter != 'O')
                                 await TogglePodVisibilityNew(podsViewModel.PodLetter, false);
@@ -698,9 +703,9 @@ public partial class MainWindow : Window
                                         
                                         PodVisibilityResetBtn_OnClick(null, null);
                                         return;
-                                    // [Un Hide] Nothing more to do
+                                    // [Un Hide] The grid is laid out again below, as for a hide
                                     case false:
-                                        return;
+                                        break;
                                 }
                             }
 

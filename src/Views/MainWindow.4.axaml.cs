@@ -26,8 +26,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Spans and positions are cleared on every pod first so the later reload can lay out the
-    /// remaining pods. A pod is hidden only if it is not configured and its timer exists but is
-    /// disabled. A pod with no timer counts as enabled and is skipped.
+    /// remaining pods. A pod is hidden only if it is not configured and has no running timer.
     /// </summary>
     private async Task HideUnconfiguredPods()
     {
@@ -48,7 +47,7 @@ public partial class MainWindow : Window
             podGrid.ClearValue(Grid.RowSpanProperty);
 
             if (pod.IsPodConfigured
-             || !(pod.ShowerTimer?.IsEnabled ?? true))
+             || (pod.ShowerTimer?.IsEnabled ?? false))
                 continue;
 
             // Apply visibility + input state directly to Grid control
@@ -639,6 +638,9 @@ public partial class MainWindow : Window
 
     private void NumericUpDown_OnValueChanged(object? sender, NumericUpDownValueChangedEventArgs e)
     {
+        // A cleared box leaves the pods' default time as it was.
+        if (e.NewValue is not { } newValue)
+            return;
         var podGrids = PodContentGrid.Children; 
         foreach (var control in podGrids)
         {
@@ -649,8 +651,8 @@ public partial class MainWindow : Window
             if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel viewModel)
                 continue;
 
-            // The value is truncated to an int. Value is assumed to be non-null.
-            viewModel.DefaultShowerTime = (int)e.NewValue.Value;
+            // The value is truncated to an int.
+            viewModel.DefaultShowerTime = (int)newValue;
         }
     }
 

@@ -244,11 +244,12 @@ public partial class MainWindow : Window
 
         Height = 800;
         Width = 1200;
-        // Dividing by 4 rather than 2 puts the window nearer the top-left than the centre. On a
-        // 1920x1080 working area, x is (1920-1200)/4 = 180 and y is (1080-800)/4 = 70.
-        var x = (int)(currentScreen.WorkingArea.Width - Width) / 4;
-        var y = (int)(currentScreen.WorkingArea.Height - Height) / 4;
-        Position = new PixelPoint(x, y);
+        // Dividing by 4 rather than 2 puts the window nearer the top-left of its screen than the
+        // centre. On a 1920x1080 working area at scale 1, x is (1920-1200)/4 = 180 and y is
+        // (1080-800)/4 = 70 from the area's corner.
+        var x = (int)(currentScreen.WorkingArea.Width - Width * currentScreen.Scaling) / 4;
+        var y = (int)(currentScreen.WorkingArea.Height - Height * currentScreen.Scaling) / 4;
+        Position = new PixelPoint(currentScreen.WorkingArea.X + x, currentScreen.WorkingArea.Y + y);
     }
 
     private bool DoesPodHaveHistory(char pod)
@@ -351,10 +352,9 @@ public partial class MainWindow : Window
 
     private void QuickCreateProfileBtn_OnClick(object? sender, RoutedEventArgs e)
     {
-        var profileName = QuickProfileName.Text;
-        // Unlike the Enter key path, this path does not trim, so a name made only of spaces gets
-        // through here.
-        if (profileName == string.Empty) return;
+        // Trimmed as on the Enter key path, so a name made only of spaces is refused.
+        var profileName = QuickProfileName.Text?.Trim();
+        if (string.IsNullOrEmpty(profileName)) return;
         if (vm != null) vm.IsQuickProfileEnabled = false;
         if (vm?.IsQuickProfileCreateMode == true)
             QuickProfileCreate(profileName);

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Clears history only for pods that have no running timer and that do have recorded history.
-    /// Pods mid-shower keep theirs.
+    /// Pods mid-shower keep theirs, and the flag then says so again.
     /// </summary>
     private void StartBtn_ClearHistory_OnCLick(object? sender, RoutedEventArgs? e)
     {
@@ -53,6 +53,8 @@ public partial class MainWindow : Window
                 }
             }
         }
+
+        CheckForPodHistory();
     }
 
     private void SettingsPodFlashIntervalFlyout_Opening(object? sender, EventArgs? e)
@@ -221,9 +223,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        // CommandParameter is parsed with the current culture, so a decimal such as "0.3" depends
-        // on that culture's separator.
-        double flashOpacity = double.Parse(menuItem.CommandParameter.ToString()!);
+        // CommandParameter is written with a point, such as "0.3", in every culture.
+        double flashOpacity = double.Parse(menuItem.CommandParameter.ToString()!, System.Globalization.CultureInfo.InvariantCulture);
 
         if (vm != null)
         {

@@ -219,9 +219,9 @@ public partial class MainWindow : Window
                     podVm.CurrentRoomStartTime = podData.CurrentRoomStartTime;
                     podVm.CurrentRoomEndTime = DateTime.Now.ToString(@"h\:mm");
                     podVm.CurrentRoomRemainingTime = "00:00";
-                    // Elapsed time is formatted as minutes and seconds only, so a session closed
-                    // for an hour or more wraps, e.g. 1h 05m 30s shows as 05:30.
-                    podVm.CurrentRoomTotalTime = (DateTime.Now - podData.TimerStartedAt).ToString(@"mm\:ss");
+                    // Elapsed time is shown in whole minutes and seconds, e.g. 1h 05m 30s as 65:30.
+                    var elapsed = DateTime.Now - podData.TimerStartedAt;
+                    podVm.CurrentRoomTotalTime = $"{(int)elapsed.TotalMinutes:00}:{elapsed.Seconds:00}";
                     podVm.StatusText = "OOT";
                     pod.ProgressCircleForeground.SweepAngle = 360;
 

@@ -196,11 +196,15 @@ public partial class MainWindow : Window
         }
         catch(Exception e)
         {
-            // Closing is blocked only while the download runs, so a failed one unblocks it again.
+            // Closing is blocked only while the download runs, so a failed one unblocks it again,
+            // and the button is offered again.
             if (vm is not null)
                 vm.CanCloseApp = true;
+            if (sender is Button failed)
+                failed.IsEnabled = true;
 
             Console.WriteLine(e);
+            ShowWarningToast("Unable to download version. " + e.Message);
         }
     }
 

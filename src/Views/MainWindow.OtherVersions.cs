@@ -483,8 +483,8 @@ public partial class MainWindow
             id = devices[device].Id;
         }
 
-        // Sound files are resolved relative to the working directory under Assets.
-        await PlayMp3ExclusiveAsync(id, $"Assets/{audioclip}", volume);
+        // Sound files are resolved under Assets beside the program, whatever the working directory.
+        await PlayMp3ExclusiveAsync(id, Path.Combine(AppContext.BaseDirectory, "Assets", audioclip), volume);
     }
 
     // MainWindow.8.axaml.cs

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             {
                 // An unresolved close mode falls back to the "proceed_im" prompt text; the title
                 // ends in "H" only when that text equals "heavy_enough".
-                if (!window.TryFindResource(vm.DesiredCloseMode?.ToString(), out var opt) || opt == null)
+                if (!window.TryFindResource(vm.DesiredCloseMode?.ToString() ?? string.Empty, out var opt) || opt == null)
                     opt = LocalizationSyrivex.PromptDesiredCloseMode["proceed_im"];
 
                 recordDate.Content = DateTime.Today.ToString(AppConstants.DateTimeFormat);

@@ -136,10 +136,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
             PodSaveBtn.IsEnabled = false;
             
-            // When rooms are not shown in shower order, this returns before SaveSessionData, so
-            // session data is saved only on the rearranging path.
-            if (ShowRoomsInOrderOfShower == false) return Task.CompletedTask;
-            RearrangeRooms();
+            // Rooms are rearranged only when shown in shower order; the session is saved either way.
+            if (ShowRoomsInOrderOfShower != false) RearrangeRooms();
             _mainWindow?.SaveSessionData();
 
             return Task.CompletedTask;

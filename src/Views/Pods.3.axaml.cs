@@ -341,13 +341,11 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     private void PreviousRoomBtn_OnClick(object? sender, RoutedEventArgs e)
     {
         var previousRoom = GetPrevious(_currentRoom);
-        _currentRoom = previousRoom;
         // If we have moved back one then hasShowered[i] is this item.
         // If we have moved back 2 then hasShowered[i - 1] has to become false as we have passed over it.
         switch (previousRoom)
         {
-            // A negative result means there is no earlier room, so nothing changes. _currentRoom
-            // has already been overwritten with that value, though.
+            // A negative result means there is no earlier room, so nothing changes.
             case < 0: return;
             // Position 0 is the first room in the order, so the Previous button is turned off.
             case 0:
@@ -355,6 +353,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                 break;
         }
 
+        _currentRoom = previousRoom;
         _currentRoomPos = previousRoom;
 
         if (RoomGridContainer.Children[_showerOrder[previousRoom]] is not Grid grid)

@@ -223,6 +223,9 @@ public class PodTimingTests
         AppHarness.WaitUntil(() => Place(alpha, 3) == Slot(alpha, 0) && Place(alpha, 0) == Slot(alpha, 1)
                                    && Place(alpha, 2) == Slot(alpha, 2));
         Assert.Equal(alpha.InfoSplitViewBg.Bounds.Height, alpha.InfoSplitView.OpenPaneLength);
+        // Showing it again lays the pods out as before.
+        window.TogglePodVisibility('B');
+        AppHarness.WaitUntil(() => alpha.Bounds.Size == size);
 
         Vm(window).SettingsBoxOpened = true;
         Toggle(Setting(window, "Show rooms in order of shower"));

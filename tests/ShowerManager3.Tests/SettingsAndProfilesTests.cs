@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -82,7 +83,24 @@ public class SettingsAndProfilesTests
                      "Pod flash", "Pod audio notifications", "Show pod stats when done", "Play startup sound",
                      "Show volume threshold warning", "Remember volume", "Show welcome box" })
             Toggle(window, toggle);
-        window.SettingsBox.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = 20;
+        var showerTime = window.SettingsBox.GetLogicalDescendants().OfType<NumericUpDown>().First();
+        showerTime.Value = 20;
+        // A cleared box leaves the pods' time as it was.
+        showerTime.Value = null;
+        Assert.All(AppHarness.PodsOf(window), p => Assert.Equal(20, p.vm.ShowerTime1));
+        // The opacity items read "0.3" as 30 % under a decimal-comma culture too.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Click(window.SettingsBox.GetLogicalDescendants().OfType<Button>().Select(b => b.Flyout).OfType<MenuFlyout>()
+                .SelectMany(f => f.Items.OfType<MenuItem>()).First(i => i.Header as string == "30%"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.All(AppHarness.PodsOf(window), p => Assert.Equal(0.3, p.vm.FlashOpacity));
         Vm(window).PodFlashInterval = TimeSpan.FromMilliseconds(750);
         Vm(window).PodFlashCount = 5;
         Vm(window).PodFlashOpacity = 0.8;

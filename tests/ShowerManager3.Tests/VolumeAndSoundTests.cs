@@ -71,10 +71,17 @@ public class VolumeAndSoundTests
         Assert.Equal(20, window.SysVolumeSlider.Value);
         Assert.Equal("20%", vm.SysVolumeText);
 
+        // The device reports on its own thread; the text changes on the UI thread.
+        var onUiThread = new List<bool>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.SysVolumeText)) onUiThread.Add(Dispatcher.UIThread.CheckAccess());
+        };
         SetDevice(device => device.Mute = true);
         Assert.Equal("Muted", vm.SysVolumeText);
         SetDevice(device => device.Mute = false);
         Assert.Equal("20%", vm.SysVolumeText);
+        Assert.DoesNotContain(false, onUiThread);
     }
 
     [AvaloniaFact]

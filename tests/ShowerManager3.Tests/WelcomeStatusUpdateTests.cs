@@ -161,7 +161,7 @@ public class WelcomeStatusUpdateTests
     }
 
     [AvaloniaFact]
-    public void Opened_FillsDowngradeList_AndDowngradeReachesTheFeedThenUnblocksClosing()
+    public void Opened_FillsDowngradeList_AndDowngradeReachesTheFeed_AFailedDownloadUnblocksClosing()
     {
         using var feed = new LoopbackFeed("""
             { "Assets": [
@@ -180,11 +180,27 @@ public class WelcomeStatusUpdateTests
         Assert.True(window.DowngradeBtn.IsEnabled);
         // Program starts Velopack before the app; the update manager needs it.
         VelopackApp.Build().Run();
+        vm.WelcomeBoxOpened = false;
+        var shown = new List<string>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.WarningToastMessage)) shown.Add(vm.WarningToastMessage);
+        };
         Click(window.DowngradeBtn);
 
-        // Velopack refuses to download into an app it did not install; closing is unblocked again.
-        AppHarness.WaitUntil(() => !window.DowngradeBtn.IsEnabled && vm.CanCloseApp);
+        // Velopack refuses to download into an app it did not install: closing is unblocked, the
+        // button is offered again and the user is told.
+        AppHarness.WaitUntil(() => shown.Any(m => m.StartsWith("Unable to download version.")), 20000);
+        Assert.True(window.DowngradeBtn.IsEnabled && vm.CanCloseApp);
         lock (feed.Requests) Assert.Equal(2, feed.Requests.Count(r => r.StartsWith("/releases.win.json")));
+
+        // An update that cannot be downloaded unblocks closing too.
+        Click(window.UpdateBtn);
+        var dialog = AppHarness.WaitFor(() => window.OwnedWindows.OfType<ConfirmDialog>().FirstOrDefault());
+        Click(dialog.YesButton);
+        AppHarness.WaitUntil(() => !window.OwnedWindows.Contains(dialog));
+        AppHarness.Pump(50);
+        Assert.True(vm.CanCloseApp);
     }
 
     [AvaloniaFact]
