@@ -1,37 +1,40 @@
-using Avalonia;
 using System;
-using ShowerManager3.Service;
-using Avalonia.Threading;
+using Avalonia;
+using Velopack;
 
-namespace ShowerManager3
+namespace ShowerManager3;
+
+internal static class Program
 {
-    /// <summary>
-    /// Entry point for the desktop process.
-    /// </summary>
-    class Program
+    // Initialization code. Don't use any Avalonia, third-party APIs or any
+    // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
+    // yet and stuff might break.
+    [STAThread]
+    public static void Main(string[] args)
     {
-        // Initialization code. Don't use any Avalonia, third-party APIs or any
-        // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
-        // yet and stuff might break.
-        [STAThread]
-        public static void Main(string[] args)
-        {
-            /* App entrance!!! */
+        // Both callbacks run inside Run, before Avalonia starts, so the flag is settled before it
+        // reaches App.
+        bool isFirstRun = false;
+        VelopackApp.Build()
+            .OnFirstRun((version) =>
+            {
+                isFirstRun = true;
+            })
+            .OnRestarted((version) =>
+            {
+                // A restart after an update is treated the same as a first run.
+                isFirstRun = true;
+            })
+            .Run();
 
-            AppMain.Main();
-
-            // Runs after AppMain.Main and blocks until the desktop lifetime shuts down, so any
-            // code after it runs only on exit.
-            BuildAvaloniaApp()
-                .StartWithClassicDesktopLifetime(args);
-        }
-
-        // Avalonia configuration, don't remove; also used by visual designer.
-        public static AppBuilder BuildAvaloniaApp()
-            => AppBuilder.Configure<App>()
-                .UsePlatformDetect()
-                .WithInterFont()
-                .LogToTrace()
-                .AfterSetup((builder) =>  { });
+        BuildAvaloniaApp(isFirstRun)
+            .StartWithClassicDesktopLifetime(args);
     }
+
+    // Avalonia configuration, don't remove.
+    private static AppBuilder BuildAvaloniaApp(bool isFirstRun)
+        => AppBuilder.Configure(() => new App(isFirstRun))
+            .UsePlatformDetect()
+            .WithInterFont() //uses Inter Variable font
+            .LogToTrace();
 }
