@@ -96,16 +96,16 @@ public partial class App : Application
     /// </summary>
     public void OnFrameworkInitializationCompleted(ShowerManager3VM vm)
     {
-        var t = Task.Run(() =>
+        var backgroundTask = Task.Run(() =>
         {
             // Decoded on the worker thread. An unreadable stored path faults the task here, and
             // none of the UI steps after it run.
             var img = new Bitmap($@"{DataStoreService.DataStore.BackgroundPath}");
 
-            var ImageDatas = DataStoreMethod.GetImageList();
+            var images = DataStoreMethod.GetImageList();
 
             // A non-empty image list is updated; an empty one is registered from scratch.
-            if (ImageDatas.Count() != 0)
+            if (images.Count() != 0)
                 DataStoreMethod.UpdateImagePalx();
             else
                 DataStoreMethod.RegisterImagePalx();
@@ -127,7 +127,7 @@ public partial class App : Application
 
             // Computed off the UI thread. The two dispatches run in queue order, so the theme
             // follows the image setup.
-            var PaletteBrush = BindingUIService.GetPaletteBrushListByPath(DataStoreService.DataStore.BackgroundPath);
+            var paletteBrushes = BindingUIService.GetPaletteBrushListByPath(DataStoreService.DataStore.BackgroundPath);
 
             // When IsAPI is true, the computed palette is ignored and the parameterless theme
             // setter is used.
@@ -136,7 +136,7 @@ public partial class App : Application
                 // Light/Dark mode
                 if (!DataStoreService.DataStore.IsAPI)
                 {
-                    BindingUIService.BindingToMethodBySetTheme(PaletteBrush);
+                    BindingUIService.BindingToMethodBySetTheme(paletteBrushes);
                 }
                 else
                 {
@@ -145,7 +145,7 @@ public partial class App : Application
             });
         });
         // A fault, such as an unreadable background path, is reported.
-        t.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
+        backgroundTask.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
 
         // Only a classic desktop lifetime receives a main window.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -252,16 +252,16 @@ public partial class App : Application
     /// </summary>
     private LinearGradientBrush CreateGradientBrush(ThemeVariant theme, string firstStop, string secondStop, string thirdStop)
     {
-        var linerGradientBrush = new LinearGradientBrush()
+        var gradientBrush = new LinearGradientBrush()
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
             SpreadMethod = GradientSpreadMethod.Reflect,
             EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative)
         };
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, firstStop), Offset = 0 });
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, secondStop), Offset = 0.5 });
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, thirdStop), Offset = 1 });
-        return linerGradientBrush;
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, firstStop), Offset = 0 });
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, secondStop), Offset = 0.5 });
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, thirdStop), Offset = 1 });
+        return gradientBrush;
     }
 
     private Color GetStopColor(ThemeVariant theme, string key)
@@ -284,13 +284,13 @@ public partial class App : Application
 
                 var updateInfo = await updateManager.CheckForUpdatesAsync();
 
-                bool result = true;
+                bool hasUpdate = true;
 
                 // Null means there is no newer release, so no message is sent.
                 if (updateInfo == null)
-                    result = false;
+                    hasUpdate = false;
 
-                if (result)
+                if (hasUpdate)
                     BindingUIService.SendMessage(message: "New version have been released! You can download it from SM3 Setting", action: () =>
                     {
                         // Opens the release page only when the user acts on the message.

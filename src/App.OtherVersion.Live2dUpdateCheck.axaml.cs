@@ -105,16 +105,16 @@ public partial class App : Application
     /// </summary>
     public void OnFrameworkInitializationCompleted(ShowerManager3VM vm)
     {
-        var t = Task.Run(() =>
+        var backgroundTask = Task.Run(() =>
         {
             // Decoded on the worker thread. If the stored path cannot be opened, the task faults
             // here and none of the later UI steps run.
             var img = new Bitmap($@"{DataStoreService.DataStore.BackgroundPath}");
 
-            var ImageDatas = DataStoreMethod.GetImageList();
+            var images = DataStoreMethod.GetImageList();
 
             // A non-empty image list is updated in place; an empty one gets a fresh registration.
-            if (ImageDatas.Count() != 0)
+            if (images.Count() != 0)
                 DataStoreMethod.UpdateImagePalx();
             else
                 DataStoreMethod.RegisterImagePalx();
@@ -136,7 +136,7 @@ public partial class App : Application
 
             // Computed off the UI thread. Both dispatches are queued in this order, so the theme
             // is applied after the images are set.
-            var PaletteBrush = BindingUIService.GetPaletteBrushListByPath(DataStoreService.DataStore.BackgroundPath);
+            var paletteBrushes = BindingUIService.GetPaletteBrushListByPath(DataStoreService.DataStore.BackgroundPath);
 
             // When IsAPI is true, the palette from the background is ignored and the parameterless
             // theme setter is used instead.
@@ -145,7 +145,7 @@ public partial class App : Application
                 // Light/Dark mode
                 if (!DataStoreService.DataStore.IsAPI)
                 {
-                    BindingUIService.BindingToMethodBySetTheme(PaletteBrush);
+                    BindingUIService.BindingToMethodBySetTheme(paletteBrushes);
                 }
                 else
                 {
@@ -154,7 +154,7 @@ public partial class App : Application
             });
         });
         // A fault, such as an unreadable background path, is reported.
-        t.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
+        backgroundTask.ContinueWith(task => Console.WriteLine(task.Exception!.InnerException?.Message), TaskContinuationOptions.OnlyOnFaulted);
 
         // Only a classic desktop lifetime gets a main window; under any other lifetime the view
         // model is never shown.
@@ -264,16 +264,16 @@ public partial class App : Application
     /// </summary>
     private LinearGradientBrush CreateGradientBrush(ThemeVariant theme, string firstStop, string secondStop, string thirdStop)
     {
-        var linerGradientBrush = new LinearGradientBrush()
+        var gradientBrush = new LinearGradientBrush()
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
             SpreadMethod = GradientSpreadMethod.Reflect,
             EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative)
         };
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, firstStop), Offset = 0 });
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, secondStop), Offset = 0.5 });
-        linerGradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, thirdStop), Offset = 1 });
-        return linerGradientBrush;
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, firstStop), Offset = 0 });
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, secondStop), Offset = 0.5 });
+        gradientBrush.GradientStops.Add(new GradientStop { Color = GetStopColor(theme, thirdStop), Offset = 1 });
+        return gradientBrush;
     }
 
     private Color GetStopColor(ThemeVariant theme, string key)
@@ -296,13 +296,13 @@ public partial class App : Application
 
                 var updateInfo = await updateManager.CheckForUpdatesAsync();
 
-                bool result = true;
+                bool hasUpdate = true;
 
                 // A null result means the feed has no newer release, so no message is shown.
                 if (updateInfo == null)
-                    result = false;
+                    hasUpdate = false;
 
-                if (result)
+                if (hasUpdate)
                     BindingUIService.SendMessage(message: "New version have been released! You can download it from SM3 Setting", action: () =>
                     {
                         // The release page opens only if the user acts on the message.

@@ -163,10 +163,10 @@ public partial class App : Application
                 LogService.Info($"Применение пользовательских настроек для профилей: {AppConfig.ProfileTimes.Count} профилей");
                 foreach (var kvp in AppConfig.ProfileTimes)
                 {
-                    var prof = ShowerManager3.ViewModels.ShowerProfile.AllProfiles.FirstOrDefault(p => p.Id == kvp.Key);
-                    if (prof != null)
+                    var profile = ShowerManager3.ViewModels.ShowerProfile.AllProfiles.FirstOrDefault(p => p.Id == kvp.Key);
+                    if (profile != null)
                     {
-                        prof.Time = kvp.Value;
+                        profile.Time = kvp.Value;
                     }
                 }
             }
@@ -229,19 +229,19 @@ public partial class App : Application
                         using var resp = await client.GetAsync("https://api.ip.sb/ip").ConfigureAwait(false);
                         if (resp.IsSuccessStatusCode)
                         {
-                            var txt = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
+                            var publicIp = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
                             // An empty or whitespace reply is ignored and the WAN value stays
                             // unset.
-                            if (!string.IsNullOrEmpty(txt))
+                            if (!string.IsNullOrEmpty(publicIp))
                             {
                                 // 'Сервер' IP: Устанавливаем в ViewModel только для вкладки Инфо (без мгновенного скана)
                                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                                     {
-                                        MainWindowViewModel.Instance.ForceSetWanStats(txt);
+                                        MainWindowViewModel.Instance.ForceSetWanStats(publicIp);
                                         return true;
                                     });
 
-                                LogService.Info($"Внешний 'сервер' IP определён: {txt}");
+                                LogService.Info($"Внешний 'сервер' IP определён: {publicIp}");
                             }
                         }
                     }
@@ -449,14 +449,14 @@ public partial class App : Application
     {
         try
         {
-            var d = GetDesktopLifetime();
-            if (d?.MainWindow != null)
+            var desktop = GetDesktopLifetime();
+            if (desktop?.MainWindow != null)
             {
                 // A minimized window is restored first; Show alone would leave it minimized.
-                if (d.MainWindow.WindowState == WindowState.Minimized)
-                    d.MainWindow.WindowState = WindowState.Normal;
-                d.MainWindow.Show();
-                d.MainWindow.Activate();
+                if (desktop.MainWindow.WindowState == WindowState.Minimized)
+                    desktop.MainWindow.WindowState = WindowState.Normal;
+                desktop.MainWindow.Show();
+                desktop.MainWindow.Activate();
             }
         }
         catch { }
@@ -466,13 +466,13 @@ public partial class App : Application
     {
         try
         {
-            var d = GetDesktopLifetime();
-            if (d?.MainWindow != null)
+            var desktop = GetDesktopLifetime();
+            if (desktop?.MainWindow != null)
             {
                 // The closing handler is detached first so Shutdown closes the window without the
                 // prompt cancelling the close.
-                try { d.MainWindow.Closing -= OnMainWindowClosing; } catch { }
-                d.Shutdown();
+                try { desktop.MainWindow.Closing -= OnMainWindowClosing; } catch { }
+                desktop.Shutdown();
             }
             else
             {
