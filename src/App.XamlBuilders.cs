@@ -54,14 +54,14 @@ partial class App : Application
             // Avalonia's Color constructor takes alpha first, then red, green and blue. A leading
             // byte.MaxValue (255) therefore means fully opaque, and this brush is (A255, R0, G255,
             // B0), pure green.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MaxValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MaxValue, byte.MinValue)));
         }
 
         public static object Build_196(IServiceProvider param)
         {
             var context = CreateContext(param);
             // All four channels are 255, which gives opaque white.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
         }
 
         public static object Build_197(IServiceProvider param)
@@ -69,31 +69,31 @@ partial class App : Application
             var context = CreateContext(param);
             // Alpha is 255 and every colour channel is 0, which gives opaque black. The same value
             // is built by several of the methods that follow.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_198(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_199(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_200(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_201(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_202(IServiceProvider param)
@@ -101,21 +101,21 @@ partial class App : Application
             var context = CreateContext(param);
             // (255, 50, 205, 50) is an opaque green with a little red and blue mixed in, so it is
             // lighter than the pure green above.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, (byte)50, (byte)205, (byte)50)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, 50, 205, 50)));
         }
 
         public static object Build_203(IServiceProvider param)
         {
             var context = CreateContext(param);
             // Green at 128 is about half intensity, darker than the pure green at 255.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, (byte)128, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, 128, byte.MinValue)));
         }
 
         public static object Build_204(IServiceProvider param)
         {
             var context = CreateContext(param);
             // Green at 100 is a step darker than the 128 green above.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, (byte)100, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, 100, byte.MinValue)));
         }
 
         public static object Build_205(IServiceProvider param)
@@ -134,17 +134,17 @@ partial class App : Application
                     (new GradientStop
                     {
                         Offset = 0.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop1").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop1").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 0.5,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 1.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop3").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop3").ProvideValue((IServiceProvider)context))
                     })
                 }
             });
@@ -165,17 +165,17 @@ partial class App : Application
                     (new GradientStop
                     {
                         Offset = 0.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 0.5,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop1").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop1").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 1.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     })
                 }
             });
@@ -187,27 +187,27 @@ partial class App : Application
             // The converter loads the logo from an avares URI, so the image has to be embedded as
             // an Avalonia resource under that path. Invariant culture keeps the conversion
             // independent of the user's locale. Each call loads a new Bitmap.
-            return (Bitmap)(object)(new global::Avalonia.Markup.Xaml.Converters.BitmapTypeConverter().ConvertFrom((ITypeDescriptorContext)context, (CultureInfo)CultureInfo.InvariantCulture, (object)"avares://ShowerManager3/Assets/Images/logo.png"));
+            return (Bitmap)(new global::Avalonia.Markup.Xaml.Converters.BitmapTypeConverter().ConvertFrom((ITypeDescriptorContext)context, CultureInfo.InvariantCulture, "avares://ShowerManager3/Assets/Images/logo.png"));
         }
 
         public static object Build_208(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, (byte)128, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, 128, byte.MinValue)));
         }
 
         public static object Build_209(IServiceProvider param)
         {
             var context = CreateContext(param);
             // (255, 255, 255, 0) has full red and green and no blue, which gives opaque yellow.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MinValue)));
         }
 
         public static object Build_210(IServiceProvider param)
         {
             var context = CreateContext(param);
             // Only the blue channel is set, which gives opaque pure blue.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MaxValue)));
         }
 
         public static object Build_211(IServiceProvider param)
@@ -215,50 +215,50 @@ partial class App : Application
             var context = CreateContext(param);
             // Equal channels give a neutral grey. At 48 out of 255 it is a dark grey, lighter than
             // the 21 grey below.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, (byte)48, (byte)48, (byte)48)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, 48, 48, 48)));
         }
 
         public static object Build_212(IServiceProvider param)
         {
             var context = CreateContext(param);
             // At 21 out of 255 this grey is close to black.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, (byte)21, (byte)21, (byte)21)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, 21, 21, 21)));
         }
 
         public static object Build_213(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_214(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_215(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
         }
 
         public static object Build_216(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MinValue)));
         }
 
         public static object Build_217(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, (byte)128, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, 128, byte.MinValue)));
         }
 
         public static object Build_218(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MaxValue)));
         }
 
         public static object Build_219(IServiceProvider param)
@@ -274,17 +274,17 @@ partial class App : Application
                     (new GradientStop
                     {
                         Offset = 0.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop1").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop1").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 0.5,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 1.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop3").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop3").ProvideValue((IServiceProvider)context))
                     })
                 }
             });
@@ -305,17 +305,17 @@ partial class App : Application
                     (new GradientStop
                     {
                         Offset = 0.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop3").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop3").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 0.5,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 1.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop1").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop1").ProvideValue((IServiceProvider)context))
                     })
                 }
             });
@@ -324,7 +324,7 @@ partial class App : Application
         public static object Build_221(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (Bitmap)(object)(new global::Avalonia.Markup.Xaml.Converters.BitmapTypeConverter().ConvertFrom((ITypeDescriptorContext)context, (CultureInfo)CultureInfo.InvariantCulture, (object)"avares://ShowerManager3/Assets/Images/logo.png"));
+            return (Bitmap)(new global::Avalonia.Markup.Xaml.Converters.BitmapTypeConverter().ConvertFrom((ITypeDescriptorContext)context, CultureInfo.InvariantCulture, "avares://ShowerManager3/Assets/Images/logo.png"));
         }
 
         public static object Build_222(IServiceProvider param)
@@ -332,49 +332,49 @@ partial class App : Application
             var context = CreateContext(param);
             // Full red and blue 249 with no green give a bright pink-magenta. The next method
             // builds the same value.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MinValue, (byte)249)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MinValue, 249)));
         }
 
         public static object Build_223(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MinValue, (byte)249)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MinValue, 249)));
         }
 
         public static object Build_224(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
         }
 
         public static object Build_225(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, (byte)48, (byte)48, (byte)48)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, 48, 48, 48)));
         }
 
         public static object Build_226(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, (byte)21, (byte)21, (byte)21)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, 21, 21, 21)));
         }
 
         public static object Build_227(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue)));
         }
 
         public static object Build_228(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_229(IServiceProvider param)
         {
             var context = CreateContext(param);
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MinValue, byte.MinValue, byte.MinValue)));
         }
 
         public static object Build_230(IServiceProvider param)
@@ -382,21 +382,21 @@ partial class App : Application
             var context = CreateContext(param);
             // (255, 255, 182, 193) is a light pink. The next two brushes keep red at 255 and lower
             // green to deepen the pink.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, (byte)182, (byte)193)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, 182, 193)));
         }
 
         public static object Build_231(IServiceProvider param)
         {
             var context = CreateContext(param);
             // Green 105 and blue 180 make a stronger pink than the 182/193 one above.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, (byte)105, (byte)180)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, 105, 180)));
         }
 
         public static object Build_232(IServiceProvider param)
         {
             var context = CreateContext(param);
             // Green 20 and blue 147 make the deepest of the three pinks.
-            return (new ImmutableSolidColorBrush(new global::Avalonia.Media.Color(byte.MaxValue, byte.MaxValue, (byte)20, (byte)147)));
+            return (new ImmutableSolidColorBrush(new Color(byte.MaxValue, byte.MaxValue, 20, 147)));
         }
 
         public static object Build_233(IServiceProvider param)
@@ -414,17 +414,17 @@ partial class App : Application
                     (new GradientStop
                     {
                         Offset = 0.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop1").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop1").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 0.5,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop2").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop2").ProvideValue((IServiceProvider)context))
                     }),
                     (new GradientStop
                     {
                         Offset = 1.0,
-                        Color = ((global::Avalonia.Media.Color)new StaticResourceExtension((object)"ThemeGradientStop3").ProvideValue((IServiceProvider)context))
+                        Color = ((Color)new StaticResourceExtension("ThemeGradientStop3").ProvideValue((IServiceProvider)context))
                     })
                 }
             });
