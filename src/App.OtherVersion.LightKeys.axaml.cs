@@ -11,7 +11,7 @@ using Avalonia.Media;
 
 namespace ShowerManager3;
 
-public partial class App : Avalonia.Application
+public partial class App : Application
 {
       public override void Initialize()
     {

@@ -14,7 +14,7 @@ using ShowerManager3.Providers;
 
 namespace ShowerManager3;
 
-public partial class App : Avalonia.Application
+public partial class App : Application
 {
     private const string LogoPath = "avares://ShowerManager3/Assets/Images/logo.png";
 

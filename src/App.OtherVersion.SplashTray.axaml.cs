@@ -49,7 +49,7 @@ public partial class App : Application
             if (infoVersionAttr.Length > 0)
                 versionString = ((System.Reflection.AssemblyInformationalVersionAttribute)infoVersionAttr[0]).InformationalVersion;
 
-            LogService.Info($"Оконный фреймворк успешно инициализирован (Shower Manager v{versionString ?? "unknown"}, .NET {System.Environment.Version})");
+            LogService.Info($"Оконный фреймворк успешно инициализирован (Shower Manager v{versionString ?? "unknown"}, .NET {Environment.Version})");
         }
         catch
         {
@@ -163,7 +163,7 @@ public partial class App : Application
                 LogService.Info($"Применение пользовательских настроек для профилей: {AppConfig.ProfileTimes.Count} профилей");
                 foreach (var kvp in AppConfig.ProfileTimes)
                 {
-                    var profile = ShowerManager3.ViewModels.ShowerProfile.AllProfiles.FirstOrDefault(p => p.Id == kvp.Key);
+                    var profile = ShowerProfile.AllProfiles.FirstOrDefault(p => p.Id == kvp.Key);
                     if (profile != null)
                     {
                         profile.Time = kvp.Value;
@@ -172,10 +172,10 @@ public partial class App : Application
             }
 
             // Применить настройки пользовательского интерфейса (стиль, иконку, перемещение окна)
-            ViewModels.MainWindowViewModel.ApplyUserInterfaceSettings();
+            MainWindowViewModel.ApplyUserInterfaceSettings();
             LogService.Info("Панель быстрого доступа загружена, стиль применён");
 
-            var mainWindowForHistory = ViewModels.MainWindowViewModel.Instance;
+            var mainWindowForHistory = MainWindowViewModel.Instance;
             mainWindowForHistory.ApplyStatisticsCoreFromConfig();
             LogService.Info($"Загружен лимит истории активации расходомеров: макс. {StatisticsService.MaxEvents} событий");
             LogService.Info("Инициализация конфигурации завершена");
@@ -190,11 +190,11 @@ public partial class App : Application
     /// Startup sequence behind the splash: config, limits, network, devices, UI. The four progress
     /// steps match the SetProgressAsync calls 1 to 4.
     /// </summary>
-    private async System.Threading.Tasks.Task InitializeApplicationAsync()
+    private async Task InitializeApplicationAsync()
     {
         // Yield returns control to the caller first, so the rest runs in a later dispatcher turn
         // after the splash has been shown.
-        await System.Threading.Tasks.Task.Yield();
+        await Task.Yield();
         if (SplashWindow.Instance != null) await SplashWindow.Instance.SetProgressAsync(1, 4, "splash.progress.config");
 
         InitAppConfig();
@@ -221,11 +221,11 @@ public partial class App : Application
                 // The public IP lookup runs on the thread pool with the proxy turned off, and its
                 // result is passed back to the UI thread for ForceSetWanStats. Failures are logged
                 // at Info level and never stop startup.
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     try
                     {
-                        using var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { Proxy = null, UseProxy = false });
+                        using var client = new HttpClient(new HttpClientHandler { Proxy = null, UseProxy = false });
                         using var resp = await client.GetAsync("https://api.ip.sb/ip").ConfigureAwait(false);
                         if (resp.IsSuccessStatusCode)
                         {
@@ -272,7 +272,7 @@ public partial class App : Application
                 LogService.Info("Быстрая проверка офлайн-устройств при запуске");
                 // The offline-device check is started without awaiting it, so the splash does not
                 // wait for it; its errors are only logged.
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     try
                     {
@@ -535,7 +535,7 @@ public partial class App : Application
                         // or a faulted task hides the window instead.
                         if (t.IsCompletedSuccessfully && t.Result == true)
                         {
-                            _ = System.Threading.Tasks.Task.Run(async () =>
+                            _ = Task.Run(async () =>
                             {
                                 // A failed disconnect is ignored so quitting still goes ahead;
                                 // Environment.Exit then ends the process even if background loops
@@ -543,7 +543,7 @@ public partial class App : Application
                                 try { await vm.DisconnectOpuConfigAsync(); }
                                 catch { }
                                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(SafeQuit).GetTask()
-                                .ContinueWith(_ => System.Environment.Exit(0))
+                                .ContinueWith(_ => Environment.Exit(0))
                                 .ConfigureAwait(false);
                             }).ConfigureAwait(false);
                         }
@@ -551,7 +551,7 @@ public partial class App : Application
                         {
                             SafeHide(null);
                         }
-                    }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
+                    }, TaskScheduler.FromCurrentSynchronizationContext()).ConfigureAwait(false);
             }
             else
             {

@@ -44,7 +44,7 @@ public static class ThemeCatalog
         new()
         {
             Name = nameof(Main),
-            Variant = ThemeCatalog.Main,
+            Variant = Main,
             AppLogoPath = "avares://ShowerManager3/Assets/Images/logo.png"
         },
         new()
