@@ -175,8 +175,8 @@ public partial class App : Application
             MainWindowViewModel.ApplyUserInterfaceSettings();
             LogService.Info("Панель быстрого доступа загружена, стиль применён");
 
-            var mainWindowForHistory = MainWindowViewModel.Instance;
-            mainWindowForHistory.ApplyStatisticsCoreFromConfig();
+            var mainWindowViewModel = MainWindowViewModel.Instance;
+            mainWindowViewModel.ApplyStatisticsCoreFromConfig();
             LogService.Info($"Загружен лимит истории активации расходомеров: макс. {StatisticsService.MaxEvents} событий");
             LogService.Info("Инициализация конфигурации завершена");
         }
