@@ -21,11 +21,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             {
                 return;
             }
-            // The local names do not match their values: these hold flash count, on/off interval
-            // and lit opacity, defaulting to 3, 0.25 s and 1.0.
-            var firstWarningMinutes = vm?.FlashCount ?? 3;
-            var secondWarningMinutes = vm?.FlashInterval ?? TimeSpan.FromSeconds(0.25);
-            var thirdWarningMinutes = vm?.FlashOpacity ?? 1.0;
+            // Flash count, on/off interval and lit opacity default to 3, 0.25 s and 1.0.
+            var flashCount = vm?.FlashCount ?? 3;
+            var flashInterval = vm?.FlashInterval ?? TimeSpan.FromSeconds(0.25);
+            var flashOpacity = vm?.FlashOpacity ?? 1.0;
             switch (warning)
             {
 
@@ -40,12 +39,12 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                     break;
             }
             // Each cycle spends two intervals, so the defaults give 3 × 0.5 s = 1.5 s.
-            for (int i = 0; i < firstWarningMinutes; i++)
+            for (int i = 0; i < flashCount; i++)
             {
-                FlashBorder.Opacity = thirdWarningMinutes;
-                await Task.Delay(secondWarningMinutes);
+                FlashBorder.Opacity = flashOpacity;
+                await Task.Delay(flashInterval);
                 FlashBorder.Opacity = 0;
-                await Task.Delay(secondWarningMinutes);
+                await Task.Delay(flashInterval);
             }
             // Removes every class on the border, not only the warning one, and leaves opacity at
             // 0.
