@@ -46,7 +46,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         }
         
         // If we have completed all rooms, find what rooms that have not yet showered.
-        var nextShowerRoom = IsNext(_currentRoom);
+        var nextShowerRoom = FindRoomPos(_currentRoom);
         // -1 means no room is left to shower. In that case the current room stays marked Showered
         // and none of the reset steps below run.
         if (nextShowerRoom == -1) return;
@@ -378,7 +378,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         // Stop current shower timer but not warning timers.
         // This is because we want to keep any warning time left and resume it if we return to this room.
         StopShowerTimer();
-        // The room returned to is marked as not showered, so IsNext will offer it again.
+        // The room returned to is marked as not showered, so FindRoomPos will offer it again.
         _hasShowered[previousRoom] = false;
 
         ClearShoweringClasses();

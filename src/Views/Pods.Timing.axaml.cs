@@ -149,60 +149,54 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Returns the order position of room x, or -1 if it is not in the order. The loop bound is the
+    /// Returns the order position of the room, or -1 if it is not in the order. The loop bound is the
     /// length of _hasShowered, which matches _showerOrder only because both are sized to the active
     /// room count together.
     /// </summary>
-    private int IsNext(int x)
+    private int FindRoomPos(int room)
     {
-        var y = -1;
-        
         for (var i = 0; i < _hasShowered.Length; i++)
         {
-            if (_showerOrder[i] == x)
+            if (_showerOrder[i] == room)
             {
                 return i;
             }
         }
 
-        return y;
+        return -1;
     }
 
     /// <summary>
-    /// Returns the order position of room x, or -1 when the room is not in the order.
+    /// Returns the order position of the room, or -1 when the room is not in the order.
     /// </summary>
-    private int GetCurrentRoomPos(int x)
+    private int GetCurrentRoomPos(int room)
     {
-        var y = -1;
-        
         for (var i = 0; i < _showerOrder.Length; i++)
         {
-            if (_showerOrder[i] == x)
+            if (_showerOrder[i] == room)
             {
                 return i;
             }
         }
 
-        return y;
+        return -1;
     }
 
     /// <summary>
-    /// Returns the order position just before room x. The first room in the order gives -1, the
+    /// Returns the order position just before the room. The first room in the order gives -1, the
     /// same value as a room that is not found, so callers cannot tell these two cases apart.
     /// </summary>
-    private int GetPrevious(int x)
+    private int GetPrevious(int room)
     {
-        var y = -1;
-
         for (var i = _showerOrder.Length - 1; i >= 0; i--)
         {
-            if (_showerOrder[i] == x)
+            if (_showerOrder[i] == room)
             {
                 return i - 1;
             }
         }
 
-        return y;
+        return -1;
     }
 
     private void OpenSettingsBtn_OnClick(object sender, RoutedEventArgs e)
