@@ -46,17 +46,17 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         }
         
         // If we have completed all rooms, find what rooms that have not yet showered.
-        var nextShowerRoom = FindRoomPos(_currentRoom);
+        var roomPos = FindRoomPos(_currentRoom);
         // -1 means no room is left to shower. In that case the current room stays marked Showered
         // and none of the reset steps below run.
-        if (nextShowerRoom == -1) return;
+        if (roomPos == -1) return;
 
-        _currentRoom = nextShowerRoom;
+        _currentRoom = roomPos;
         // This is for when we pass _currentRoom value into StopPodTimer and need it to add it to headerText.
         _currentRoomPos = _currentRoom + 1;
         
         // Mark specific _currentRoom as Showered.
-        _hasShowered[nextShowerRoom] = true;
+        _hasShowered[roomPos] = true;
 
         ClearShoweringClasses();
         
@@ -75,22 +75,22 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         ResetWarningIcons();
         ProgressCircleForeground.SweepAngle = 0;
 
-        // nextShowerRoom becomes the next position in _showerOrder. The Next button turns off once
+        // roomPos becomes the next position in _showerOrder. The Next button turns off once
         // that position reaches the last index of _hasShowered, so the final room cannot be
         // skipped past.
-        nextShowerRoom += 1;
-        if (nextShowerRoom >= _hasShowered.Length - 1) NextRoomBtn.IsEnabled = false;
+        roomPos += 1;
+        if (roomPos >= _hasShowered.Length - 1) NextRoomBtn.IsEnabled = false;
 
 
         // If there are still rooms left to shower set the current visual room (_currentRoom) to _showerOrder[_currentRoom next item after break statement].
-        var firstOrDefault = _showerOrder[nextShowerRoom];
-        _currentRoom = firstOrDefault;
+        var nextRoom = _showerOrder[roomPos];
+        _currentRoom = nextRoom;
         
         // Clear all TextBlock bindings to current.
         ClearCurrentTextBindings();
         
         // Mark current room as Showering in code behind so that we can set _currentRoom to new room if we navigate.
-        if (RoomGridContainer.Children[firstOrDefault] is not Grid { } grid) return;
+        if (RoomGridContainer.Children[nextRoom] is not Grid { } grid) return;
         grid.Classes.Add("Showering");
         
         _isPodDone = false;
@@ -340,10 +340,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
     private void PreviousRoomBtn_OnClick(object? sender, RoutedEventArgs e)
     {
-        var previousRoom = GetPrevious(_currentRoom);
+        var previousRoomPos = GetPrevious(_currentRoom);
         // If we have moved back one then hasShowered[i] is this item.
         // If we have moved back 2 then hasShowered[i - 1] has to become false as we have passed over it.
-        switch (previousRoom)
+        switch (previousRoomPos)
         {
             // A negative result means there is no earlier room, so nothing changes.
             case < 0: return;
@@ -353,10 +353,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                 break;
         }
 
-        _currentRoom = previousRoom;
-        _currentRoomPos = previousRoom;
+        _currentRoom = previousRoomPos;
+        _currentRoomPos = previousRoomPos;
 
-        if (RoomGridContainer.Children[_showerOrder[previousRoom]] is not Grid grid)
+        if (RoomGridContainer.Children[_showerOrder[previousRoomPos]] is not Grid grid)
             return;
         
         grid.Classes.Clear();
@@ -364,9 +364,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         grid.Classes.Add("Showering");
         grid.Classes.Add("Active");
 
-        // previousRoom is a position in the order. The grid index is the room number stored at
-        // that position.
-        var newCurrentRoom = _showerOrder[previousRoom];
+        // The grid index is the room number stored at that position.
+        var newCurrentRoom = _showerOrder[previousRoomPos];
 
         RestartTimerBtn.IsVisible = false;
         StartTimerBtn.IsVisible = true;
@@ -379,7 +378,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         // This is because we want to keep any warning time left and resume it if we return to this room.
         StopShowerTimer();
         // The room returned to is marked as not showered, so FindRoomPos will offer it again.
-        _hasShowered[previousRoom] = false;
+        _hasShowered[previousRoomPos] = false;
 
         ClearShoweringClasses();
         
@@ -641,10 +640,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     {
         try
         {
-            if (sender is not MenuItem btn) return;
+            if (sender is not MenuItem menuItem) return;
             // Only the first character of the parameter is used as the pod letter. An empty
             // parameter throws and is logged.
-            var podLetter = btn.CommandParameter!.ToString()![0];
+            var podLetter = menuItem.CommandParameter!.ToString()![0];
             await _mainWindow?.FocusPodAsync(podLetter);
         }
         catch (Exception exception)
@@ -657,12 +656,12 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     {
         // A parameter that is missing or not a number falls back to 0, as does any sender other
         // than a Button or MenuItem.
-        var podCount =
+        var selectedIndex =
             sender is Button btn ? (int.TryParse(btn.CommandParameter?.ToString(), out var val) ? val : 0) :
             sender is MenuItem item ? (int.TryParse(item.CommandParameter?.ToString(), out var itemVal) ? itemVal : 0) :
             0;
 
-        _mainWindow?.ShowAllPodData(podCount);                
+        _mainWindow?.ShowAllPodData(selectedIndex);                
     }
 
     private void PodClearHistoryBtn_OnClickBtn_OnClick(object? sender, RoutedEventArgs e)

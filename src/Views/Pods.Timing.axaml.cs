@@ -240,10 +240,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
     /// <summary>
     /// Does nothing while a timer exists, so a second start cannot stack tick handlers. The start
-    /// time is a parameter so a saved session can be resumed from its original start. ResetWarnings
+    /// time is a parameter so a saved session can be resumed from its original start. resetWarnings
     /// set to false keeps warnings already given from firing again.
     /// </summary>
-    public void StartTimer(DateTime startTime, bool? ResetWarnings = true) {
+    public void StartTimer(DateTime startTime, bool? resetWarnings = true) {
         
         if (ShowerTimer != null) return;
         
@@ -278,7 +278,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         ThirdWarningBtn.IsEnabled = true;
         ToggleShowerDoneBtn.IsEnabled = true;
 
-        if (ResetWarnings == true)
+        if (resetWarnings == true)
         {
             ResetWarningVariables();
         }        
@@ -312,14 +312,14 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         double percentageFloat = (totalTime / _showerTime) * 100;
         double percentage = Math.Floor((totalTime / _showerTime) * 100);
 
-        double IncrementCircleDegree = (percentageFloat * 3.6);
+        double sweepAngle = percentageFloat * 3.6;
         
         var remainingTime = _endTime - DateTime.Now;
         var remainingTimeString = remainingTime.ToString(@"mm\:ss");
         
         // Elapsed time is shifted by one second so the first tick shows 00:01 rather than 00:00.
-        var timeSpan = DateTime.Now - _startTime.AddSeconds(-1);
-        var elapsedTimeString = timeSpan.ToString(@"mm\:ss");
+        var elapsedTime = DateTime.Now - _startTime.AddSeconds(-1);
+        var elapsedTimeString = elapsedTime.ToString(@"mm\:ss");
 
         // Cases are tested top to bottom and only one runs per tick. A late first tick at 70 %
         // therefore gives only the first warning, and the second follows on the next tick. Each
@@ -384,7 +384,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                 break;
         }
 
-        UpdateChartData(timeSpan);
+        UpdateChartData(elapsedTime);
 
         // percentage is floored, so case 100 matches only while progress is in [100, 101). That is
         // roughly the first 1 % past the limit, about 4 s of a 7-minute shower. Later ticks fall
@@ -413,7 +413,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
                 return;
         }
         
-        ProgressCircleForeground.SweepAngle = IncrementCircleDegree;
+        ProgressCircleForeground.SweepAngle = sweepAngle;
         if (vm != null) vm.StatusText = percentage + "%";
     }
 
@@ -455,7 +455,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     /// </summary>
     private void PlayNotification(int warningStage, string? roomName = null)
     {
-        var gender = vm?.PodName;
+        var podName = vm?.PodName;
         var audioFile = warningStage switch
         {
             1 => "5minutewarning",
@@ -467,20 +467,20 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         // Pods with audio notifications turned off in the user's settings stay silent.
         if (vm?.AudioNotificationsEnabled == false) return;
 
-        if (gender is "Alpha" or "Bravo" or "Charlie" or "Delta")
+        if (podName is "Alpha" or "Bravo" or "Charlie" or "Delta")
         {
-            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", gender, $"{audioFile}.mp3"));
+            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", podName, $"{audioFile}.mp3"));
             return;
         }
-        if (gender == "Other")
+        if (podName == "Other")
         {
-            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", gender, roomName!.ToUpper(), $"{audioFile}.mp3"));
+            HostWindow?.PlayMp3(System.IO.Path.Combine("tts", "female", "type1", podName, roomName!.ToUpper(), $"{audioFile}.mp3"));
         }
     }
     
-    private void ActivateMiniWarningIcons(int order, int stage)
+    private void ActivateMiniWarningIcons(int room, int stage)
     {
-        Grid? container = order switch
+        Grid? container = room switch
         {
             0 => MiniWarningContainer1,
             1 => MiniWarningContainer2,
@@ -490,7 +490,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             _ => null
         };
         
-        // An order outside 0-4 gives a null container and throws here; stage must be 0-2 to match
+        // A room outside 0-4 gives a null container and throws here; stage must be 0-2 to match
         // the three icons.
         if (container!.Children[stage] is not Border border) return;
         border.Classes.Add("Active");
@@ -657,13 +657,13 @@ public partial class Pods : UserControl, INotifyPropertyChanged
     
  
     /// <summary>
-    /// order is one-based, room index + 1. Values outside 1-5 still set the current-room field.
+    /// roomNumber is one-based, room index + 1. Values outside 1-5 still set the current-room field.
     /// </summary>
-    private void UpdateStartTimeBindings(int order, string startTime)
+    private void UpdateStartTimeBindings(int roomNumber, string startTime)
     {
         if (vm == null) return;
 
-        switch (order)
+        switch (roomNumber)
         {
             case 1: vm.Room1StartTime = startTime; break;
             case 2: vm.Room2StartTime = startTime; break;
@@ -674,10 +674,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         vm.CurrentRoomStartTime = startTime;
     }
 
-    private void UpdateEndTimeBindings(int order, string endTime)
+    private void UpdateEndTimeBindings(int roomNumber, string endTime)
     {
         if (vm == null) return;
-        switch (order)
+        switch (roomNumber)
         {
             case 1: vm.Room1EndTime = endTime; break;
             case 2: vm.Room2EndTime = endTime; break;
@@ -688,10 +688,10 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         vm.CurrentRoomEndTime = endTime;
     }
 
-    private void UpdateElapsedAndRemainingTimeBindings(int order, string elapsedTime, string remainingTime)
+    private void UpdateElapsedAndRemainingTimeBindings(int roomNumber, string elapsedTime, string remainingTime)
     {
         if (vm == null) return;
-        switch (order)
+        switch (roomNumber)
         {
             case 1: vm.Room1TotalTime = elapsedTime; vm.Room1RemainingTime = remainingTime; break;
             case 2: vm.Room2TotalTime = elapsedTime;  vm.Room2RemainingTime = remainingTime; break;
@@ -703,11 +703,11 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         vm.CurrentRoomRemainingTime = remainingTime;
     }
 
-    private void UpdateElapsedTimeBindings(int order, string elapsedTime)
+    private void UpdateElapsedTimeBindings(int roomNumber, string elapsedTime)
     {
         if (vm == null) return;
 
-        switch (order)
+        switch (roomNumber)
         {
             case 1: vm.Room1TotalTime = elapsedTime; break;
             case 2: vm.Room2TotalTime = elapsedTime; break;
