@@ -215,7 +215,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             _ => 0
         };
 
-        if (PodSettingsBtn.Flyout is Avalonia.Controls.Flyout { IsOpen: true } flyout) {
+        if (PodSettingsBtn.Flyout is Flyout { IsOpen: true } flyout) {
             flyout.Hide();
         }
         PodStats.SelectedIndex = index;
@@ -268,7 +268,7 @@ public partial class Pods : UserControl, INotifyPropertyChanged
             Interval = new TimeSpan(0, 0, 0, 0, 250)
         };
         
-        ShowerTimer.Tick += ShowerTimerTick!;
+        ShowerTimer.Tick += ShowerTimerTick;
         ShowerTimer.Start();
         SetShowerTimerRunning(true);
 

@@ -160,13 +160,13 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
         var checkedCount = 0;
 
-        // 1) Recount checked rooms
+        // Recount checked rooms
         foreach (var child in RoomGridContainer.Children)
             if (child is Grid grid)
                 if (grid.Children[0] is ToggleButton { IsChecked: true })
                     checkedCount++;
 
-        // 2) Save state
+        // Save state
         IsPodConfigured = checkedCount > 0;
         PodSaveBtn.IsEnabled = IsPodConfigured;
         PodResetBtn.IsEnabled = IsPodConfigured;
@@ -178,8 +178,8 @@ public partial class Pods : UserControl, INotifyPropertyChanged
         if (!IsPodConfigured)
             _ = TryResetPodAsync(fromSave: false);
 
-        // 3) Handle just this tapped button
-        if ((sender as ToggleButton) is not { } tb) return;
+        // Handle just this tapped button
+        if (sender is not ToggleButton tb) return;
 
         // Only the room that makes the checked count exactly 1 is marked as first.
         if (checkedCount == 1)
