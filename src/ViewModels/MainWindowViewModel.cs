@@ -259,11 +259,11 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool HideUnconfiguredPods
     {
         get => Settings.HideUnconfiguredPods;
-        set { Settings.HideUnconfiguredPods = (value); OnPropertyChanged(nameof(HideUnconfiguredPods)); }
+        set { Settings.HideUnconfiguredPods = value; OnPropertyChanged(nameof(HideUnconfiguredPods)); }
     }
     public bool ShowVolumeThresholdWarning
     {
-        get => Settings.ShowVolumeThresholdWarning; set { Settings.ShowVolumeThresholdWarning = (value); OnPropertyChanged(nameof(ShowVolumeThresholdWarning)); }
+        get => Settings.ShowVolumeThresholdWarning; set { Settings.ShowVolumeThresholdWarning = value; OnPropertyChanged(nameof(ShowVolumeThresholdWarning)); }
     }
     public double PodContentOpacity
     {
@@ -304,7 +304,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
     public int HideOtherPod
     {
-        get => Settings.HideOtherPod; set { Settings.HideOtherPod = (value); OnPropertyChanged(nameof(HideOtherPodContent)); }
+        get => Settings.HideOtherPod; set { Settings.HideOtherPod = value; OnPropertyChanged(nameof(HideOtherPodContent)); }
     }
     public string HideOtherPodContent
     {
@@ -391,7 +391,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
     public bool ShowRoomsInOrderOfShower
     {
-        get => Settings.ShowRoomsInOrderOfShower; set { Settings.ShowRoomsInOrderOfShower = (value); }
+        get => Settings.ShowRoomsInOrderOfShower; set { Settings.ShowRoomsInOrderOfShower = value; }
     }
     public bool SyncVolume
     {
@@ -427,15 +427,15 @@ public partial class MainWindowViewModel : ViewModelBase
     }
     public bool AlwaysOnTop
     {
-        get => Settings.AlwaysOnTop; set { Settings.AlwaysOnTop = (value); OnPropertyChanged(nameof(AlwaysOnTop)); }
+        get => Settings.AlwaysOnTop; set { Settings.AlwaysOnTop = value; OnPropertyChanged(nameof(AlwaysOnTop)); }
     }
     public bool RememberLastPosition
     {
-        get => Settings.RememberWindowPosition; set { Settings.RememberWindowPosition = (value); OnPropertyChanged(nameof(RememberLastPosition)); }
+        get => Settings.RememberWindowPosition; set { Settings.RememberWindowPosition = value; OnPropertyChanged(nameof(RememberLastPosition)); }
     }
     public int DefaultShowerTime
     {
-        get => _settings.Shared.DefaultShowerTime; set { _settings.Shared.DefaultShowerTime = (value); OnPropertyChanged(nameof(DefaultShowerTime)); }
+        get => _settings.Shared.DefaultShowerTime; set { _settings.Shared.DefaultShowerTime = value; OnPropertyChanged(nameof(DefaultShowerTime)); }
     }
     public bool PersistentTheme
     {
@@ -850,7 +850,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // The initial read from the system must not count as a user change. Without the flag, the
         // stored SyncVolume setting would be switched off at startup.
         _isSyncingVolume = true;
-        SysVolume = Math.Round((double)SystemVolumeService.GetVolume(), 0);
+        SysVolume = Math.Round(SystemVolumeService.GetVolume(), 0);
         _isSyncingVolume = false;
         // The Volume setter writes VolumeText only on a change, so the stored volume is shown here.
         VolumeText = $"{Settings.Volume}%";
@@ -955,7 +955,7 @@ public partial class MainWindowViewModel : ViewModelBase
         RefreshSettingsProperties();
         OnPropertyChanged(nameof(CurrentProfileName));
         OnPropertyChanged(nameof(SelectedProfile));
-        OnPropertyChanged("CurrentTheme");
+        OnPropertyChanged(nameof(CurrentTheme));
         SelectedProfileApplied?.Invoke(this, EventArgs.Empty);
     }
     public async Task CreateProfileAsync(string name)
@@ -966,9 +966,8 @@ public partial class MainWindowViewModel : ViewModelBase
     }
     public async Task DuplicateCurrentProfileAsync()
     {
-        string currentProfileName = CurrentProfileName;
         // The copy is made from the live current settings and named "<current name> Copy".
-        await _settings.CreateProfileAsync($"{currentProfileName} Copy", Settings);
+        await _settings.CreateProfileAsync($"{CurrentProfileName} Copy", Settings);
         LoadProfiles();
         RefreshSettingsProperties();
     }

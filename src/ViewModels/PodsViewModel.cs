@@ -689,12 +689,12 @@ public sealed class PodsViewModel : ViewModelBase
         }
     }
 
-    private string _StatusText = "Idle";
+    private string _statusText = "Idle";
 
     public string StatusText
     {
-        get => _StatusText;
-        set { _StatusText = value; OnPropertyChanged(nameof(StatusText)); }
+        get => _statusText;
+        set { _statusText = value; OnPropertyChanged(nameof(StatusText)); }
     }
 
     private bool? _isShowerTimerRunning;
