@@ -137,12 +137,12 @@ namespace ShowerManager3.Services
             // Check if the cursor is over any valid drop zone and update the target accordingly
             foreach (Control zone in DropZones)
             {
-                Point point2 = e.GetPosition(zone);
+                Point zonePoint = e.GetPosition(zone);
                 // The rectangle starts at the origin because the pointer position is already
                 // relative to the zone, while the zone's Bounds are in parent coordinates.
                 Rect bounds = new(zone.Bounds.Size);
 
-                if (bounds.Contains(point2))
+                if (bounds.Contains(zonePoint))
                 {
                     // note: parent of the drop zone is always a Grid
 
@@ -217,10 +217,10 @@ namespace ShowerManager3.Services
                     // The pod already in the target goes back to the slot the drag came from,
                     // turning the drop into a swap; on the source slot its own null content is
                     // handed back unchanged.
-                    var temp = finalContent.Content;
+                    var displacedContent = finalContent.Content;
                     finalContent.Content = null;
                     if (_dragHome != null)
-                        _dragHome.Content = temp;
+                        _dragHome.Content = displacedContent;
                 }
 
                 if (_dragVisual != null)

@@ -17,7 +17,7 @@ public interface ISettingsService
     /// <summary>
     /// Applies the callback to Current before persisting.
     /// </summary>
-    Task UpdateAsync(System.Action<UserSettings> update);
+    Task UpdateAsync(Action<UserSettings> update);
     Task SelectProfileAsync(string profileId);
     Task CreateProfileAsync(string name, UserSettings? copyFrom = null);
     Task RenameProfileAsync(string profileId, string newName);

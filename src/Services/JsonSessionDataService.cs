@@ -40,15 +40,14 @@ public sealed class JsonSessionDataService
         try
         {
             await using var stream = File.OpenRead(_stateFilePath);
-            SessionData? data = await JsonSerializer.DeserializeAsync(
+            return await JsonSerializer.DeserializeAsync(
                 stream,
                 SessionStateJsonContext.Default.SessionData);
-            return data;
         }
         catch
         {
             // If main file is corrupt, try backup
-            Console.WriteLine($"Error loading session state, trying backup...");
+            Console.WriteLine("Error loading session state, trying backup...");
             // Any failure reading or parsing the main file falls through here, including a file
             // locked by another process.
             return await TryLoadBackupAsync();
@@ -109,10 +108,9 @@ public sealed class JsonSessionDataService
         try
         {
             await using var stream = File.OpenRead(_backupFilePath);
-            SessionData? data = await JsonSerializer.DeserializeAsync(
+            return await JsonSerializer.DeserializeAsync(
                 stream,
                 SessionStateJsonContext.Default.SessionData);
-            return data;
         }
         catch
         {

@@ -614,9 +614,9 @@ public sealed class JsonSettingsService : ISettingsService
             });
         }
 
-        var hasMainProfile = Store.Profiles.Any(profile => string.Equals(profile.Id, Store.DefaultProfileId, StringComparison.OrdinalIgnoreCase));
+        var hasDefaultProfile = Store.Profiles.Any(profile => string.Equals(profile.Id, Store.DefaultProfileId, StringComparison.OrdinalIgnoreCase));
 
-        if (!hasMainProfile)
+        if (!hasDefaultProfile)
         {
             Store.Profiles.Insert(0, new SettingsProfile
             {

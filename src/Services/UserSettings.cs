@@ -164,5 +164,5 @@ public sealed class ProfileSettingsStore
     public string? DefaultProfileId { get; set; }
     public string? SelectedProfileId { get; set; }
     public SharedAppSettings Shared { get; set; } = new SharedAppSettings();
-    public System.Collections.Generic.List<SettingsProfile> Profiles { get; set; } = new System.Collections.Generic.List<SettingsProfile>();
+    public List<SettingsProfile> Profiles { get; set; } = new List<SettingsProfile>();
 }
