@@ -5,7 +5,7 @@ namespace ShowerManager3.Views;
 
 public partial class MainWindow
 {
-    // MainWindow.2.axaml.cs
+    // MainWindow.Lifecycle.axaml.cs
     /// <summary>
     /// sets status text
     /// </summary>
@@ -24,7 +24,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.3.axaml.cs
+    // MainWindow.PodVisibility.axaml.cs
     private async void StartBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var file = Path.Combine(AppContext.BaseDirectory, "Assets", "bell.mp3");
@@ -36,7 +36,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.3.axaml.cs
+    // MainWindow.PodVisibility.axaml.cs
     public async void TogglePodVisibilityBtn_OnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         try
@@ -97,7 +97,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.3.axaml.cs
+    // MainWindow.PodVisibility.axaml.cs
     /// <summary>
     /// Rebuilds the pod layout from scratch: three fixed 245-pixel rows and two equal star columns,
     /// then places every enabled pod by how many are visible. IsEnabled, not IsVisible, decides
@@ -323,22 +323,22 @@ public partial class MainWindow
         catch { }
     }
 
-    // MainWindow.4.axaml.cs
+    // MainWindow.Settings.axaml.cs
     private readonly Channel<WarningToastRequest> _warningToastQueue = Channel.CreateUnbounded<WarningToastRequest>();
 
-    // MainWindow.4.axaml.cs
+    // MainWindow.Settings.axaml.cs
     private readonly Lock _warningToastCooldownLock = new();
 
-    // MainWindow.4.axaml.cs
+    // MainWindow.Settings.axaml.cs
     private readonly Dictionary<string, DateTime> _lastWarningToastTimes = new(StringComparer.OrdinalIgnoreCase);
 
-    // MainWindow.4.axaml.cs
+    // MainWindow.Settings.axaml.cs
     private Task? _warningToastWorkerTask;
 
-    // MainWindow.4.axaml.cs
+    // MainWindow.Settings.axaml.cs
     private bool _ignoreWindowResize;
 
-    // MainWindow.7.axaml.cs
+    // MainWindow.Delays.axaml.cs
         async private void MainWindow_Loaded(object? sender, EventArgs e)
         {
             // Final setup for stuff in the constructor 
@@ -348,7 +348,7 @@ public partial class MainWindow
             await vm.SafeAsyncInit();
         }
 
-    // MainWindow.7.axaml.cs
+    // MainWindow.Delays.axaml.cs
         async private void MainWindow_Activated(object? sender, RoutedEventArgs e)
         {
             try
@@ -389,7 +389,7 @@ public partial class MainWindow
             }
         }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private async void OnClosing(object? sender, WindowClosingEventArgs e)
     {
         // The close is cancelled while the theme preference is reset, then allowed again before
@@ -406,7 +406,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary>
     /// Toasts are shown one at a time; only the first caller starts the processing loop and later
     /// calls just enqueue.
@@ -423,7 +423,7 @@ public partial class MainWindow
         _ = ProcessWarningToastQueueAsync();
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary>
     /// Each toast shows for 5 s, then slides out over 1 s before the next one starts.
     /// </summary>
@@ -452,12 +452,12 @@ public partial class MainWindow
         _warningToastProcessing = false;
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private static void Wasapi_PlaybackStopped(object? sender, StoppedEventArgs e)
     {
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary>
     /// Setting 0 means the system default device; any other value indexes the device list directly
     /// and must be in range. With only one device, index 0 is used as is.
@@ -487,16 +487,16 @@ public partial class MainWindow
         await PlayMp3ExclusiveAsync(id, Path.Combine(AppContext.BaseDirectory, "Assets", audioclip), volume);
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private WasapiPlayer? _currentOutput;
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private string? _currentDeviceId;
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private float _currentVolume;
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary>
     /// All playback shares one cached player, and the task completes when PlaybackStopped fires,
     /// faults with the reported exception, or is cancelled through the token.
@@ -544,7 +544,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary>
     /// Volume is applied only when the player is created, so a volume change forces the player to
     /// be rebuilt as well.
@@ -562,7 +562,7 @@ public partial class MainWindow
         }
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     /// <summary> Dispose the audio engine when the app shuts down (optional). </summary>
     public void ShutdownAudio()
     {
@@ -571,7 +571,7 @@ public partial class MainWindow
         _currentOutput = null;
     }
 
-    // MainWindow.8.axaml.cs
+    // MainWindow.SessionRestore.axaml.cs
     private void OnSetThemeAsPersistent(object? sender, RoutedEventArgs e)
     {
         try
@@ -584,7 +584,7 @@ public partial class MainWindow
             Console.WriteLine(ex);
         }
     }
-    // MainWindow.4 (body for a WarningToastBox control that exists in no version here)
+    // MainWindow.Settings.axaml.cs (body for a WarningToastBox control that exists in no version here)
     /// <summary>
     /// One toast takes about 5.5 seconds in all: 5 s visible, then 0.5 s hidden before its text is
     /// cleared, so the next toast never shows the old text.
