@@ -18,7 +18,7 @@ using System.Linq;
 
 namespace ShowerManager3.Views
 {
-    public partial class MainWindow : Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
         private static readonly TimeSpan WarningToastCooldown = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan SaveSessionDataDebounceDelay = TimeSpan.FromSeconds(5);

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
                     {
                         if (pods.ShowerTimer == null)
                         {
-                            if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                            if (pods.DataContext is PodsViewModel podsViewModel)
                             {
                                 if (!string.IsNullOrEmpty(podsViewModel.ShowerOrderHistory))
                                 {
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
                 {
                     if (c.Content is Pods pods)
                     {
-                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        if (pods.DataContext is PodsViewModel podsViewModel)
                         {
                             // Any interval not on the list becomes 500 ms here, while the menu
                             // click itself falls back to 250 ms for an unknown header.
@@ -175,9 +175,9 @@ public partial class MainWindow : Window
                 {
                     if (c.Content is Pods pods)
                     {
-                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        if (pods.DataContext is PodsViewModel podsViewModel)
                         {
-                            podsViewModel.FlashCount = count!;
+                            podsViewModel.FlashCount = count;
                         }
                     }
                 }
@@ -244,9 +244,9 @@ public partial class MainWindow : Window
                 {
                     if (c.Content is Pods pods)
                     {
-                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        if (pods.DataContext is PodsViewModel podsViewModel)
                         {
-                            podsViewModel.FlashOpacity = value!;
+                            podsViewModel.FlashOpacity = value;
                         }
                     }
                 }
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
 
                     if (SyncVolumeCheckbox.IsChecked == true)
                     {
-                        SysVolumeMuteToggle.IsChecked = (true);
+                        SysVolumeMuteToggle.IsChecked = true;
                     }
                 }
                 else if (toggleButton.IsChecked == false)
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
 
                     if (SyncVolumeCheckbox.IsChecked == true)
                     {
-                        SysVolumeMuteToggle.IsChecked = (false);
+                        SysVolumeMuteToggle.IsChecked = false;
                     }
                 }
 
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
 
                     if (SyncVolumeCheckbox.IsChecked == true)
                     {
-                        VolumeMuteToggle.IsChecked = (true);
+                        VolumeMuteToggle.IsChecked = true;
                     }
                 }
                 else if (toggleButton.IsChecked == false)
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
                     if (SyncVolumeCheckbox.IsChecked == true)
                     {
-                        VolumeMuteToggle.IsChecked = (false);
+                        VolumeMuteToggle.IsChecked = false;
                     }
                 }
 
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
                 {
                     if (c.Content is Pods pods)
                     {
-                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        if (pods.DataContext is PodsViewModel podsViewModel)
                         {
                             // Every pod copies the window-level flag. With no view model, flashing
                             // is turned off.
@@ -507,7 +507,7 @@ public partial class MainWindow : Window
                 {
                     if (c.Content is Pods pods)
                     {
-                        if (pods.DataContext is ShowerManager3.ViewModels.PodsViewModel podsViewModel)
+                        if (pods.DataContext is PodsViewModel podsViewModel)
                         {
                             // Every pod copies the window-level audio and stats flags.
                             podsViewModel.AudioNotificationsEnabled = vm?.PodAudioNotificationsEnabled;

@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     
     private void MaximizeBtnClick(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        if (sender is not (Button button)) return;
+        if (sender is not Button button) return;
         
         var settingsBtnElement = this.SettingsBtn;
         if (settingsBtnElement is null) return;
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
     
     public void PlayMp3(string fileName)
     {
-        if (Avalonia.Controls.Design.IsDesignMode) return;
+        if (Design.IsDesignMode) return;
 
         // Nothing is queued when either the app volume or the system volume is zero. A null vm
         // gives null != 0, which is true, so sound is still queued then.

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task HideUnconfiguredPods()
     {
-        foreach (var control in ((Panel)PodContentGrid).Children)
+        foreach (var control in PodContentGrid.Children)
         {
             if (control is not Grid podGrid)
                 continue;
@@ -65,17 +65,17 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RefreshPodLayoutAsync()
     {
-        ((Layoutable)PodContentGrid).InvalidateMeasure();
-        ((Layoutable)PodContentGrid).InvalidateArrange();
-        ((Layoutable)PodContentGrid).UpdateLayout();
+        PodContentGrid.InvalidateMeasure();
+        PodContentGrid.InvalidateArrange();
+        PodContentGrid.UpdateLayout();
 
         // Awaiting an empty job at Render priority lets the pending layout pass finish before
         // ResizePods reads the new sizes.
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Render);
 
         ResizePods();
-        ((Layoutable)PodContentGrid).InvalidateArrange();
-        ((Layoutable)PodContentGrid).UpdateLayout();
+        PodContentGrid.InvalidateArrange();
+        PodContentGrid.UpdateLayout();
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
 
     private void SettingsBtn_OnClick(object? sender, RoutedEventArgs e)
     {
-        var themesFlyout = SettingsBtn.Flyout as Avalonia.Controls.Flyout;
+        var themesFlyout = SettingsBtn.Flyout as Flyout;
         themesFlyout?.Hide();
         OpenSettings();
     }
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
     {
 
         
-        foreach (var control in ((Panel)PodContentGrid).Children)
+        foreach (var control in PodContentGrid.Children)
         {
             if (control is not Grid podGrid)
                 continue;
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
 
     private void ThemeMirrorAccentsToggled_OnClick(object? sender, RoutedEventArgs e)
     {
-        var toggleButton = sender as Avalonia.Controls.Primitives.ToggleButton;
+        var toggleButton = sender as ToggleButton;
         if (toggleButton == null) return;
 
         // Get IsChecked use nullable type to prevent casting error
@@ -410,7 +410,7 @@ public partial class MainWindow : Window
     private void ChangeTheme_OnClick(object sender, RoutedEventArgs e)
     {
         string? commandParameter = null;
-        if (sender is Avalonia.Controls.Button btn)
+        if (sender is Button btn)
             commandParameter = btn.CommandParameter?.ToString();
         else if (sender is MenuItem mi)
             commandParameter = mi.CommandParameter?.ToString();
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
     private void ChangeDefaultTheme_OnClick(object sender, RoutedEventArgs e)
     {
         string? commandParameter = null;
-        if (sender is Avalonia.Controls.Button btn)
+        if (sender is Button btn)
             commandParameter = btn.CommandParameter?.ToString();
         else if (sender is MenuItem mi)
             commandParameter = mi.CommandParameter?.ToString();
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         var activeTheme = ThemeCatalog.GetName(App.Current?.RequestedThemeVariant);
         if (string.IsNullOrWhiteSpace(activeTheme))
             return;
-        foreach (var button in ThemeFlyoutContent.GetVisualDescendants().OfType<Avalonia.Controls.Button>())
+        foreach (var button in ThemeFlyoutContent.GetVisualDescendants().OfType<Button>())
         {
             var theme = button.CommandParameter?.ToString();
             if (string.IsNullOrWhiteSpace(theme))
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
     }
     private void UpdateThemePreviews(bool? mirrored)
     {
-        foreach (var button in ThemeFlyoutContent.GetVisualDescendants().OfType<Avalonia.Controls.Button>())
+        foreach (var button in ThemeFlyoutContent.GetVisualDescendants().OfType<Button>())
         {
             if (mirrored.HasValue && mirrored.Value)
             {
@@ -467,9 +467,9 @@ public partial class MainWindow : Window
         var togglePodVisibilityButtons = PodVisibilityGrid.Children.OfType<ToggleButton>().ToList();
         // Assumes the toggle buttons are in the same order as the pod cells. Index i counts all
         // children, including non-Grid ones, and a shorter toggle list throws.
-        for (var i = 0; i < ((Panel)PodContentGrid).Children.Count; i++)
+        for (var i = 0; i < PodContentGrid.Children.Count; i++)
         {
-            if (((Panel)PodContentGrid).Children[i] is not Grid podGrid)
+            if (PodContentGrid.Children[i] is not Grid podGrid)
                 continue;
             if (podGrid.Children[1] is not ContentControl contentControl ||
                 contentControl.Content is not Pods pods || pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel viewModel)
@@ -721,7 +721,7 @@ public partial class MainWindow : Window
             UpdateActiveThemeButton();
 
             // Pushes the reset defaults to every pod and clears its order history.
-            foreach (var control in ((Panel)PodContentGrid).Children)
+            foreach (var control in PodContentGrid.Children)
             {
                 if (control is not Grid podGrid)
                     continue;
