@@ -42,18 +42,18 @@ public partial class MainWindow
         try
         {
             var senderBtn = sender as ToggleButton;
-            var senderBtnDVModel = senderBtn?.DataContext as PodsBtnViewModel;
+            var senderBtnViewModel = senderBtn?.DataContext as PodsBtnViewModel;
 
             var senderBtnIsChecked = senderBtn?.IsChecked;
             
-            if (senderBtnDVModel is null) return;
-            var hasConfiguration = await HasConfiguration(senderBtnDVModel);
+            if (senderBtnViewModel is null) return;
+            var hasConfiguration = await HasConfiguration(senderBtnViewModel);
             // A pod with no configuration can never be shown. The toggle is forced back off before
             // the error appears.
             if (hasConfiguration == false)
             {
                 senderBtn.IsChecked = false;
-                ShowErrorToast($"Pod {senderBtnDVModel.PodsViewModel.PodLetter} is not configured.");
+                ShowErrorToast($"Pod {senderBtnViewModel.PodsViewModel.PodLetter} is not configured.");
                 return;
             }
             
@@ -69,7 +69,7 @@ public partial class MainWindow
                             "Confirm Pod Visibility Change"))
                     {
                         isLayoutChanged = true;
-                        await HideOtherPods(senderBtnDVModel.PodsViewModel.PodLetter);
+                        await HideOtherPods(senderBtnViewModel.PodsViewModel.PodLetter);
                     }
                     else
                     {
@@ -81,13 +81,13 @@ public partial class MainWindow
                 // Show 1 pod
                 case true:
                     isLayoutChanged = true;
-                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
+                    TogglePodVisibility(senderBtnViewModel.PodsViewModel.PodLetter);
                     break;
                 
                 // Hide 1 pod
                 case false:
                     isLayoutChanged = true;
-                    TogglePodVisibility(senderBtnDVModel.PodsViewModel.PodLetter);
+                    TogglePodVisibility(senderBtnViewModel.PodsViewModel.PodLetter);
                     break;
             }
         }

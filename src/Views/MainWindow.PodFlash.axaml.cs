@@ -35,9 +35,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.ShowerTimer == null)
                         {
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
             _ => 3
         };
 
-        if (menuFlyout.Items[index] is MenuItem item1)
+        if (menuFlyout.Items[index] is MenuItem checkedItem)
         {
-            item1.IsChecked = true;
+            checkedItem.IsChecked = true;
         }
     }
 
@@ -122,9 +122,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.DataContext is PodsViewModel podsViewModel)
                         {
@@ -171,9 +171,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.DataContext is PodsViewModel podsViewModel)
                         {
@@ -197,10 +197,10 @@ public partial class MainWindow : Window
             item.IsChecked = false;
         }
 
-        int? interval = vm?.PodFlashCount;
+        int? flashCount = vm?.PodFlashCount;
 
         // Counts 1 to 5 map to the first five menu items. Any other count checks the first item.
-        int index = interval switch
+        int index = flashCount switch
         {
             1 => 0,
             2 => 1,
@@ -210,9 +210,9 @@ public partial class MainWindow : Window
             _ => 0
         };
 
-        if (menuFlyout.Items[index] is MenuItem item1)
+        if (menuFlyout.Items[index] is MenuItem checkedItem)
         {
-            item1.IsChecked = true;
+            checkedItem.IsChecked = true;
         }
     }
 
@@ -240,9 +240,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.DataContext is PodsViewModel podsViewModel)
                         {
@@ -285,9 +285,9 @@ public partial class MainWindow : Window
             _ => 0
         };
 
-        if (menuFlyout.Items[index] is MenuItem item1)
+        if (menuFlyout.Items[index] is MenuItem checkedItem)
         {
-            item1.IsChecked = true;
+            checkedItem.IsChecked = true;
         }
     }
 
@@ -481,9 +481,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.DataContext is PodsViewModel podsViewModel)
                         {
@@ -503,9 +503,9 @@ public partial class MainWindow : Window
         {
             if (item is Grid itemGrid)
             {
-                if (itemGrid.Children[1] is ContentControl c)
+                if (itemGrid.Children[1] is ContentControl contentControl)
                 {
-                    if (c.Content is Pods pods)
+                    if (contentControl.Content is Pods pods)
                     {
                         if (pods.DataContext is PodsViewModel podsViewModel)
                         {

@@ -174,24 +174,24 @@ public partial class MainWindow : Window
             if (sender is Button button && VersionSelect is { SelectedValue: not null } versionSelect)
             {
                 var source = new SimpleWebSource(MainWindowViewModel.UpdateUrl);
-                var um = new UpdateManager(source);
-                var releases = await source.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, um.AppId, "win");
-                var x = releases.Assets.Where(x => x.Type == VelopackAssetType.Full)
+                var updateManager = new UpdateManager(source);
+                var releases = await source.GetReleaseFeed(Velopack.Logging.NullVelopackLogger.Instance, updateManager.AppId, "win");
+                var asset = releases.Assets.Where(x => x.Type == VelopackAssetType.Full)
                     .Single(s => s.Version.ToString() == versionSelect.SelectedValue?.ToString());
-                var newVersion = um.CurrentVersion is not null && x.Version < um.CurrentVersion;
-                var selectedVersion = new UpdateInfo(x, newVersion);
+                var isDowngrade = updateManager.CurrentVersion is not null && asset.Version < updateManager.CurrentVersion;
+                var selectedVersion = new UpdateInfo(asset, isDowngrade);
                 button.IsEnabled = false;
                 
                 if (vm is not null)
                     vm.CanCloseApp = false;
                 
                 ShowWarningToast($"Downloading Version {versionSelect.SelectedValue}. App will restart momentarily...");
-                await um.DownloadUpdatesAsync(selectedVersion);
+                await updateManager.DownloadUpdatesAsync(selectedVersion);
                 
                 if (vm is not null)
                     vm.CanCloseApp = true;
                 
-                um.ApplyUpdatesAndRestart(selectedVersion);
+                updateManager.ApplyUpdatesAndRestart(selectedVersion);
             }
         }
         catch(Exception e)

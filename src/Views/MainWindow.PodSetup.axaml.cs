@@ -20,26 +20,26 @@ public partial class MainWindow : Window
 
         foreach (var child in PodContentGrid.Children)
         {
-            if (child is not Grid g) continue;
+            if (child is not Grid podGrid) continue;
 
             // Each pod cell is a Grid whose second child is the ContentControl hosting the Pods
             // view; a cell without at least two children throws here.
-            if (g.Children[1] is not ContentControl cc) continue;
+            if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
-            var p = cc.Content as Pods;
+            var pod = contentControl.Content as Pods;
             // Only configured pods are reset; a null Pods content falls through, and the
             // null-conditional calls below then do nothing for it.
-            if (p != null && !p.IsPodConfigured) continue;
+            if (pod != null && !pod.IsPodConfigured) continue;
             
             // A pod that has a timer object is left untouched, so a reset never interrupts a pod
             // that has started a shower.
-            if(p?.ShowerTimer != null)  continue;
+            if(pod?.ShowerTimer != null)  continue;
             
-            if(p?.DataContext is PodsViewModel pvm)
+            if(pod?.DataContext is PodsViewModel pvm)
                 pvm.IsPodConfigured = false;
             
-            p?.ResetPod();
-            p?.HardResetRoomsVisualOrder();
+            pod?.ResetPod();
+            pod?.HardResetRoomsVisualOrder();
             // The short delay between pods lets each reset settle before the next one starts.
             await Task.Delay(50);
         }
@@ -66,14 +66,14 @@ public partial class MainWindow : Window
 
         for (var i = 0; i < PodContentGrid.Children.Count; i++)
         {
-            if (PodContentGrid.Children[i] is not Grid g) continue;
+            if (PodContentGrid.Children[i] is not Grid podGrid) continue;
 
-            if (g.Children[1] is not ContentControl cc) continue;
+            if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
-            if (cc.Content is not Pods p) continue;
+            if (contentControl.Content is not Pods pod) continue;
 
-            var pvm = p.vm;
-            var order = p._showerOrder;
+            var pvm = pod.vm;
+            var order = pod._showerOrder;
 
             string joined;
             // The live shower order takes priority over the stored history and becomes the pod's
@@ -127,16 +127,16 @@ public partial class MainWindow : Window
             
             foreach (var child in PodContentGrid.Children)
             {
-                if (child is not Grid g) continue;
+                if (child is not Grid podGrid) continue;
 
-                if (g.Children[1] is not ContentControl cc) continue;
+                if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
-                if (cc.Content is not Pods p) continue;
+                if (contentControl.Content is not Pods pod) continue;
 
                 // A pod is saved as configured only once, and only when at least one room is
                 // selected.
-                if (p is { IsAtLeastOneRoomSelected: true, IsPodSaved: false })
-                    await p.SetPodAsConfigured();
+                if (pod is { IsAtLeastOneRoomSelected: true, IsPodSaved: false })
+                    await pod.SetPodAsConfigured();
 
                 // This runs once per pod inside the loop, so hiding repeats after each pod is
                 // configured; the null-forgiving Value throws if the checkbox is in its
@@ -186,29 +186,29 @@ public partial class MainWindow : Window
 
             foreach (var child in PodContentGrid.Children)
             {
-                if (child is not Grid g) continue;
+                if (child is not Grid podGrid) continue;
 
-                if (g.Children[1] is not ContentControl cc) continue;
+                if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
-                if (cc.Content is not Pods p) continue;
+                if (contentControl.Content is not Pods pod) continue;
 
-                var pvm = p.DataContext as PodsViewModel;
+                var pvm = pod.DataContext as PodsViewModel;
 
                 // Explicit row, column and span are cleared on every cell, not just the target, so
                 // ReloadPodGrid can place all visible pods afresh.
-                g.ClearValue(Grid.ColumnProperty);
-                g.ClearValue(Grid.RowProperty);
-                g.ClearValue(Grid.RowSpanProperty);
+                podGrid.ClearValue(Grid.ColumnProperty);
+                podGrid.ClearValue(Grid.RowProperty);
+                podGrid.ClearValue(Grid.RowSpanProperty);
 
                 if (podLetter != pvm!.PodLetter) continue;
 
                 // A pod whose timer is running stays visible; a stopped or absent timer allows
                 // hiding.
-                if (p.ShowerTimer == null || !p.ShowerTimer.IsEnabled)
+                if (pod.ShowerTimer == null || !pod.ShowerTimer.IsEnabled)
                 {
-                    g.IsHitTestVisible = false;
-                    g.IsVisible = false;
-                    g.IsEnabled = false;
+                    podGrid.IsHitTestVisible = false;
+                    podGrid.IsVisible = false;
+                    podGrid.IsEnabled = false;
                 }
             }
 
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (sender is not ToggleButton tb) return;
+            if (sender is not ToggleButton toggleButton) return;
 
             var visibleGrids = PodContentGrid.Children
                 .OfType<Grid>()
@@ -233,9 +233,9 @@ public partial class MainWindow : Window
 
             // The count is taken before this toggle is applied, so hiding is refused while only
             // one pod is shown.
-            if (visibleGrids.Count < 2 && tb.IsChecked == false)
+            if (visibleGrids.Count < 2 && toggleButton.IsChecked == false)
             {
-                tb.IsChecked = true;
+                toggleButton.IsChecked = true;
                 ShowWarningToast("Cannot hide all pods. At least one pod must remain visible.");
                 return;
             }
@@ -245,37 +245,37 @@ public partial class MainWindow : Window
 
             isLayoutChanged = true;
 
-            var podLetter = tb.Tag?.ToString()?.FirstOrDefault();
-            var showPod = tb.IsChecked!.Value;
+            var podLetter = toggleButton.Tag?.ToString()?.FirstOrDefault();
+            var showPod = toggleButton.IsChecked!.Value;
 
             foreach (var child in PodContentGrid.Children)
             {
-                if (child is not Grid g) continue;
+                if (child is not Grid podGrid) continue;
 
-                if (g.Children[1] is not ContentControl cc) continue;
+                if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
-                if (cc.Content is not Pods p) continue;
+                if (contentControl.Content is not Pods pod) continue;
 
-                var letter = (p.DataContext as PodsViewModel)!.PodLetter;
+                var letter = (pod.DataContext as PodsViewModel)!.PodLetter;
 
-                g.ClearValue(Grid.ColumnProperty);
-                g.ClearValue(Grid.RowProperty);
-                g.ClearValue(Grid.RowSpanProperty);
+                podGrid.ClearValue(Grid.ColumnProperty);
+                podGrid.ClearValue(Grid.RowProperty);
+                podGrid.ClearValue(Grid.RowSpanProperty);
 
                 if (letter != podLetter) continue;
 
-                if (p.ShowerTimer is { IsEnabled: true })
+                if (pod.ShowerTimer is { IsEnabled: true })
                 {
                     ShowWarningToast("Cannot hide pod with active timer");
                     // The toggle is flipped back so the button matches the pod, which stays
                     // visible while its timer runs.
-                    tb.IsChecked = !tb.IsChecked;
+                    toggleButton.IsChecked = !toggleButton.IsChecked;
                 }
                 else
                 {
-                    g.IsHitTestVisible = showPod;
-                    g.IsVisible = showPod;
-                    g.IsEnabled = showPod;
+                    podGrid.IsHitTestVisible = showPod;
+                    podGrid.IsVisible = showPod;
+                    podGrid.IsEnabled = showPod;
                 }
             }
 
@@ -291,31 +291,31 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (sender is not MenuItem mi) return;
+            if (sender is not MenuItem menuItem) return;
 
             // Only the first character of the command parameter is used as the pod letter.
-            var getPodLetter = mi.CommandParameter!.ToString()![0];
-            Console.WriteLine($"Resetting pods for letter: {getPodLetter}");
+            var podLetter = menuItem.CommandParameter!.ToString()![0];
+            Console.WriteLine($"Resetting pods for letter: {podLetter}");
             foreach (var child in PodContentGrid.Children)
             {
-                if (child is not Grid g) continue;
+                if (child is not Grid podGrid) continue;
 
-                if (g.Children[1] is not ContentControl cc) continue;
+                if (podGrid.Children[1] is not ContentControl contentControl) continue;
 
                 // ReSharper disable once UseNegatedPatternInStatement
-                if (cc.Content is not Pods p) continue;
-                if (p is { IsPodConfigured: false }) continue;
+                if (contentControl.Content is not Pods pod) continue;
+                if (pod is { IsPodConfigured: false }) continue;
 
                 // A pod with any timer object, running or not, is never reset from the menu.
-                if(p.ShowerTimer != null)  continue;
+                if(pod.ShowerTimer != null)  continue;
 
-                if (p.DataContext is not PodsViewModel { } pvm) continue;
+                if (pod.DataContext is not PodsViewModel { } pvm) continue;
 
-                if (pvm.PodLetter != getPodLetter) continue;
+                if (pvm.PodLetter != podLetter) continue;
 
                 pvm.IsPodConfigured = false;
-                p.ResetPod();
-                p.HardResetRoomsVisualOrder();
+                pod.ResetPod();
+                pod.HardResetRoomsVisualOrder();
                 // Only the first matching pod is reset; the method returns straight after it.
                 return;
             }

@@ -177,20 +177,20 @@ public partial class MainWindow : Window
 
         // Swaps the icon and label TextBlocks by position, first then second, so the button
         // content must keep that order.
-        if (button.Content is StackPanel stkPanel)
+        if (button.Content is StackPanel stackPanel)
         {
-            var textElements = stkPanel.Children.OfType<TextBlock>().ToList();
+            var textElements = stackPanel.Children.OfType<TextBlock>().ToList();
 
-            var useMinElement = textElements.ElementAtOrDefault(0);
-            var resizeElement = textElements.ElementAtOrDefault(1);
+            var iconText = textElements.ElementAtOrDefault(0);
+            var labelText = textElements.ElementAtOrDefault(1);
 
             switch (WindowState)
             {
                 // A maximized window gets square corners and a restored one rounded corners, so
                 // the frame does not show rounded edges against the screen border.
                 case WindowState.Maximized or WindowState.FullScreen:
-                    if (useMinElement is not null) useMinElement.Text = "compress";    
-                    if (resizeElement is not null) resizeElement.Text = "Maximize";
+                    if (iconText is not null) iconText.Text = "compress";    
+                    if (labelText is not null) labelText.Text = "Maximize";
                     
                     WindowState = WindowState.Normal;
                     
@@ -198,9 +198,9 @@ public partial class MainWindow : Window
                     break;
                 
                 case WindowState.Normal:
-                    if (useMinElement is not null) useMinElement.Text = "up-down-left-right";    
+                    if (iconText is not null) iconText.Text = "up-down-left-right";    
                     
-                    if (resizeElement is not null) resizeElement.Text = "Restore";
+                    if (labelText is not null) labelText.Text = "Restore";
                     
                     WindowState = WindowState.Maximized;
                     
@@ -262,9 +262,9 @@ public partial class MainWindow : Window
         
         foreach (var item in PodContentGrid.Children)
         {
-            if (item is Grid itmGrid)
+            if (item is Grid podGrid)
             {
-                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                if (podGrid.Children[1] is ContentControl innerContentControl)
                 {
                     if (innerContentControl.Content is Pods podContent)
                         if (podContent._isPodDone)
@@ -325,9 +325,9 @@ public partial class MainWindow : Window
         await Task.Delay(500);
         foreach (var item in PodContentGrid.Children)
         {
-            if (item is Grid itmGrid)
+            if (item is Grid podGrid)
             {
-                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                if (podGrid.Children[1] is ContentControl innerContentControl)
                 {
                     if (innerContentControl.Content is Pods { IsPodConfigured: true } podContent)
                     {
@@ -376,9 +376,9 @@ public partial class MainWindow : Window
             // Reset grid order
             for (int i = 0; i < PodContentGrid.Children.Count; i++)
             {
-                if (PodContentGrid.Children[i] is Grid itmGrid)
+                if (PodContentGrid.Children[i] is Grid podGrid)
                 {
-                    if (itmGrid.Children[1] is ContentControl podContainer)
+                    if (podGrid.Children[1] is ContentControl podContainer)
                     {
                         if (podContainer.Content is Pods podContent)
                         {
@@ -387,13 +387,13 @@ public partial class MainWindow : Window
                                 actualOrder[i] = podsViewModel.PodLetter;
                                 podContent.PodHidden = false;
                     
-                                itmGrid.ClearValue(Grid.ColumnProperty);
-                                itmGrid.ClearValue(Grid.RowProperty);
-                                itmGrid.ClearValue(Grid.RowSpanProperty);
+                                podGrid.ClearValue(Grid.ColumnProperty);
+                                podGrid.ClearValue(Grid.RowProperty);
+                                podGrid.ClearValue(Grid.RowSpanProperty);
                     
-                                itmGrid.IsVisible = true;
-                                itmGrid.IsEnabled = true;
-                                itmGrid.IsHitTestVisible = true;
+                                podGrid.IsVisible = true;
+                                podGrid.IsEnabled = true;
+                                podGrid.IsHitTestVisible = true;
                     
                                 containerOrder[i] = podContent;
                                 // The view is taken out before it is placed again, because one
@@ -555,16 +555,16 @@ public partial class MainWindow : Window
         await TogglePodVisibilityNew(podLetter, true);
         foreach (var item in PodContentGrid.Children)
         {
-            if (item is Grid itmGrid)
+            if (item is Grid podGrid)
             {
-                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                if (podGrid.Children[1] is ContentControl innerContentControl)
                 {
                     if (innerContentControl.Content is Pods podContent)
                     {
                         if (podContent.DataContext is PodsViewModel podsViewModel)
                         {
                             // The chosen pod stays, and a hidden one has nothing to hide
-                            if (podsViewModel.PodLetter == podLetter || !itmGrid.IsEnabled)
+                            if (podsViewModel.PodLetter == podLetter || !podGrid.IsEnabled)
                                 continue;
                             // If PodName is not 'Other' then hide it
                             if (podsViewModel.PodLetter != 'O')
@@ -588,15 +588,15 @@ public partial class MainWindow : Window
     {
         foreach (var item in PodContentGrid.Children)
         {
-            if (item is Grid itmGrid)
+            if (item is Grid podGrid)
             {
-                if (itmGrid.Children[1] is ContentControl innerContentControl)
+                if (podGrid.Children[1] is ContentControl innerContentControl)
                 {
                     if (innerContentControl.Content is Pods podContent)
                     {
                         if (podContent.DataContext is PodsViewModel podsViewModel)
                             if (podsViewModel.PodName == "Other")
-                                return itmGrid.IsEnabled;
+                                return podGrid.IsEnabled;
                     }
                 }
             }

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         Position = new PixelPoint(currentScreen.WorkingArea.X + x, currentScreen.WorkingArea.Y + y);
     }
 
-    private bool DoesPodHaveHistory(char pod)
+    private bool DoesPodHaveHistory(char podLetter)
     {
         foreach (var control in PodContentGrid.Children)
         {
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             if (container.Children[1] is not ContentControl podContainer) continue;
             if (podContainer.Content is not Pods podControl) continue;
             if (podControl.DataContext is not PodsViewModel podVm) continue;
-            if (podVm.PodLetter != pod) continue;
+            if (podVm.PodLetter != podLetter) continue;
             // Only the first pod with a matching letter is checked; an empty history counts as
             // none, as at start (LoadPodContent).
             return !string.IsNullOrEmpty(podVm.ShowerOrderHistory);
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         // save.
         if (AppSettings?.SaveSessionData == false) return Task.CompletedTask;
 
-        CancellationTokenSource token;
+        CancellationTokenSource debounceCts;
 
         // Cancelling and replacing the pending source under the lock makes only the newest request
         // survive the quiet period; each call restarts the wait, so a burst of calls saves once
@@ -421,11 +421,11 @@ public partial class MainWindow : Window
             _saveSessionDataDebounceCts = new CancellationTokenSource();
             // The local copy is taken inside the lock so the token handed to the delay belongs to
             // this call, even if another call swaps the field right after the lock is released.
-            token = _saveSessionDataDebounceCts;
+            debounceCts = _saveSessionDataDebounceCts;
         }
 
         // Fire-and-forget is intentional: callers should not be blocked by the debounce window.
-        _ = SaveSessionDataAfterQuietPeriodAsync(token.Token);
+        _ = SaveSessionDataAfterQuietPeriodAsync(debounceCts.Token);
         return Task.CompletedTask;
     }
 
@@ -674,9 +674,9 @@ public partial class MainWindow : Window
             await Task.Delay(500);
             flyout.Hide();
         }
-        catch (Exception ee)
+        catch (Exception ex)
         {
-            Console.WriteLine(ee);
+            Console.WriteLine(ex);
         }
     }
 
@@ -725,8 +725,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (sender is not MenuItem toggleBtn) return;
-            var btnValue = toggleBtn.CommandParameter!.ToString();
+            if (sender is not MenuItem menuItem) return;
+            var commandParameter = menuItem.CommandParameter!.ToString();
             foreach (var control in PodContentGrid.Children)
             {
                 if (control is not Grid container) continue;
@@ -737,7 +737,7 @@ public partial class MainWindow : Window
                 // A pod whose timer is running is passed over and the search goes on, so history
                 // is never applied to a running pod.
                 if (podControl.ShowerTimer != null) continue;
-                if (podVm.PodLetter != btnValue![0]) continue;
+                if (podVm.PodLetter != commandParameter![0]) continue;
                 // Finding the matching pod with no history ends the search without any change.
                 if (string.IsNullOrEmpty(podVm.ShowerOrderHistory)) return;
                 podControl.ApplyShowerHistory();

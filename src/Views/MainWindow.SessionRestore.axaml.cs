@@ -35,15 +35,15 @@ public partial class MainWindow : Window
     /// </summary>
     private async void OnOpened(object? sender, EventArgs e)
     {
-        if (DataContext is MainWindowViewModel vm)
+        if (DataContext is MainWindowViewModel viewModel)
         {
-            this.vm = vm;
-            vm.CurrentTheme = ThemeCatalog.GetName(Application.Current!.RequestedThemeVariant);
-            SetAccentMirroring(vm.PreferMirroredAccents ?? false);
-            ThemeMirrorToggled(vm.PreferMirroredThemes);
-            vm.WelcomeBoxOpened = vm?.ShowWelcomeBoxOnStartup ?? false;
+            vm = viewModel;
+            viewModel.CurrentTheme = ThemeCatalog.GetName(Application.Current!.RequestedThemeVariant);
+            SetAccentMirroring(viewModel.PreferMirroredAccents ?? false);
+            ThemeMirrorToggled(viewModel.PreferMirroredThemes);
+            viewModel.WelcomeBoxOpened = viewModel?.ShowWelcomeBoxOnStartup ?? false;
 
-            await vm.LoadReleaseVersionsAsync();
+            await viewModel.LoadReleaseVersionsAsync();
 
             // Like CheckForAppUpdates, the update check runs only when this is not a development
             // run, the only case with an update manager.
@@ -247,10 +247,10 @@ public partial class MainWindow : Window
         vm?.IsStartBtnEnabled = false;
     }
 
-    private void OnPodLoadedToastHandler(string Message)
+    private void OnPodLoadedToastHandler(string message)
     {
         PlayMp3("pod_location_updated.mp3");
-        Dispatcher.UIThread.Post(() => ShowWarningToast(Message));
+        Dispatcher.UIThread.Post(() => ShowWarningToast(message));
     }
 
 

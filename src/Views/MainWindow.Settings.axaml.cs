@@ -91,10 +91,10 @@ public partial class MainWindow : Window
             if (podGrid.Children[1] is not ContentControl contentControl ||
                 contentControl.Content is not Pods pods) 
                 continue;
-            if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel PodHistory)
+            if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel podsViewModel)
                 continue;
             
-            if (string.IsNullOrEmpty(PodHistory.ShowerOrderHistory))
+            if (string.IsNullOrEmpty(podsViewModel.ShowerOrderHistory))
                 continue;
             
             // If we are still here, then we found a Pod that has history
@@ -183,8 +183,8 @@ public partial class MainWindow : Window
 
     private void SettingsBtn_OnClick(object? sender, RoutedEventArgs e)
     {
-        var themesFlyout = SettingsBtn.Flyout as Flyout;
-        themesFlyout?.Hide();
+        var settingsFlyout = SettingsBtn.Flyout as Flyout;
+        settingsFlyout?.Hide();
         OpenSettings();
     }
 
@@ -367,10 +367,10 @@ public partial class MainWindow : Window
             if (podGrid.Children[1] is not ContentControl contentControl || contentControl.Content is not Pods pods)
                 continue;
         
-            if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel PodHistory)
+            if (pods.DataContext is not ShowerManager3.ViewModels.PodsViewModel podsViewModel)
                 continue;
             
-            if (string.IsNullOrEmpty(PodHistory.ShowerOrderHistory))
+            if (string.IsNullOrEmpty(podsViewModel.ShowerOrderHistory))
                 continue;
             
             // If are are here, them we found a pod and its history
@@ -658,26 +658,26 @@ public partial class MainWindow : Window
 
     private void ToggleHideOtherPod_OnClick(object? sender, RoutedEventArgs e)
     {
-        if (sender is not MenuItem m)
+        if (sender is not MenuItem menuItem)
             return;
 
         // The MenuItem sits three levels below its SplitButton in the logical tree. A different
         // template breaks this lookup.
-        if (m.Parent?.Parent?.Parent is not SplitButton button)
+        if (menuItem.Parent?.Parent?.Parent is not SplitButton button)
             return;
 
-        if (!int.TryParse(m.CommandParameter?.ToString(), out int val))
+        if (!int.TryParse(menuItem.CommandParameter?.ToString(), out int mode))
             return;
         if (vm is not null)
-            vm.HideOtherPod = val;
+            vm.HideOtherPod = mode;
 
-        if (val > 0)
+        if (mode > 0)
             button.Classes.Add("Active");
         else
             button.Classes.Clear();
 
         // 0 always shows pod 'O'. 1 shows it only while it has history. 2 always hides it.
-        switch (val)
+        switch (mode)
         {
             case 0:
                 if (IsOtherPodVisible())
