@@ -29,7 +29,6 @@ public partial class MainWindow : Window
         var activePods = PodContentGrid.Children.OfType<Grid>().Where(c => c.IsEnabled).ToList();
         if (vm != null)
             vm.VisiblePodCount = activePods.Count + "";
-        int count = activePods.Count;
 
         // Every cell's place is cleared first: the Grid keeps the cells' old places until one
         // changes, and a hidden cell left in a column or row that the new definitions lack makes
@@ -44,7 +43,7 @@ public partial class MainWindow : Window
         PodContentGrid.ColumnDefinitions.Clear();
         PodContentGrid.RowDefinitions.Clear();
 
-        switch (count)
+        switch (activePods.Count)
         {
             case 1:
                 PodContentGrid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));

@@ -641,8 +641,7 @@ public partial class MainWindow : Window
         // A cleared box leaves the pods' default time as it was.
         if (e.NewValue is not { } newValue)
             return;
-        var podGrids = PodContentGrid.Children; 
-        foreach (var control in podGrids)
+        foreach (var control in PodContentGrid.Children)
         {
             if (control is not Grid podGrid)
                 continue;
