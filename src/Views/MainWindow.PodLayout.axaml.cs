@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
     private void DowngradeBtn_OnClick(object? sender, RoutedEventArgs e)
     {
-        CheckForUpdatesAsync(sender);
+        InstallSelectedVersion(sender);
     }
 
     private void ReinstallBtn_OnClick(object? sender, RoutedEventArgs e)
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         ReinstallLatestVersion();
     }
 
-    private async void CheckForUpdatesAsync(object? sender)
+    private async void InstallSelectedVersion(object? sender)
     {
         try
         {

@@ -335,7 +335,7 @@ public partial class MainWindow : Window
                         {
                             // Only configured pods are shown. Pods that are already visible are
                             // set visible again, which does nothing.
-                            await TogglePodVisibilityNew(podsViewModel.PodLetter, true);
+                            await SetPodVisibility(podsViewModel.PodLetter, true);
                         }
                     }
                 }
@@ -547,12 +547,12 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The chosen pod is shown first, then every other shown pod except 'O' is hidden one at a
-    /// time, so the hide limits in TogglePodVisibilityNew apply to each step in turn and never
+    /// time, so the hide limits in SetPodVisibility apply to each step in turn and never
     /// meet fewer than two shown pods.
     /// </summary>
     public async Task HideOtherPods(char podLetter)
     {
-        await TogglePodVisibilityNew(podLetter, true);
+        await SetPodVisibility(podLetter, true);
         foreach (var item in PodContentGrid.Children)
         {
             if (item is Grid podGrid)
@@ -568,7 +568,7 @@ public partial class MainWindow : Window
                                 continue;
                             // If PodName is not 'Other' then hide it
                             if (podsViewModel.PodLetter != 'O')
-                                await TogglePodVisibilityNew(podsViewModel.PodLetter, false);
+                                await SetPodVisibility(podsViewModel.PodLetter, false);
                             else
                                 PodHiddenMessage("The 'Other' pod cannot be hidden when 'Other' is visible.");
                         }
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
     /// limits are checked against the visible count taken before the change. For example, with 2
     /// visible, hiding one would leave 1, so the change is undone and the whole layout is reset.
     /// </summary>
-    private async Task TogglePodVisibilityNew(char podLetter, bool showPod)
+    private async Task SetPodVisibility(char podLetter, bool showPod)
     {
         foreach (var element in PodContentGrid.Children)
         {

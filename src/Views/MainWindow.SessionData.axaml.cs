@@ -223,11 +223,11 @@ public partial class MainWindow : Window
                 case 1
                     when !IsOtherPodVisible() &&
                          DoesPodHaveHistory('O'):
-                    TogglePodVisibilityNew('O', true);
+                    SetPodVisibility('O', true);
                     break;
                 case 1 when IsOtherPodVisible() && !DoesPodHaveHistory('O'):
                 case 2 when IsOtherPodVisible():
-                    TogglePodVisibilityNew('O', false);
+                    SetPodVisibility('O', false);
                     break;
             }
         }

@@ -681,17 +681,17 @@ public partial class MainWindow : Window
             case 0:
                 if (IsOtherPodVisible())
                     return;
-                TogglePodVisibilityNew('O', true);
+                SetPodVisibility('O', true);
                 break;
             case 1:
                 if (!IsOtherPodVisible() && DoesPodHaveHistory('O'))
-                    TogglePodVisibilityNew('O', true);
+                    SetPodVisibility('O', true);
                 else if (IsOtherPodVisible() && !DoesPodHaveHistory('O'))
-                    TogglePodVisibilityNew('O', false);
+                    SetPodVisibility('O', false);
                 break;
             case 2:
                 if (IsOtherPodVisible())
-                    TogglePodVisibilityNew('O', false);
+                    SetPodVisibility('O', false);
                 break;
         }
     }
