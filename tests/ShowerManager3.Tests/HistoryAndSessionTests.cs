@@ -182,7 +182,12 @@ public class HistoryAndSessionTests
     private static Button StartMenuButton(MainWindow window, string text) =>
         window.StartBtnCont.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
-    private static string SettingsText() => File.ReadAllText(Path.Combine(AppHarness.ConfigFolder, "settings.json"));
+    private static string SettingsText()
+    {
+        // Empty until the first save has written the file.
+        var settingsFile = Path.Combine(AppHarness.ConfigFolder, "settings.json");
+        return File.Exists(settingsFile) ? File.ReadAllText(settingsFile) : "";
+    }
 
     /// <summary>Applies the saved session from the Start menu and answers yes.</summary>
     private static void ApplySession(MainWindow window)

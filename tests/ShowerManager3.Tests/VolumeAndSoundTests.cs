@@ -49,7 +49,8 @@ public class VolumeAndSoundTests
         Assert.Equal(0.3f, ding.Volume);
 
         flyout.Hide();
-        AppHarness.WaitUntil(() => File.ReadAllText(Path.Combine(AppHarness.ConfigFolder, "settings.json")).Contains("\"Volume\": 30,"));
+        var settingsFile = Path.Combine(AppHarness.ConfigFolder, "settings.json");
+        AppHarness.WaitUntil(() => File.Exists(settingsFile) && File.ReadAllText(settingsFile).Contains("\"Volume\": 30,"));
         var restarted = AppHarness.Restart();
         var restartedVm = (MainWindowViewModel)restarted.DataContext!;
         Assert.Equal(30, restartedVm.Volume);
