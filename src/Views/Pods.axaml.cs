@@ -313,9 +313,9 @@ public partial class Pods : UserControl, INotifyPropertyChanged
 
                     // Remove classes in flyout grid
                     if (roomGrid.Children[2] is Grid toggleBtnFlyoutGrid)
-                        foreach (var g in toggleBtnFlyoutGrid.Children)
+                        foreach (var flyoutItem in toggleBtnFlyoutGrid.Children)
                         {
-                            g.Classes.Remove("Active");
+                            flyoutItem.Classes.Remove("Active");
                         }
                 }
 
